@@ -1,0 +1,10 @@
+namespace WELVOLIA.Desktop;
+
+public sealed class ApiException : Exception
+{
+    /// <summary>
+    /// Status keeps the numeric status code so callers can tell failures apart by code.
+    /// </summary>
+    public ApiException(string message, int status) : base(message) => Status = status;
+    public int Status { get; }
+}
