@@ -51,6 +51,9 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
     public DbSet<IysSubmission> IysSubmissions => Set<IysSubmission>();
     public DbSet<LabInboxItem> LabInboxItems => Set<LabInboxItem>();
     public DbSet<LabIngestKey> LabIngestKeys => Set<LabIngestKey>();
+    public DbSet<TrustedDevice> TrustedDevices => Set<TrustedDevice>();
+    public DbSet<OwnerPortalLink> OwnerPortalLinks => Set<OwnerPortalLink>();
+    public DbSet<LicensedDevice> LicensedDevices => Set<LicensedDevice>();
 
     protected override void OnModelCreating(ModelBuilder b)
     {
@@ -146,7 +149,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
             Granted = granted,
             Method = method,
             Note = note,
-            UserName = _current.UserName
+            UserName = _current.UserName ?? ""
         });
         foreach (var e in tracked)
         {
@@ -154,19 +157,22 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
             {
                 // New owners log only the permissions granted. A permission that starts false
                 // produces no record.
-                if (e.Entity.HealthPermission) Add("Sağlık iletişimi", true, e.Entity);
-                if (e.Entity.ContactPermission) Add("Ticari ileti izni", true, e.Entity);
+                if (e.Entity.KvkkConsentAtUtc != null) Add(ConsentKind.Kvkk, true, e.Entity);
+                if (e.Entity.MessagingConsent) Add(ConsentKind.Messaging, true, e.Entity);
                 continue;
             }
-            var health = e.Property(x => x.HealthPermission);
+            var health = e.Property(x => x.KvkkConsentAtUtc);
             // Values are compared as boxed objects, so only a real change of the flag writes a
             // history row. Setting the same value again writes nothing.
-            if (Equals(health.OriginalValue, health.CurrentValue) is false)
-                Add("Sağlık iletişimi", (bool)health.CurrentValue!, e.Entity);
-            var contact = e.Property(x => x.ContactPermission);
+            if (Equals(health.OriginalValue is null, health.CurrentValue is null) is false)
+                Add(ConsentKind.Kvkk, health.CurrentValue is not null, e.Entity);
+            var contact = e.Property(x => x.MessagingConsent);
             if (Equals(contact.OriginalValue, contact.CurrentValue) is false)
-                Add("Ticari ileti izni", (bool)contact.CurrentValue!, e.Entity);
+                Add(ConsentKind.Messaging, contact.CurrentValue, e.Entity);
         }
+        // A consent that the same save already records by hand (the consent route) is not recorded twice.
+        var recorded = ChangeTracker.Entries<ConsentRecord>().Where(e => e.State == EntityState.Added).Select(e => (e.Entity.OwnerId, e.Entity.Kind)).ToHashSet();
+        changes.RemoveAll(c => recorded.Contains((c.OwnerId, c.Kind)));
         if (changes.Count > 0) ConsentRecords.AddRange(changes);
         // The context applies to one save only. It is cleared so a later save on this context does
         // not reuse the channel or note.
@@ -257,7 +263,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
                 TenantId = tenant, RegisterId = reg1.Id,
                 AtUtc = expense.SpentOn == DateOnly.FromDateTime(DateTime.UtcNow.AddHours(3)) ? DateTime.UtcNow : expense.SpentOn.ToDateTime(new TimeOnly(9, 0)),
                 Amount = -expense.Amount, // çıkış: negatif hareket
-                Kind = "Gider", RefType = "Gider", RefId = expense.Id, UserName = _current.UserName,
+                Kind = "Gider", RefType = "Gider", RefId = expense.Id, UserName = _current.UserName ?? "",
                 Note = string.Join(" · ", new[] { expense.Category, expense.Description }.Where(x => !string.IsNullOrWhiteSpace(x)))
             });
         }

@@ -28,6 +28,9 @@ public static class DependencyInjection
                     throw new InvalidOperationException("Database:ConnectionString is required for Postgres.");
                 }
 
+                // The program's dates are UTC without a kind (day.ToDateTime(...) - Istanbul); Npgsql takes
+                // them as before its timestamptz rules only with the legacy behaviour.
+                AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
                 options.UseNpgsql(connection, o => o.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery));
             }
             else

@@ -20,6 +20,7 @@ public sealed class Examination : TenantEntity
     /// Null while the examination is still open.
     /// </summary>
     public DateTime? CompletedAtUtc { get; set; }
+    public bool IsCompleted => CompletedAtUtc != null;
 
     public decimal? TemperatureC { get; set; }
     public int? PulsePerMin { get; set; }

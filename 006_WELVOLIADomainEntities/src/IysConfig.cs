@@ -10,19 +10,19 @@ public sealed class IysConfig : TenantEntity
     public long IysCode { get; set; }
     public long BrandCode { get; set; }
     public string Username { get; set; } = "";
-    public string PasswordProtected { get; set; }
+    public string? PasswordProtected { get; set; }
 
     public bool IncludeCall { get; set; }
     public bool IncludeEmail { get; set; }
 
-    public string TestBaseUrl { get; set; }
+    public string? TestBaseUrl { get; set; }
     /// <summary>
     /// Kept as a string cursor for the next pull.
     /// </summary>
-    public string PullAfter { get; set; }
+    public string? PullAfter { get; set; }
 
     public DateTime? LastSyncAtUtc { get; set; }
-    public string LastSyncError { get; set; }
+    public string? LastSyncError { get; set; }
 }
 
 /// <summary>
@@ -42,8 +42,8 @@ public sealed class IysSubmission : TenantEntity
     public DateTime ConsentAtUtc { get; set; }
     public string State { get; set; } = "Bekliyor";
     public int Attempts { get; set; }
-    public string Error { get; set; }
-    public string TransactionId { get; set; }
+    public string? Error { get; set; }
+    public string? TransactionId { get; set; }
     public DateTime? SentAtUtc { get; set; }
 }
 

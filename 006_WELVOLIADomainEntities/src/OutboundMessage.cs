@@ -14,8 +14,8 @@ public sealed class OutboundMessage : TenantEntity
     public string Phone { get; set; } = "";
     public string Body { get; set; } = "";
     public string Status { get; set; } = "Bekliyor";
-    public string Error { get; set; }
-    public string DedupeKey { get; set; }
+    public string? Error { get; set; }
+    public string? DedupeKey { get; set; }
     public string Provider { get; set; } = "";
     public DateTime? SentAtUtc { get; set; }
     /// <summary>

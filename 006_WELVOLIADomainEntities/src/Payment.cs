@@ -17,7 +17,7 @@ public sealed class Payment
     public Guid? ReversalOfId { get; set; }
     public string UserName { get; set; } = "";
     public DateTime AtUtc { get; set; } = DateTime.UtcNow;
-    public string Note { get; set; }
+    public string? Note { get; set; }
     public Guid? UserId { get; set; }
 }
 
@@ -42,7 +42,7 @@ public sealed class CashEntry : TenantEntity
     public decimal Amount { get; set; }
     public string Note { get; set; } = "";
     public string UserName { get; set; } = "";
-    public string RefType { get; set; }
+    public string? RefType { get; set; }
     public Guid? RefId { get; set; }
 }
 
@@ -57,7 +57,7 @@ public sealed class CashClosing : TenantEntity
     public decimal Expected { get; set; }
     public decimal Counted { get; set; }
     public decimal Difference { get; set; }
-    public string Note { get; set; }
+    public string? Note { get; set; }
     public string UserName { get; set; } = "";
     public DateTime AtUtc { get; set; } = DateTime.UtcNow;
 }

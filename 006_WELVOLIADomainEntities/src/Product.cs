@@ -7,7 +7,7 @@ public sealed class Product : TenantEntity
 {
     public string Name { get; set; } = "";
     public string Category { get; set; } = "İlaç";
-    public string Barcode { get; set; }
+    public string? Barcode { get; set; }
     public string Unit { get; set; } = "adet";
     /// <summary>
     /// Stock below MinQuantity is the low-stock threshold.
@@ -16,8 +16,8 @@ public sealed class Product : TenantEntity
     public decimal SalePrice { get; set; }
     public decimal PurchasePrice { get; set; }
     public bool IsService { get; set; }
-    public string DrugGroup { get; set; }
-    public string CatalogId { get; set; }
+    public string? DrugGroup { get; set; }
+    public string? CatalogId { get; set; }
 
     public List<StockLot> Lots { get; set; } = new();
 }
@@ -43,8 +43,8 @@ public sealed class StockMovement
     public decimal? UnitCost { get; set; }
     public string UserName { get; set; } = "";
     public DateTime AtUtc { get; set; } = DateTime.UtcNow;
-    public string Reason { get; set; }
-    public string RefType { get; set; }
+    public string? Reason { get; set; }
+    public string? RefType { get; set; }
     /// <summary>
     /// RefType and RefId together point at the record that caused the movement.
     /// </summary>

@@ -10,6 +10,7 @@ public sealed class Vaccination : TenantEntity
     public string VaccineName { get; set; } = "";
     public DateOnly? AppliedOn { get; set; }
     public DateOnly? DueOn { get; set; }
+    public bool IsApplied => AppliedOn != null;
     public string? LotNo { get; set; }
     public Guid? ProductId { get; set; }
     public Guid? AppliedByUserId { get; set; }
