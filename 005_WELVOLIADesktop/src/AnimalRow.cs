@@ -47,6 +47,7 @@ public sealed partial class AnimalRow : Observable
     public string Group     { get; }
     public string Health    { get; }
     public decimal? Milk    { get; }
+    public bool     HasMilk  => Milk is not null;
     public bool     NoMilk   => !HasMilk;
     public string MilkText  => (Milk?.ToString("0.#", Fmt.Tr) ?? "") + " L";
     public bool  IsDue      { get; }

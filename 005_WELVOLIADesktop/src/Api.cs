@@ -30,10 +30,12 @@ public static class Api
     {
         PropertyNameCaseInsensitive = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        Converters = { new DateOnlyConverter() },
     };
 
     // The server's address: the WELVOLIA_API environment variable, the
-    // "sunucu" setting written beside the app, or this computer's own server.
+    // "sunucu" setting written beside the app (a full URL, "http://host:port"),
+    // or this computer's own server.
     public static string BaseAddress { get; private set; }
 
     // True when this workstation is configured to use another computer's
@@ -93,7 +95,7 @@ public static class Api
     }
 
     // The port chosen at setup, read from sunucu.json; 5187 when none is set.
-    private static int InstalledPort()
+    internal static int InstalledPort()
     {
         try
         {
@@ -118,7 +120,7 @@ public static class Api
     static Api()
     {
         BaseAddress = Environment.GetEnvironmentVariable("WELVOLIA_API")
-            ?? (IsClient ? $"http://{Setting("sunucu")}" : $"http://localhost:{InstalledPort()}");
+            ?? (IsClient ? Setting("sunucu")!.TrimEnd('/') : $"http://localhost:{InstalledPort()}");
 
         Http = Create();
     }

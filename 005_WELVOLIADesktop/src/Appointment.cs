@@ -50,7 +50,7 @@ public sealed class Appointment : INotifyPropertyChanged
         var joined = string.Join(" · ", notes.Where(note => note.Length > 0));
         Notes = joined.Length > 0 ? joined : null;
         PatientId = data.StrOrNull("animalId");
-        Avatar = Fmt.Photo(data.StrOrNull("photoKey"), thumbnail: true);
+        Avatar = Fmt.Photo(data.StrOrNull("photoKey"), avatar: true);
         Tone = ToneOf(Type);
         StatusTone = Fmt.StatusTone(Status);
     }

@@ -164,7 +164,7 @@ public sealed class Backups : Observable
                 var updated = await Api.PutAsync("/backups/settings", new { keep });
                 Apply(updated, "Saklama sayısı kaydedildi.", Tone.Emerald);
             },
-            confirmText: "Kaydet");
+            submitLabel: "Kaydet");
     }
 
     public async Task DownloadAsync(BackupRow row)

@@ -14,7 +14,7 @@ public sealed record FlowItem(
     /// an empty string.
     /// </summary>
     public string Initial => Name.Length > 0 ? Name[..1] : "?";
-    public string Avatar => Fmt.Photo(PhotoKey, large: true);
+    public string Avatar => Fmt.Photo(PhotoKey, avatar: true);
 }
 
 /// <summary>

@@ -15,7 +15,7 @@ public sealed record NextUp(string Name, string Start, string? PhotoKey, Tone To
     /// An empty name shows "?" as the initial.
     /// </summary>
     public string Initial => Name.Length > 0 ? Name[..1] : "?";
-    public string Avatar => Fmt.Photo(PhotoKey, square: true);
+    public string Avatar => Fmt.Photo(PhotoKey, avatar: true);
     public string Line => $"{Start} · {Name}";
 }
 
@@ -143,7 +143,7 @@ public sealed class DashboardData
 
         // Ölçütler
         int pct = revenue > 0 ? (int)Math.Round(collected / revenue * 100) : 0;
-        Metrics = new cv<Metric>(
+        Metrics = new FixedList<Metric>(
         [
             MakeMetric("Bugünkü randevu", "\uE787", total, awaiting > 0 ? $"{awaiting} onay bekliyor" : "Onay bekleyen yok",
                        total > 0 ? $"{done} tamamlandı" : "", Tone.Teal, "appointments"),
@@ -178,7 +178,7 @@ public sealed class DashboardData
                 f.Str("reason", "") is { Length: > 0 } rs ? rs : doc, f.Str("ownerName", "—"), day, dot,
                 due ? B("#167C80") : tone.Soft, due ? Brushes.White : tone.Ink, due, i == flow.Count - 1);
         }));
-        Flow = new cw<FlowItem>(flowItems);
+        Flow = new FixedList<FlowItem>(flowItems);
         NoFlow = Flow.Count == 0;
 
         // Haftalık grafik
@@ -195,7 +195,7 @@ public sealed class DashboardData
             return new WeekBar(w.day, w.count, new GridLength(fill, GridUnitType.Star),
                 new GridLength(1 - fill, GridUnitType.Star), w.today);
         }));
-        Week = new cw<WeekBar>(weekBars);
+        Week = new FixedList<WeekBar>(weekBars);
         WeekNote = $"{week.Sum(w => w.count)} randevu";
         NoWeek = week.Count == 0;
 
@@ -238,7 +238,7 @@ public sealed class DashboardData
             return new RecentPatient(p.Str("id", ""), p.Str("name", "Adsız"), p.StrOrNull("photoKey"),
                 breedPart, p.Str("owner", "—"), p.Str("status", "Kayıtlı"), Fmt.ToneOf(p.StrOrNull("tone")));
         }));
-        Recent = new cw<RecentPatient>(recentItems);
+        Recent = new FixedList<RecentPatient>(recentItems);
         NoRecent = Recent.Count == 0;
 
         // Çiftlik özeti
@@ -272,7 +272,7 @@ public sealed class DashboardData
                 (critical ? "Kritik seviye" : "Azalıyor") + " · asgari " + Fmt.Number(minQ),
                 t.Fill, t.Ink);
         }));
-        Stock = new cw<StockItem>(stockItems);
+        Stock = new FixedList<StockItem>(stockItems);
         NoStock = Stock.Count == 0;
     }
 

@@ -82,4 +82,3 @@ public static class Fmt
             .ToArray()
     );
 }
-public enum Tone { Slate, Teal, Indigo, Amber, Emerald, Coral, Violet }

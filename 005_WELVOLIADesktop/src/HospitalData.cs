@@ -56,13 +56,29 @@ public sealed class HospitalData
     public StayRow? Selected { get; }
     public HospitalDetail? Detail { get; private set; }
 
-    public static string When(DateTime? time, bool year = false)
+    public static string When(DateTime? time, bool year = false, bool includeWeekday = false)
     {
         if (time is not { } t) return "—";
         // A time on today's date shows only the hour, unless the year form is requested. In that
         // form the year is printed only when it differs from the current year.
-        if (DateOnly.FromDateTime(t) == Fmt.Today && !year) return t.ToString("HH:mm");
-        return t.ToString(year && t.Year != Fmt.Today.Year ? "d MMM yyyy HH:mm" : "d MMM HH:mm", Fmt.Tr);
+        if (DateOnly.FromDateTime(t) == Fmt.Today && !year && !includeWeekday) return t.ToString("HH:mm");
+        return t.ToString((includeWeekday ? "dddd, " : "") + (year && t.Year != Fmt.Today.Year ? "d MMM yyyy HH:mm" : "d MMM HH:mm"), Fmt.Tr);
+    }
+
+    /// <summary>Yatış görevinin satırı (GET /hospitalizations/{id} → tasks[]).</summary>
+    public static StayTask AsTask(JsonElement t)
+    {
+        DateTime? due = t.Time("dueAtUtc"), doneAt = t.Time("doneAtUtc");
+        var state = t.Str("state");
+        var product = t.StrOrNull("productName") is { Length: > 0 } name
+            ? $"{Fmt.Number(t.Num("quantity"), "0.##")} {t.Str("productUnit")} {name}".Trim()
+            : "";
+        var sub = doneAt is not null
+            ? string.Join(" · ", new[] { "Yapıldı " + When(doneAt), t.Str("doneByName"), t.Str("note") }.Where(x => x.Length > 0))
+            : t.Str("note");
+        return new StayTask(t.Str("id"), t.Str("title"), due?.ToString("HH:mm") ?? "—", DayName(due), state,
+            state switch { "Yapıldı" => Tone.Emerald, "Gecikti" => Tone.Coral, "Zamanı geldi" => Tone.Amber, _ => Tone.Slate },
+            sub, doneAt is not null, Shell.Can("clinical.write"), product);
     }
 
     public static string DayName(DateTime? time) => time is { } t

@@ -32,14 +32,14 @@ public sealed class HospitalDetail
             DateTime? at = n.Time("atUtc");
             string appetite = n.Str("appetite", "—");
             return new StayNote(
-               At: at?.ToString("HH:mm") ?? "—",
+               Clock: at?.ToString("HH:mm") ?? "—",
                Day: HospitalData.DayName(at),
-               Temp: n.NumOrNull("temperatureC") is { } t ? Fmt.Number(t, "0.0") + " °C" : "—",
+               Temperature: n.NumOrNull("temperatureC") is { } t ? Fmt.Number(t, "0.0") + " °C" : "—",
                Pulse: n.IntOrNull("pulsePerMin") is { } p ? $"{p} /dk" : "—",
-               Resp: n.IntOrNull("respirationPerMin") is { } r ? $"{r} /dk" : "—",
+               Respiration: n.IntOrNull("respirationPerMin") is { } r ? $"{r} /dk" : "—",
                Weight: n.NumOrNull("weightKg") is { } k ? Fmt.Kg(k) : "—",
                Appetite: appetite,
-               Tone: appetite switch { "İyi" => Tone.Emerald, "Azalmış" => Tone.Amber, "Yemiyor" => Tone.Coral, _ => Tone.Slate },
+               AppetiteTone: appetite switch { "İyi" => Tone.Emerald, "Azalmış" => Tone.Amber, "Yemiyor" => Tone.Coral, _ => Tone.Slate },
                Note: n.Str("note").Trim(),
                By: n.Str("byName"));
          })];

@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using System.Windows.Input;
 using System.Text.Json;
 using WELVOLIA.Desktop.Views;
-using WELVOLIA.Desktop.Models;
 using WELVOLIA.Desktop.Services;
 
 namespace WELVOLIA.Desktop;
@@ -113,7 +112,7 @@ public partial class MainWindow : Window
     {
         var data = await DashboardData.LoadAsync();
         return new DashboardView(data, ShowPatients, ShowAppointments, ShowStock, ShowFarm,
-            onOpenPatient: ShowPatientFile);
+            ShowPatientFile);
     });
 
     private void ShowPatients() => ShowPatients(null);
@@ -121,17 +120,17 @@ public partial class MainWindow : Window
     /// <paramref name="query"/> — genel aramadan gelen terim; listeye filtre olarak uygulanır.
     private void ShowPatients(string? query) => Navigate("hastalar", async () =>
         new PatientsView(await PatientsData.LoadAsync(),
-            onOpenPatient: ShowPatientFile,
-            onRegisterExam: id => ShowExam(id),
-            onOpenAppointments: ShowAppointments,
-            onNewPatient: ShowPatients,
-            initialQuery: query));
+            ShowPatientFile,
+            id => ShowExam(id),
+            ShowAppointments,
+            ShowPatients,
+            query));
 
     private void ShowPatientFile(string animalId) => Navigate("hastalar", async () =>
         new PatientDetailView(await PatientFile.LoadAsync(animalId),
-            onBack: ShowPatients, onOpenPatient: ShowPatientFile,
-            onRegisterExam: id => ShowExam(id), onOpenAppointments: ShowAppointments,
-            onOpenHospital: ShowHospital));
+            ShowPatients, ShowPatientFile,
+            id => ShowExam(id), ShowAppointments,
+            ShowHospital));
 
     public void ShowOwners() => Navigate("hastalar", () =>
         Task.FromResult<UserControl>(new OwnersView(ShowPatientFile, ShowPatients)));
@@ -147,20 +146,20 @@ public partial class MainWindow : Window
     /// <param name="date">Açılacak gün — Takvim akışı günlere buradan gezdirir.</param>
     private void ShowAppointments(DateOnly date) => Navigate("randevular", async () =>
         new AppointmentsView(await AppointmentsData.LoadAsync(date), ShowPatientFile,
-            onRegisterExam: ShowExam, onDateChanged: ShowAppointments));
+            ShowExam, ShowAppointments));
 
     public void ShowLabInbox() => Navigate("klinik", () =>
         Task.FromResult<UserControl>(new LabInboxView(ShowClinic, ShowPatientFile)));
 
     private void ShowClinic() => Navigate("klinik", async () =>
-        new ClinicView(await ClinicData.LoadAsync(), onExam: ShowExam, onOpenPatient: ShowPatientFile,
-            onOpenAppointments: ShowAppointments));
+        new ClinicView(await ClinicData.LoadAsync(), ShowExam, ShowPatientFile,
+            ShowAppointments));
 
     private void ShowExam(string animalId, string? appointmentId = null) => Navigate("klinik", async () =>
         new ExamView(await ExamSession.StartAsync(animalId, appointmentId), ShowPatientFile, ShowClinic));
 
     private void ShowStock() => Navigate("stok", async () =>
-        new StockView(await StockData.LoadAsync(), onChanged: ShowStock));
+        new StockView(await StockData.LoadAsync(), ShowStock));
 
     public void ShowCash() => Navigate("stok", () =>
         Task.FromResult<UserControl>(new CashView(ShowStock)));
@@ -181,7 +180,7 @@ public partial class MainWindow : Window
         Task.FromResult<UserControl>(new AdvancedReportView(ShowReports)));
 
     private void ShowSettings() => Navigate("ayarlar", async () =>
-        new SettingsView(await SettingsData.LoadAsync(), onChanged: ShowSettings));
+        new SettingsView(await SettingsData.LoadAsync(), ShowSettings));
 
     public void ShowDrive() => Navigate("ayarlar", () =>
         Task.FromResult<UserControl>(new DriveView(ShowSettings)));

@@ -9,7 +9,7 @@ public sealed record OpenExamRow(
     string Complaint,
     string Action)
 {
-    public string Avatar => Fmt.Photo(PhotoKey, small: true);
+    public string Avatar => Fmt.Photo(PhotoKey, avatar: true);
 
     /// <summary>
     /// An empty name shows "?". Otherwise this is the first UTF-16 character.

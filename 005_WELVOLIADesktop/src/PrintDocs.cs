@@ -285,6 +285,69 @@ public static class PrintDocs
         return (doc, $"Muayene Özeti · {animal.Str("name", "")}");
     }
 
+    /// <summary>Yatış özeti: hasta, yatış bilgileri, gözlemler, uygulamalar, kullanılan ürünler
+    /// ve taburcu notu.</summary>
+    public static async Task<(FlowDocument doc, string title)> StayAsync(string stayId)
+    {
+        var detailTask = Api.GetAsync($"/hospitalizations/{stayId}");
+        var clinicTask = Api.GetAsync("/clinic");
+        await Task.WhenAll(detailTask, clinicTask);
+        var detail = detailTask.Result;
+        var stay = detail.Obj("stay") ?? default;
+        var animal = stay.Obj("animal") ?? default;
+        var discharged = stay.Time("dischargedAtUtc");
+
+        var doc = NewDocument();
+        Letterhead(doc, clinicTask.Result, "Yatış Özeti",
+            $"Yatış: {Stamp(stay.Time("admittedAtUtc"))}" + (discharged.HasValue ? $" · Taburcu: {Stamp(discharged)}" : ""),
+            discharged.HasValue ? null : "Hasta hâlâ yatıyor");
+
+        var box = Grid(1.5, 1, 1);
+        Row(box, Box("Hasta", animal.Str("name", "—"), $"{animal.Str("species", "")} {animal.Str("breed", "")}".Trim()),
+            Box("Sahibi", animal.Str("owner", "—"), animal.StrOrNull("ownerPhone")), Box("Hekim", stay.Str("vet", "—")));
+        Row(box, Field("Yatış nedeni", stay.Str("reason", "—")), Field("Kafes", stay.Str("cage", "") is { Length: > 0 } cage ? cage : "—"),
+            Field("Süre", $"{stay.Int("days")} gün"));
+        doc.Blocks.Add(box);
+
+        var notes = detail.List("notes").ToList();
+        doc.Blocks.Add(Heading("Gözlemler"));
+        if (notes.Count == 0) doc.Blocks.Add(Text("Gözlem kaydedilmedi."));
+        else
+        {
+            var tn = Grid(1.2, 0.8, 0.8, 0.8, 0.8, 0.9, 2);
+            HeaderRow(tn, "Zaman", "Ateş", "Nabız", "Solunum", "Kilo", "İştah", "Not");
+            foreach (var n in notes)
+                Row(tn, Cell(Stamp(n.Time("atUtc"))), Cell(n.NumOrNull("temperatureC") is { } t ? Fmt.Number(t, "0.0") + " °C" : "—"),
+                    Cell(n.IntOrNull("pulsePerMin") is { } p ? $"{p} /dk" : "—"), Cell(n.IntOrNull("respirationPerMin") is { } r ? $"{r} /dk" : "—"),
+                    Cell(Fmt.Kg(n.NumOrNull("weightKg"))), Cell(n.Str("appetite", "—")), Cell(n.Str("note", "")));
+            doc.Blocks.Add(tn);
+        }
+
+        var tasks = detail.List("tasks").ToList();
+        doc.Blocks.Add(Heading("Uygulamalar"));
+        if (tasks.Count == 0) doc.Blocks.Add(Text("Uygulama planlanmadı."));
+        else
+        {
+            var tt = Grid(1.2, 2, 1, 1.4);
+            HeaderRow(tt, "Plan", "Uygulama", "Durum", "Yapan");
+            foreach (var t in tasks)
+                Row(tt, Cell(Stamp(t.Time("dueAtUtc"))), Cell(t.Str("title", "") + (t.StrOrNull("productName") is { } product ? " · " + product : "")),
+                    Cell(t.Str("state", "")), Cell(t.Str("doneByName", "") is { Length: > 0 } by ? by + " · " + Stamp(t.Time("doneAtUtc")) : "—"));
+            doc.Blocks.Add(tt);
+        }
+
+        if (detail.StrOrNull("dischargeNote") is { Length: > 0 } note)
+        {
+            doc.Blocks.Add(Heading("Taburcu Notu"));
+            doc.Blocks.Add(Text(note));
+        }
+
+        var sign = Grid(1, 1);
+        Row(sign, SignCell("Hekim imzası / kaşe", new Thickness(0, 46, 20, 0)), SignCell("Hasta sahibi", new Thickness(20, 46, 0, 0)));
+        doc.Blocks.Add(sign);
+        return (doc, $"Yatış Özeti · {animal.Str("name", "")}");
+    }
+
     /// <summary>Aşı karnesi: uygulanan aşılar (tarih · aşı · parti · uygulayan · imza) ve
     /// planlanan aşılar tablosu, hastanın bilgileriyle.</summary>
     public static async Task<(FlowDocument doc, string title)> VaccineCardAsync(string animalId)

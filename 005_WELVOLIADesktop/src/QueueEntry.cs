@@ -1,5 +1,3 @@
-using WELVOLIA.Src.BusinessLogics.DTOs.Appointments;
-using WELVOLIA.Src.BusinessLogics.DTOs.Clinic;
 
 namespace WELVOLIA.Desktop;
 

@@ -302,8 +302,5 @@ public sealed class ReportsData : Observable
     }
 }
 
-/// <summary>Tek dışa-aktarım satırı — anahtar, etiket ve alt yazı.</summary>
-public sealed record ReportExport(string Key, string Label, string Sub);
-
 /// <summary>İndirilebilir CSV belgesi — dosya adı, içerik ve satır sayısı.</summary>
 public sealed record CsvFile(string FileName, string Content, int Rows);

@@ -30,4 +30,6 @@ public static class Shell
     /// A missing signed-in user denies every permission.
     /// </summary>
     public static bool Can(string permission) => Api.User?.Can(permission) ?? false;
+    /// <summary>An empty list to bind before the first load.</summary>
+    public static IReadOnlyList<T> Empty<T>() => Array.Empty<T>();
 }

@@ -28,9 +28,9 @@ public sealed class ShellState
         new NavItem("\uE77B", "Hasta & Sahipler", Patients),
         new NavItem("\uE787", "Randevular", Appointments),
         new NavItem("\uE95E", "Klinik İşlemleri", Exam),
-        new NavItem("\uEB51", "Yatan Hastalar", Hospital, Badge: true),
+        new NavItem("\uEB51", "Yatan Hastalar", Hospital, warn: true),
         new NavItem("\uE80F", "Çiftlik & Sürü", Farm),
-        new NavItem("\uE7B8", "Stok & Finans", Stock, Badge: true),
+        new NavItem("\uE7B8", "Stok & Finans", Stock, warn: true),
         new NavItem("\uE8BD", "İletiler", Messages),
         new NavItem("\uE9D2", "Raporlar", Reports),
     };
@@ -39,6 +39,9 @@ public sealed class ShellState
     {
         new NavItem("\uE713", "Ayarlar", Settings),
     };
+
+    /// <summary>The sidebar's entries: the modules, then the management entries.</summary>
+    public IEnumerable<NavItem> Items => Navigation.Concat(Management);
 
     /// <summary>Marks a single item active; deactivates the rest.</summary>
     public void SetActive(string key)

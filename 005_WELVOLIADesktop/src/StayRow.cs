@@ -32,7 +32,7 @@ public sealed record StayRow(
     string NextTask,
     bool Active)
 {
-    public string Avatar => Fmt.Photo(PhotoKey, medical: true);
+    public string Avatar => Fmt.Photo(PhotoKey, avatar: true);
 
     /// <summary>
     /// Empty names show "?" so the avatar placeholder never renders blank.

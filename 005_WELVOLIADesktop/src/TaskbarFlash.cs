@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace WELVOLIA.Desktop;
+namespace WELVOLIA.Desktop.Services;
 
 /// <summary>
 /// Blinks the taskbar button, without stealing the keyboard — an alert is allowed to be

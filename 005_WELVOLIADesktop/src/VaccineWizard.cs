@@ -70,7 +70,7 @@ public static class VaccineWizard
     }
 
     /// <summary>Protokol ekle, düzenle ya da kaldır.</summary>
-    public static bool ProtocolDialog(JsonElement? existing)
+    public static bool ProtocolDialog(JsonElement? existing = null)
     {
         var edit = existing is not null;
         var ex = existing ?? default;

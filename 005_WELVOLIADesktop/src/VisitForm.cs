@@ -12,7 +12,21 @@ namespace WELVOLIA.Desktop
     {
         private double? _low, _high;
         private bool _whole;
-        private string _text;
+        private string _text = "";
+
+        public VitalInput(string label, string unit, string glyph, double? low = null, double? high = null,
+            bool integer = false, string? lastValue = null)
+        {
+            Label = label;
+            Unit = unit;
+            Glyph = glyph;
+            _low = low;
+            _high = high;
+            _whole = integer;
+            HasRange = low is not null && high is not null;
+            // The weight shows its previous record; the others their normal range.
+            Footnote = lastValue ?? (HasRange ? $"Normal: {low!.Value.ToString("0.#", Fmt.Tr)}–{high!.Value.ToString("0.#", Fmt.Tr)} {unit}" : "");
+        }
 
         public string Label { get; }
         public string Unit { get; }
@@ -90,6 +104,9 @@ namespace WELVOLIA.Desktop
 
         /// <summary>Üç durum: Normal / Anormal / yanıtsız.</summary>
         public bool? Normal => _normal;
+
+        /// <summary>Normal ya da Anormal seçildi.</summary>
+        public bool Reviewed => _normal is not null;
 
         /// <summary>Seçili seçeneği kaldırmak bulguyu yanıtsız bırakır.</summary>
         public bool IsNormal { get => _normal == true; set => Change(value ? true : (_normal == true ? null : _normal)); }

@@ -12,7 +12,7 @@ public sealed record WaitingRow(
     Tone StatusTone,
     bool CanStart)
 {
-    public string Avatar => Fmt.Photo(PhotoKey, small: true);
+    public string Avatar => Fmt.Photo(PhotoKey, avatar: true);
 
     /// <summary>
     /// An empty name shows "?" instead of throwing on the range.

@@ -345,6 +345,14 @@ public partial class FarmView : UserControl
         if (IsInitialized && GroupList.SelectedItem is not null) Refresh();
     }
 
+    /// <summary>The nearest visual ancestor (or the element itself) of the given type.</summary>
+    private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child is not null and not T)
+            child = child is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+        return child as T;
+    }
+
     private void OnRowClick(object sender, MouseButtonEventArgs e)
     {
         // Onay kutusuna ya da düzenleme düğmesine basılınca satırın davranışı da çalışmasın diye.

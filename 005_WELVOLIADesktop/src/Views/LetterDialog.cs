@@ -3,7 +3,6 @@ namespace WELVOLIA.Desktop.Views;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using WELVOLIA.Core;
 
 public sealed record PickedDrug(string ProductId, string Name, string Dose, string Days, string Group);
 /// <summary>

@@ -1,0 +1,5 @@
+namespace WELVOLIA.Desktop;
+
+public sealed partial class AppointmentsData : Observable
+{
+}
