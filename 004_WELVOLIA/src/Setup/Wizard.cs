@@ -344,9 +344,8 @@ public sealed class Wizard : Window
 
             case "Bitti":
                 panel.Children.Add(Heading(_done ? "Kurulum Tamamlandı" : "Kurulum Tamamlanamadı"));
-                // The summary is chosen by _options.IsClient, which is set when the wizard is
-                // created. Picking the extra-computer role in the wizard sets ServerUrl and Share
-                // but not IsClient.
+                // The summary is chosen by _options.IsClient, which follows ServerUrl: picking the
+                // extra-computer role in the wizard sets ServerUrl.
                 string summary = !_options.IsClient
                     ? "WELVOLIA" + (_grant is null ? "" : " - " + _grant.Company) + " kullanıma hazır." +
                       (_fresh ? $"\n\nGiriş için e-posta: {_email.Text.Trim()}\nŞifreniz kurulumda belirlediğiniz şifredir." : "\n\nKayıtlarınız ve kullanıcılarınız olduğu gibi duruyor.") +
