@@ -9,9 +9,9 @@ using WELVOLIA.Licensing;
 namespace WELVOLIA.Setup;
 
 /// <summary>
-/// Kurulumun işleri. Kurulum paketinde, kurulum programının yanında iki klasör bulunur: "uygulama" (masaüstü programı,
-/// WELVOLIA.Desktop.exe) ve "sunucu" (WELVOLIA.Api.exe). İkisi kurulum klasörüne kopyalanır; ayarlar kurulum klasöründeki
-/// sunucu.json'a yazılır (masaüstü programı onu ..\sunucu.json olarak okur).
+/// Kurulumun işleri. Kurulum paketinde, kurulum programının yanında "uygulama" klasörü bulunur: masaüstü programı
+/// (WELVOLIA.Desktop.exe) ve yanında sunucu (WELVOLIA.Api.exe; masaüstü onu kendi klasöründe arar). Paket kurulum klasörüne
+/// kopyalanır; ayarlar kurulum klasöründeki sunucu.json'a yazılır (masaüstü programı onu ..\sunucu.json olarak okur).
 /// </summary>
 public static class Installer
 {
@@ -19,7 +19,6 @@ public static class Installer
     private const string DesktopExe = "WELVOLIA.Desktop.exe";
     private const string ServerExe = "WELVOLIA.Api.exe";
     private const string AppDir = "uygulama";
-    private const string ServerDir = "sunucu";
     private const string SettingsName = "sunucu.json";
     private const int DiscoveryPort = 51870;
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\WELVOLIA";
@@ -136,8 +135,8 @@ public static class Installer
             if (fresh && options.AdminPassword.Length < 8) throw new InstallException("Şifre en az 8 karakter olmalı.");
         }
         var source = AppContext.BaseDirectory;
-        if (!Directory.Exists(Path.Combine(source, AppDir)) || (!options.IsClient && !Directory.Exists(Path.Combine(source, ServerDir))))
-            throw new InstallException("Kurulum dosyaları eksik: kurulum programı “uygulama” ve “sunucu” klasörleriyle birlikte çalıştırılmalı.");
+        if (!File.Exists(Path.Combine(source, AppDir, DesktopExe)) || (!options.IsClient && !File.Exists(Path.Combine(source, AppDir, ServerExe))))
+            throw new InstallException("Kurulum dosyaları eksik: kurulum programı “uygulama” klasörüyle birlikte çalıştırılmalı.");
 
         progress("Çalışan WELVOLIA kapatılıyor…", 5);
         StopRunning(folder);
@@ -198,7 +197,7 @@ public static class Installer
         await StartServerAsync(folder, options, dataFolder, baseUrl);
 
         progress("Lisans etkinleştiriliyor…", 85);
-        await ActivateAsync(baseUrl, options, fresh);
+        await ActivateAsync(baseUrl, options);
         progress("Kurulum tamamlandı.", 100);
     }
 
@@ -219,9 +218,8 @@ public static class Installer
             Elevated($"netsh advfirewall firewall delete rule name=\"{AppName}\"");
 
         // Yalnızca kurulumun koyduğu dosyalar silinir; veri klasörü kurulum klasörünün içinde olsa bile kalır.
-        foreach (var dir in new[] { AppDir, ServerDir })
-            try { if (Directory.Exists(Path.Combine(folder, dir))) Directory.Delete(Path.Combine(folder, dir), true); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        try { if (Directory.Exists(Path.Combine(folder, AppDir))) Directory.Delete(Path.Combine(folder, AppDir), true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         var self = Environment.ProcessPath;
         foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder) : [])
         {
@@ -274,7 +272,7 @@ public static class Installer
     /// <summary>Kurulan sunucuyu, sunucunun kendi ayar adlarıyla başlatır ve yanıt verene dek bekler.</summary>
     private static async Task StartServerAsync(string folder, Options options, string dataFolder, string baseUrl)
     {
-        var exe = Path.Combine(folder, ServerDir, ServerExe);
+        var exe = Path.Combine(folder, AppDir, ServerExe);
         var info = new ProcessStartInfo(exe)
         {
             UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe)!,
@@ -308,7 +306,7 @@ public static class Installer
     }
 
     /// <summary>Lisansı sunucunun kendi yoluyla etkinleştirir; ilk kurulumda ilk yönetici de burada oluşur.</summary>
-    private static async Task ActivateAsync(string baseUrl, Options options, bool fresh)
+    private static async Task ActivateAsync(string baseUrl, Options options)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) };
         using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/v1/license/activate")
@@ -316,9 +314,10 @@ public static class Installer
             Content = JsonContent.Create(new
             {
                 key = options.Key,
-                adminName = fresh ? options.AdminName.Trim() : null,
-                adminEmail = fresh ? options.AdminEmail.Trim() : null,
-                adminPassword = fresh ? options.AdminPassword : null,
+                // Sunucu yönetici bilgilerini yalnızca hiç klinik yokken kullanır.
+                adminName = options.AdminName.Trim(),
+                adminEmail = options.AdminEmail.Trim(),
+                adminPassword = options.AdminPassword,
             }),
         };
         request.Headers.Add("X-Requested-With", "welvolia");
