@@ -17,8 +17,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
-using WELVOLIA.Application.Common;
-using WELVOLIA.Application.Services;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
 using Swashbuckle.AspNetCore.SwaggerGen;

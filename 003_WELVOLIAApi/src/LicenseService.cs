@@ -101,6 +101,12 @@ public sealed class LicenseService
         LicenseServer.ReportAsync(Http, _serverUrl, key ?? _stored?.Key, MachineId, code, detail);
     }
 
+    /// <summary>Lisansın izin verdiğinden fazla bilgisayar bağlanmak istedi (süreç başına bir kez bildirilir).</summary>
+    public void ReportSeatOverflow(string detail) => Report("koltuk_asimi", detail);
+
+    /// <summary>Bu kurulumun kayıtlı (normalleştirilmiş) lisans anahtarı; lisans yoksa null.</summary>
+    public string? StoredKey { get { lock (_gate) return _stored?.Key; } }
+
     /// <summary>
     /// Lisans sunucusunun imzaladığı vardiyayı döndürür — yalnız bu anahtara ve BU bilgisayara aitse. Geçersizse null.
     /// </summary>

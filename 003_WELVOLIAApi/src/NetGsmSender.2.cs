@@ -5,36 +5,6 @@ using System.Text.Json;
 
 namespace WELVOLIA.Api;
 
-/// <summary>Configuration for <see cref="NetGsmSender"/>, bound from <c>Messaging:NetGSM</c>.</summary>
-public sealed record NetGsmOptions(
-    string BaseUrl,
-    string Username,
-    string Password,
-    string Sender,
-    string Encoding,
-    string IysFilter)
-{
-    /// <summary>
-    /// Username, Password and Sender are required and must be non-empty, while BaseUrl, Encoding
-    /// and IysFilter fall back to defaults.
-    /// </summary>
-    public static NetGsmOptions From(IConfiguration configuration)
-    {
-        string Need(string key) =>
-            configuration[$"Messaging:NetGSM:{key}"] is { Length: > 0 } value
-                ? value
-                : throw new InvalidOperationException($"Messaging:NetGSM:{key} is required when Messaging:Provider is NetGSM.");
-
-        return new NetGsmOptions(
-            (configuration["Messaging:NetGSM:BaseUrl"] ?? "https://ext-api.netgsm.com.tr").TrimEnd('/'),
-            Need("Username"),
-            Need("Password"),
-            Need("Sender"),
-            configuration["Messaging:NetGSM:Encoding"] ?? "TURKISH",
-            configuration["Messaging:NetGSM:IysFilter"] ?? "NONE");
-    }
-}
-
 /// <summary>
 /// Sends SMS through NetGSM's JSON API:
 ///   POST /auth/v3/token  { usercode, password, appname }         -> { access_token, expires_in }
@@ -43,7 +13,7 @@ public sealed record NetGsmOptions(
 /// The token is cached for its lifetime and renewed on a 401. A rejected message is reported through
 /// <see cref="SendResult"/> and never thrown.
 /// </summary>
-public sealed class NetGsmSender : IMessageSender
+public sealed partial class NetGsmSender : IMessageSender
 {
     private readonly HttpClient _http;
     private readonly NetGsmOptions _options;

@@ -1,4 +1,3 @@
-using WELVOLIA.Domain.Import;
 using System.Collections.Generic;
 
 namespace WELVOLIA.Api

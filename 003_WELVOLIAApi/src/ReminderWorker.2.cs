@@ -6,7 +6,7 @@ namespace WELVOLIA.Api;
 /// <summary>
 /// Runs the reminder cycle on a fixed interval while the process is alive.
 /// </summary>
-public sealed class ReminderWorker : BackgroundService
+public sealed partial class ReminderWorker : BackgroundService
 {
     private readonly IServiceScopeFactory _scopes;
     private readonly MessageSenders _senders;

@@ -7,7 +7,7 @@ namespace WELVOLIA.Api;
 /// The outcome of a send or verification. A provider that answers "no" is a
 /// normal answer, reported here rather than thrown.
 /// </summary>
-public sealed record SendResult(bool Ok, bool Simulated, string? Error);
+public sealed record SendResult(bool Ok, bool Simulated, string? Error = null);
 
 /// <summary>
 /// Accepts every message locally without any network hop.

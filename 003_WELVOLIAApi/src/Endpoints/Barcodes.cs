@@ -126,7 +126,7 @@ public static class BarcodeEndpoints
 
     /// <summary>Product owning a code under any of its GS1
     /// interpretations (GTIN-13 vs GTIN-14 differ only by leading zero).</summary>
-    public static async Task<Domain.Entities.Product?> OwnerOfAsync(AppDbContext db, string barcode, Guid? except)
+    public static async Task<Domain.Entities.Product?> OwnerOfAsync(AppDbContext db, string barcode, Guid? except = null)
     {
         var keys = Barcodes.Parse(barcode).Candidates;
         // Passing the product's own id in except means re-saving its current code is not counted

@@ -66,6 +66,12 @@ public static partial class BookingEndpoints
         return new Clinic(await db.Tenants.FirstAsync(t => t.Id == link.TenantId, ct), settings);
     }
 
+    /// <summary>Online alınabilen randevu türleri ("|" ile ayrık); ayar yoksa hepsi.</summary>
+    private static string[] TypesOf(Dictionary<string, string> settings) =>
+        settings.TryGetValue(TypesKey, out var types)
+            ? types.Split('|', StringSplitOptions.RemoveEmptyEntries).Where(AllTypes.Contains).ToArray()
+            : AllTypes;
+
     private static int SlotMinutes(Dictionary<string, string> settings) =>
         int.TryParse(settings.GetValueOrDefault("appointment.slot"), out var m) && m is >= 10 and <= 120 ? m : 30;
 

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
-using static AuthExtensions;
+using static WELVOLIA.Api.AuthExtensions;
 
 namespace WELVOLIA.Api.Endpoints;
 

@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
-using static WELVOLIA.Api.Endpoints.AuthExtensions;
+using static WELVOLIA.Api.AuthExtensions;
 
 namespace WELVOLIA.Api.Endpoints;
 

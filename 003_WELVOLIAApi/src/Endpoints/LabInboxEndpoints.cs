@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Api.Endpoints;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
-using static WELVOLIA.Api.Endpoints.AuthExtensions;
+using static WELVOLIA.Api.AuthExtensions;
 using static WELVOLIA.Api.Endpoints.LabEndpoints;
 
 namespace WELVOLIA.Api.Endpoints;

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
 using WELVOLIA.Application;
-using WELVOLIA.Application.Contracts;
 
 namespace WELVOLIA.Api.Endpoints;
 
@@ -34,7 +33,7 @@ public static class Ledger
     // Stok çıkışı: mevcut stoktan düşer, eksiye girmez; en eski son kullanma tarihli partiden
     // başlayarak düşülür. Yetersizse hata metni döner.
     public static async Task<string?> Withdraw(AppDbContext db, ICurrentUser user, Guid productId, decimal quantity,
-        string type, string? reason, string refType, Guid refId)
+        string type, string? reason, string refType, Guid? refId = null)
     {
         var product = await db.Products.Include(p => p.Lots).FirstOrDefaultAsync(p => p.Id == productId);
         if (product is null) return "Ürün bulunamadı.";

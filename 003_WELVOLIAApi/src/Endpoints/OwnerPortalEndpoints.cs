@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using WELVOLIA.Api.Auth;
-using WELVOLIA.Application.Auth;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
 
