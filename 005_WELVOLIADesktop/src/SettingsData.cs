@@ -43,6 +43,32 @@ public sealed class SettingsData : Observable
         return s;
     }
 
+    SettingsData()
+    {
+        CanEdit = Shell.Can("settings.manage");
+        CanManageUsers = Shell.Can("users.manage");
+        CanViewAudit = Shell.Can("audit.view");
+        Days = DayNames.Select((day, i) => new DayHours(i, day)).ToList();
+        foreach (var d in Days) d.PropertyChanged += DayChanged;
+        Slots = new[] { "15 dk", "20 dk", "30 dk", "45 dk", "60 dk" };
+        Notify = new[]
+        {
+            new NotifySetting("notify.appointment", "Randevu hatırlatması", "Randevudan önce sahibine SMS"),
+            new NotifySetting("notify.vaccine", "Aşı hatırlatması", "Aşı günü yaklaşınca sahibine SMS"),
+            new NotifySetting("notify.booking", "Online randevu", "Online istek onaylanınca ya da reddedilince SMS"),
+            new NotifySetting("notify.stock", "Stok uyarısı", "Asgari miktarın altına düşen ürünler"),
+            new NotifySetting("notify.digest", "Günlük özet", "Günün randevu ve tahsilat özeti"),
+        };
+        foreach (var n in Notify) n.PropertyChanged += NotifyChanged;
+        Reminds = new[] { "1 gün önce", "2 gün önce", "1 hafta önce" };
+        Connection = new[]
+        {
+            new InfoRow("Sunucu", Api.BaseAddress),
+            new InfoRow("Bu bilgisayar", Api.IsClient ? "Ek bilgisayar" : "Ana bilgisayar"),
+            new InfoRow("Ağ paylaşımı", Api.Shares ? "Açık" : "Kapalı"),
+        };
+    }
+
     public bool CanEdit { get; }
     public bool ReadOnly => !CanEdit;
     public bool CanManageUsers { get; }
