@@ -334,9 +334,11 @@ public static class Api
             using var doc = JsonDocument.Parse(text);
             if (doc.RootElement.ValueKind == JsonValueKind.Object)
             {
-                if (doc.RootElement.TryGetProperty("detail", out var detail)
-                    && detail.GetString() is { Length: > 0 } d)
-                    return d;
+                foreach (var key in new[] { "detail", "message", "error" })
+                    if (doc.RootElement.TryGetProperty(key, out var detail)
+                        && detail.ValueKind == JsonValueKind.String
+                        && detail.GetString() is { Length: > 0 } d)
+                        return d;
                 if (doc.RootElement.TryGetProperty("title", out var title)
                     && title.GetString() is { Length: > 0 } t
                     && status != 400)
