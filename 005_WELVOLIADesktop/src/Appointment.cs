@@ -38,14 +38,14 @@ public sealed class Appointment : INotifyPropertyChanged
         Start = ToClock(StartMinute);
         // At least 5 minutes, so every block keeps a visible height.
         Minutes = Math.Max(5, data.Int("durationMinutes", 30));
-        var pet = data.Str("name", ""); Pet = pet.Length > 0 ? pet : "Adsız";
+        var pet = data.Str("displayName", ""); Pet = pet.Length > 0 ? pet : "Adsız";
         Type = data.Str("type", "Muayene");
         Reason = data.Str("reason", "");
         var owner = data.Str("ownerName", ""); Owner = owner.Length > 0 ? owner : "—";
         Status = data.Str("status", "Planlandı");
         // The contact phone is shown only for appointments not yet linked to an animal record.
         string[] notes = [data.Str("source", "") == "Online" ? "Online randevu isteği" : "",
-                          string.IsNullOrEmpty(data.StrOrNull("contactPhone")) || data.StrOrNull("animalId") != null ? "" : "Telefon: +" + data.StrOrNull("contactPhone"),
+                          string.IsNullOrEmpty(data.StrOrNull("phone")) || data.StrOrNull("animalId") != null ? "" : "Telefon: +" + data.StrOrNull("phone"),
                           data.Str("notes", "")];
         var joined = string.Join(" · ", notes.Where(note => note.Length > 0));
         Notes = joined.Length > 0 ? joined : null;

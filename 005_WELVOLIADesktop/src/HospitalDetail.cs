@@ -47,9 +47,9 @@ public sealed class HospitalDetail
          NoteNote = Notes.Count == 0 ? "Ateş, nabız, solunum, kilo ve iştah" : $"{Notes.Count} kayıt · en yenisi üstte";
 
          // Yatış süresince tüketilen ürünler.
-         List<UsedProduct> used = [.. d.List("usedProducts").Select(u => new UsedProduct(
+         List<UsedProduct> used = [.. d.List("usage").Select(u => new UsedProduct(
             Name: u.Str("name"),
-            Detail: $"{Fmt.Number(u.Num("quantity"), "0.##")} {u.Str("unit")} × {Fmt.Lira(u.Dec("unitPrice"))}",
+            Detail: $"{Fmt.Number(u.Num("quantity"), "0.##")} {u.Str("unit")} × {Fmt.Lira(u.Dec("salePrice"))}",
             Total: u.Dec("total")))];
          Used = used;
          // UsedTotal is the sum of the totals the server sends; the quantity × unit price text in

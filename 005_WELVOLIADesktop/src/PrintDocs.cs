@@ -660,11 +660,11 @@ public static class PrintDocs
     {
         // A null owner id switches the document to the clinic-wide debt report. Otherwise a single
         // owner's statement is fetched.
-        var url = ownerId is null ? "/reports/debts" : $"/finance/statement/{ownerId}";
+        var url = ownerId is null ? "/finance/debtors" : $"/owners/{ownerId}/statement";
         // The from and to parameters are appended with "?" for the first one and "&" for the next,
         // so either can be given without the other.
-        if (from != null) url += $"{(url.Contains('?') ? '&' : '?')}from={from}";
-        if (to != null) url += $"{(url.Contains('?') ? '&' : '?')}to={to}";
+        if (!string.IsNullOrEmpty(from)) url += $"{(url.Contains('?') ? '&' : '?')}from={from}";
+        if (!string.IsNullOrEmpty(to)) url += $"{(url.Contains('?') ? '&' : '?')}to={to}";
         var doc1 = NewDocument();
 
         var statementTask = Api.GetAsync(url);
@@ -676,27 +676,27 @@ public static class PrintDocs
         // from–to range.
         var title = ownerId is null
             ? $"Hasta borcu dökümü · {Fmt.Day(s.Date("from"))} – {Fmt.Day(s.Date("to"))}"
-            : $"Cari hesap özeti · {s.Obj("owner")?.Str("name", "") ?? ""}";
+            : $"Cari hesap özeti · {s.Obj("owner")?.Str("fullName", "") ?? ""}";
         Letterhead(doc1, clinicTask.Result, title,
             $"Hazırlanma: {Fmt.Now.ToString("d MMMM yyyy HH:mm", Fmt.Tr)}" + (ownerId is null ? $" · {Fmt.Day(s.Date("from"))} – {Fmt.Day(s.Date("to"))}" : ""));
 
-        // Only numeric "debt" values are summed. Owners with a missing or non-numeric debt count
-        // as zero.
-        var totalDebt = s.List("owners").Sum(line => line.TryGetProperty("debt", out var d) && d.ValueKind == JsonValueKind.Number ? d.GetDecimal() : 0m);
+        // Only numeric "balance" values are summed. Debtors with a missing or non-numeric balance
+        // count as zero; an owner's statement carries its own balance.
+        var totalDebt = ownerId is null ? s.List("rows").Sum(line => line.TryGetProperty("balance", out var d) && d.ValueKind == JsonValueKind.Number ? d.GetDecimal() : 0m) : s.Dec("balance");
         doc1.Blocks.Add(Heading("Özet"));
         var summary = Grid(1, 1, 1);
-        Row(summary, Box("Döknüm tarihi itibarıyla Ödenmemiş", Fmt.Lira(s.Dec("pending"))),
-            Box("Toplam alacak", Fmt.Lira(totalDebt), null, totalDebt > 0 ? Hex("#B23C35") : null), Box("Hasta Sayısı", s.List("owners").Count().ToString("N0", Fmt.Tr)));
+        Row(summary, Box("Döknüm tarihi itibarıyla Ödenmemiş", Fmt.Lira(ownerId is null ? totalDebt : (s.Obj("totals") ?? default).Dec("closing"))),
+            Box("Toplam alacak", Fmt.Lira(totalDebt), null, totalDebt > 0 ? Hex("#B23C35") : null), Box("Hasta Sayısı", s.List("rows").Count().ToString("N0", Fmt.Tr)));
         doc1.Blocks.Add(summary);
 
-        var movements = s.List("movements").ToList();
+        var movements = s.List("entries").ToList();
         doc1.Blocks.Add(Heading("Hareketler"));
         var grid = Grid(0.95, 1.2, 0.65, 2.05, 1.05, 1.1, 1.1);
         HeaderRow(grid, 3, "Tarih", "Hesap", "Tür", "Açıklama", "Borç (TL)", "Alacak (TL)", "Bakiye (TL)");
-        // Movements without a customer name are labelled as patient debt.
+        // Movements without an invoice number are labelled as patient debt.
         foreach (var line in movements)
-            Row(grid, Cell(line.Time("atUtc")?.ToString("dd.MM.yyyy HH:mm") ?? "—"), Cell(line.StrOrNull("customerName") ?? "Hasta borcu"),
-                Cell(line.Str("type", "")), Cell(line.StrOrNull("description") ?? "—"), Cell(Fmt.Lira(line.Dec("debit")), null, null, TextAlignment.Left), Cell(Fmt.Lira(line.Dec("credit")), null, null, TextAlignment.Left),
+            Row(grid, Cell(line.Time("at")?.ToString("dd.MM.yyyy HH:mm") ?? "—"), Cell(line.StrOrNull("number") ?? "Hasta borcu"),
+                Cell(line.Str("kind", "")), Cell(line.StrOrNull("description") ?? "—"), Cell(Fmt.Lira(line.Dec("debit")), null, null, TextAlignment.Left), Cell(Fmt.Lira(line.Dec("credit")), null, null, TextAlignment.Left),
                 Cell(Fmt.Lira(line.Dec("balance")), null, null, TextAlignment.Left));
         doc1.Blocks.Add(grid);
 

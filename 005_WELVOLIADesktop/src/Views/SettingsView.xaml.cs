@@ -266,7 +266,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
                 // Runs before the request, so a short password never reaches the server.
                 CheckPassword(values["password"], required: true);
                 await Api.PostAsync("/users",
-                    new { Email = values["email"], Name = values["name"], Role = values["role"], Password = values["password"] });
+                    new { Email = values["email"], DisplayName = values["name"], Role = values["role"], Password = values["password"] });
                 added = values["name"];
             },
             "Kullanıcıyı Ekle");
@@ -307,7 +307,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
                 // changed.
                 passwordChanged = values["password"].Length > 0;
                 await Api.PatchAsync("/users/" + user.Id,
-                    new { Name = values["name"], Role = values["role"], Password = values.Text("password") });
+                    new { DisplayName = values["name"], Role = values["role"], Password = values.Text("password") });
             },
             "Kaydet");
 
@@ -334,7 +334,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         {
             // Sends the opposite of the stored state, so the message below, which reads the old
             // Active value, describes what was just done.
-            await Api.PatchAsync("/users/" + user.Id, new { Active = !user.Active });
+            await Api.PatchAsync("/users/" + user.Id, new { IsActive = !user.Active });
             Shell.Notify(user.Name + " " + (user.Active ? "pasif yapıldı" : "etkinleştirildi") + ".");
         }
         catch (ApiException ex) { Shell.Notify(ex.Message); }
