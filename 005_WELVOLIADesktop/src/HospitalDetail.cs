@@ -193,7 +193,7 @@ public sealed class HospitalDetail
          }
          JsonElement r = await Api.PostAsync($"/hospitalizations/{Stay.Id}/tasks", new
          {
-            title = f["title"], day = f["date"], clock = at.ToString("HH:mm"),
+            title = f["title"], date = f["date"], time = at.ToString("HH:mm"),
             repeatHours = f.Whole("repeatHours"), count = f.Whole("count"),
             note = f.Text("note"), productId = chosen, quantity = chosen is null ? null : f.Number("quantity"),
          });

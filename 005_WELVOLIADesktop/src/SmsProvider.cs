@@ -156,13 +156,13 @@ public sealed class SmsProvider : Observable
                 var saved = await Api.PutAsync("/messaging/config", new
                 {
                     provider = ProviderKeys[Math.Max(0, Array.IndexOf(ProviderLabels, f["provider"]))],
-                    username = f["username"],
-                    password = f.Text("password"),
-                    sender = f["sender"],
-                    iysFilter = f["iys"],
-                    sandbox = f.Checked("sandbox"),
-                    url = f["url"],
-                    key = f.Text("key"),
+                    netGsmUsername = f["username"],
+                    netGsmPassword = f.Text("password"),
+                    netGsmSender = f["sender"],
+                    netGsmIysFilter = f["iys"],
+                    netGsmSandbox = f.Checked("sandbox"),
+                    webhookUrl = f["url"],
+                    webhookKey = f.Text("key"),
                     version = _config.IntOrNull("version").HasValue ? _config.Long("version") : (long?)null,
                 });
                 // The server's reply to the save becomes the new state, so the rows show what was

@@ -27,6 +27,8 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         DataContext = data;
         // Fill-only: settle the header, then the board below it.
         Loaded += (_, _) => Motion.RiseAll(Header, Board);
+        // Shown only when this computer opens the signed-in account without a password.
+        ForgetDeviceButton.Visibility = Api.Remembered ? Visibility.Visible : Visibility.Collapsed;
 
         if (data.CanEdit)
         {
@@ -212,6 +214,14 @@ public partial class SettingsView : System.Windows.Controls.UserControl
     }
 
     private void OnUndo(object sender, RoutedEventArgs e) => _data.Undo();
+
+    /// <summary>Drops this computer's password-less sign-in for the current account.</summary>
+    private async void OnForgetDevice(object sender, RoutedEventArgs e)
+    {
+        await Api.ForgetDeviceAsync();
+        ForgetDeviceButton.Visibility = Visibility.Collapsed;
+        Shell.Notify("Bu bilgisayar unutuldu; bir sonraki girişte şifreniz sorulacak.");
+    }
 
     private async System.Threading.Tasks.Task RefreshAsync()
     {
