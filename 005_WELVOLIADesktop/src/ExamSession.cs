@@ -800,7 +800,7 @@ public sealed class ExamSession : Observable
             notes = _notes,
             followUpOn = _followOn,
             findings = Systems.Where(s => s.Reviewed)
-                .Select(s => new { system = s.Name, isNormal = s.IsNormal, note = s.IsAbnormal ? s.Note : null }).ToArray(),
+                .Select(s => new { system = s.Name, normal = s.IsNormal, note = s.IsAbnormal ? s.Note : null }).ToArray(),
             prescription = Rx.Select(r => new { productId = r.ProductId, name = r.Name, dose = r.Dose, duration = r.Days, drugGroup = r.Group }).ToArray(),
             services = Services.Where(s => s.On).Select(s => new { productId = s.ProductId, name = s.Name, price = s.Price }).ToArray(),
             version = _version,

@@ -56,7 +56,7 @@ public static class VaccineWizard
                     // With no items the submit callback does nothing, so "Tamam" closes the dialog
                     // without calling the server.
                     if (items.Count == 0) return;
-                    var chosen = items.Where(i => f.Checked(i.Key)).Select(i => new { vaccine = i.Vaccine, due = i.Due }).ToArray();
+                    var chosen = items.Where(i => f.Checked(i.Key)).Select(i => new { vaccineName = i.Vaccine, dueOn = i.Due }).ToArray();
                     // Throwing here keeps the dialog open with the message instead of posting an
                     // empty list.
                     if (chosen.Length == 0) throw new ApiException("Planlanacak en az bir aşı seçin.", 400);
