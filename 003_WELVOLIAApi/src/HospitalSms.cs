@@ -45,7 +45,7 @@ public static class HospitalSms
             delayMinutes = DelayOf(settings),
             delays = Delays,
             maxPhones = MaxPhones,
-            sender = new { name = sender.Name, live = sender.Live },
+            provider = new { name = sender.Name, live = sender.Live },
         };
     }
 
@@ -215,7 +215,7 @@ public static class HospitalSms
             var failed = messages.Count(m => m.Status == "Hata");
             // Only the first failure's error text is returned; sent is the number of messages
             // attempted, including failures.
-            return Results.Ok(new { sent = messages.Count, failed, sender.Live, sender.Name, message = messages.FirstOrDefault(m => m.Status == "Hata")?.Error });
+            return Results.Ok(new { count = messages.Count, failed, sender.Live, provider = sender.Name, error = messages.FirstOrDefault(m => m.Status == "Hata")?.Error });
         }).Requires("settings.manage");
 
         api.MapPost("/hospital/alerts/send", async (AppDbContext db, MessageSenders senders, ICurrentUser user, CancellationToken ct) =>

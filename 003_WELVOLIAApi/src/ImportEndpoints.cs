@@ -179,7 +179,7 @@ public static class ImportEndpoints
                     // The preview is capped at 12 rows, while problems and warnings are capped at
                     // 100 in the response; their full counts are returned separately.
                     if (preview.Count < 12)
-                        preview.Add(new { Row = rowNo, EarTag = tag, Name = Get("name"), Group = "", Status = "Zaten kayıtlı, atlandı" });
+                        preview.Add(new { Row = rowNo, EarTag = tag, Name = Get("name"), Group = "", Outcome = "Zaten kayıtlı, atlandı" });
                     continue;
                 }
 
@@ -241,7 +241,7 @@ public static class ImportEndpoints
                 // preview totals match what apply would save.
                 added++;
                 if (preview.Count < 12)
-                    preview.Add(new { Row = rowNo, EarTag = tag, Name = Get("name"), Group = group, Status = "Yeni hayvan" });
+                    preview.Add(new { Row = rowNo, EarTag = tag, Name = Get("name"), Group = group, Outcome = "Yeni hayvan" });
 
                 if (apply ?? false)
                 {
@@ -284,9 +284,9 @@ public static class ImportEndpoints
                 Warnings = warnings.Take(100),
                 WarningCount = warnings.Count,
                 Recognized = HerdColumns.Where(c => map.ContainsKey(c.Key)).Select(c => c.Header),
-                Unknown = unknown,
+                UnknownColumns = unknown,
                 Preview = preview,
-                Nothing = added == 0,
+                NothingToDo = added == 0,
             });
         }).Requires("records.write").DisableAntiforgery();
 
@@ -435,7 +435,7 @@ public static class ImportEndpoints
                 }
 
                 if (preview.Count < 12)
-                    preview.Add(new { Row = line.Row, Owner = line.Owner, Phone = line.Phone, Animal = line.Animal, Species = line.Animal.Length > 0 ? line.Species : "", Status = status });
+                    preview.Add(new { Row = line.Row, Owner = line.Owner, Phone = line.Phone, Animal = line.Animal, Species = line.Animal.Length > 0 ? line.Species : "", Outcome = status });
             }
 
             if (apply ?? false)
@@ -458,9 +458,9 @@ public static class ImportEndpoints
                 Warnings = warnings.Take(100),
                 WarningCount = warnings.Count,
                 Recognized = plan.Recognized,
-                Unknown = plan.Unknown,
+                UnknownColumns = plan.Unknown,
                 Preview = preview,
-                Nothing = ownersNew + animalsNew == 0,
+                NothingToDo = ownersNew + animalsNew == 0,
             });
         }).Requires("settings.manage").DisableAntiforgery();
     }

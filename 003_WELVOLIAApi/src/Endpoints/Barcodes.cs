@@ -120,9 +120,9 @@ public static class Barcodes
 
 public static class BarcodeEndpoints
 {
-    public record ScanRequest(string Code);
+    public record ScanRequest(string Raw);
     /// <summary>Assigns (or, when blank, clears) a product's barcode.</summary>
-    public record AssignRequest(string Barcode);
+    public record AssignRequest(string Raw);
 
     /// <summary>Product owning a code under any of its GS1
     /// interpretations (GTIN-13 vs GTIN-14 differ only by leading zero).</summary>
@@ -138,7 +138,7 @@ public static class BarcodeEndpoints
     {
         api.MapPost("/inventory/scan", async (ScanRequest req, AppDbContext db) =>
         {
-            var scan = Barcodes.Parse(req.Code);
+            var scan = Barcodes.Parse(req.Raw);
             // The length checks apply to the parsed code, which for a DataMatrix is the 14-digit
             // GTIN.
             if (scan.Code.Length < 3) return AuthExtensions.Bad("Barkod okunamadı; yeniden okutun.");
@@ -163,7 +163,7 @@ public static class BarcodeEndpoints
                 // days, including today.
                 info = new
                 {
-                    productId = product.Id,
+                    id = product.Id,
                     name = product.Name,
                     category = product.Category,
                     unit = product.Unit,
@@ -175,7 +175,7 @@ public static class BarcodeEndpoints
                     stock,
                     level = Ledger.LevelOf(stock, product.MinQuantity),
                     lotKnown = scan.LotNo is not null && product.Lots.Any(l => !l.IsArchived && l.LotNo == scan.LotNo),
-                    expiryAlert = boxExpired
+                    warning = boxExpired
                         ? $"Okutulan kutunun son kullanma tarihi geçmiş ({scan.ExpiresOn:dd.MM.yyyy})."
                         : scan.ExpiresOn is { } x && x.DayNumber - today.DayNumber <= 30
                             ? $"Son kullanma tarihine {x.DayNumber - today.DayNumber} gün kaldı."
@@ -191,7 +191,7 @@ public static class BarcodeEndpoints
         {
             var product = await db.Products.FirstOrDefaultAsync(p => p.Id == id);
             if (product is null) return AuthExtensions.Missing("Ürün");
-            var s = Barcodes.Parse(req.Barcode);
+            var s = Barcodes.Parse(req.Raw);
             var code = s.Code;
             // A blank code clears the barcode without any duplicate check.
             if (code.Length == 0) product.Barcode = null;

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Domain.Entities;
@@ -8,20 +9,20 @@ namespace WELVOLIA.Api.Endpoints;
 
 public static class FarmEndpoints
 {
-    public sealed record FarmRequest(string Name, string Place, string OwnerName,
+    public sealed record FarmRequest(string Name, [property: JsonPropertyName("farmNo")] string Place, [property: JsonPropertyName("managerName")] string OwnerName,
         string? Phone, string Campaign, string? HoldingNo = null);
 
     public sealed record FarmAnimalRequest(string EarTag, string? Name, string Breed,
         string Group, DateOnly? BirthDate, string Health,
-        decimal? DailyMilkLitres, DateOnly? ExpectedCalvingOn, long? Version);
+        [property: JsonPropertyName("dailyMilkLt")] decimal? DailyMilkLitres, [property: JsonPropertyName("calvingOn")] DateOnly? ExpectedCalvingOn, long? Version);
 
     /// Sürüden çıkarma — satır arşivlenir (geçmiş silinmez); neden zorunludur.
     public sealed record RemoveRequest(string Reason);
 
     /// Etikete toplu tedavi: bu sürüdeki seçili etiketlere, işletmenin
     /// bekleyen toplu tedavisi uygulanır (ürün/doz/süre bilgisiyle).
-    public sealed record BatchRequest(string[] EarTags, string? ProductName,
-        string? LotNo, string? Dose, int? WithdrawalDays);
+    public sealed record BatchRequest(string[] EarTags, [property: JsonPropertyName("product")] string? ProductName,
+        [property: JsonPropertyName("lotCode")] string? LotNo, string? Dose, int? WithdrawalDays);
 
     public static readonly string[] HealthStates =
         ["Sağlıklı", "Gözlemde", "Tedavide"];
@@ -88,27 +89,27 @@ public static class FarmEndpoints
                 {
                     f.Id, f.Name, f.Place, f.OwnerName, f.Phone, f.HoldingNo, f.Campaign, f.NextVisit,
                     Groups, HealthStates,
-                    AnimalCount = herd.Count,
+                    Total = herd.Count,
                     Milking = herd.Count(a => a.Group == "Sağmal"),
                     Pregnant = herd.Count(a => a.Group == "Gebe"),
-                    CampaignDue = herd.Count(a => a.CampaignDue),
-                    Ill = herd.Count(a => a.Health == "Tedavide"),
-                    TotalMilkLitres = herd.Sum(a => a.DailyMilkLitres ?? 0),
-                    AnimalList = herd.Select(a => new
+                    Pending = herd.Count(a => a.CampaignDue),
+                    Treated = herd.Count(a => a.Health == "Tedavide"),
+                    DailyMilk = herd.Sum(a => a.DailyMilkLitres ?? 0),
+                    Animals = herd.Select(a => new
                     {
                         a.Id, a.EarTag, a.Name, a.Breed, a.BirthDate, a.Group, a.Health,
-                        a.DailyMilkLitres, a.CampaignDue, a.CampaignAppliedOn,
-                        a.ExpectedCalvingOn, a.Version
+                        Milk = a.DailyMilkLitres, Due = a.CampaignDue, AppliedOn = a.CampaignAppliedOn,
+                        CalvingOn = a.ExpectedCalvingOn, a.Version
                     }),
                     // Doğum takvimi — beklenenler, en yakın doğum üstte.
-                    ExpectedCalvings = herd.Where(a => a.ExpectedCalvingOn != null)
+                    Births = herd.Where(a => a.ExpectedCalvingOn != null)
                         .OrderBy(a => a.ExpectedCalvingOn)
                         .Select(a => new
                         {
                             a.EarTag,
                             Name = a.Name ?? "İsimsiz",
-                            a.ExpectedCalvingOn,
-                            DaysUntil = a.ExpectedCalvingOn!.Value.DayNumber - today.DayNumber,
+                            Date = a.ExpectedCalvingOn,
+                            Days = a.ExpectedCalvingOn!.Value.DayNumber - today.DayNumber,
                         })
                 };
             }));
@@ -213,7 +214,7 @@ public static class FarmEndpoints
             farm.Campaign = campaign;
             db.Log("Güncelleme", "İşletme", farm.Id, farm.Name + " güncellendi" + (restarted ? " · yeni toplu uygulama: " + campaign : ""));
             await db.SaveChangesAsync();
-            return Results.Ok(new { farm.Id, farm.Name, CampaignRestarted = restarted });
+            return Results.Ok(new { farm.Id, farm.Name, Restarted = restarted });
         }).Requires("records.write");
 
         api.MapDelete("/farms/{id:guid}", async (Guid id, AppDbContext db) =>
@@ -319,7 +320,7 @@ public static class FarmEndpoints
             db.BatchTreatments.Add(batch);
             db.Log("Toplu uygulama", "İşletme", id, $"{farm.Name}: {targets.Count} hayvana {farm.Campaign}");
             await db.SaveChangesAsync();
-            return Results.Ok(new { batch.Id, uygulanan = targets.Count, etiketler = targets.Select(a => a.EarTag) });
+            return Results.Ok(new { batch.Id, applied = targets.Count, etiketler = targets.Select(a => a.EarTag) });
         }).Requires("clinical.write");
     }
 }

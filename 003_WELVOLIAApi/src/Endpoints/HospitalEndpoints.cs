@@ -35,7 +35,7 @@ public static class HospitalEndpoints
             {
                 id = t.Id, title = t.Title, dueAtUtc = t.DueAtUtc, note = t.Note,
                 stayId = t.stayId, animalId = t.AnimalId, animalName = names.GetValueOrDefault(t.AnimalId, ""), cage = t.Cage,
-                overdue = (int)(now - t.DueAtUtc).TotalMinutes,
+                minutesLate = (int)(now - t.DueAtUtc).TotalMinutes,
                 state = t.DueAtUtc < now.AddMinutes(-15) ? "Gecikti" : "Zamanı geldi",
             }).ToList();
 
@@ -65,14 +65,14 @@ public static class HospitalEndpoints
                 appetites = Appetites,
                 counts = new
                 {
-                    resting = resting.Count,
-                    todayTasks = resting.Sum(h => h.Tasks.Count(t => !t.DoneAtUtc.HasValue
+                    active = resting.Count,
+                    dueTasks = resting.Sum(h => h.Tasks.Count(t => !t.DoneAtUtc.HasValue
                         && t.DueAtUtc >= Now.AddMinutes(-15) && t.DueAtUtc <= Now.AddMinutes(60))),
-                    overdue = resting.Sum(h => h.Tasks.Count(t => !t.DoneAtUtc.HasValue && t.DueAtUtc < Now.AddMinutes(-15))),
-                    discharged = all.Count(h => h.DischargedAtUtc != null),
+                    overdueTasks = resting.Sum(h => h.Tasks.Count(t => !t.DoneAtUtc.HasValue && t.DueAtUtc < Now.AddMinutes(-15))),
+                    dischargedThisWeek = all.Count(h => h.DischargedAtUtc != null),
                 },
                 // yatanlar
-                resting = resting.Select(Summary),
+                active = resting.Select(Summary),
                 // son 7 günde taburcu edilenler — yapılan tedavi başka yerden görülemez
                 discharged = all.Where(h => h.DischargedAtUtc != null && h.Animal != null)
                     .OrderByDescending(h => h.DischargedAtUtc).Select(Summary),
@@ -91,14 +91,14 @@ public static class HospitalEndpoints
 
             return Results.Ok(new
             {
-                stay = Summary(h),
+                summary = Summary(h),
                 h.DischargeNote,
                 h.InvoiceId,
-                usage = h.Tasks.Where(t => t.StockDeducted && t.ProductId != null && t.Quantity != null && products.ContainsKey(t.ProductId.Value))
+                usedProducts = h.Tasks.Where(t => t.StockDeducted && t.ProductId != null && t.Quantity != null && products.ContainsKey(t.ProductId.Value))
                     .GroupBy(t => t.ProductId!.Value).Select(g => new
                     {
                         name = products[g.Key].Name, unit = products[g.Key].Unit,
-                        quantity = g.Sum(t => t.Quantity!.Value), salePrice = products[g.Key].SalePrice,
+                        quantity = g.Sum(t => t.Quantity!.Value), unitPrice = products[g.Key].SalePrice,
                         total = Math.Round(g.Sum(t => t.Quantity!.Value) * products[g.Key].SalePrice, 2),
                     }),
                 notes = h.Notes.OrderByDescending(n => n.AtUtc).Select(n => new
@@ -205,7 +205,7 @@ public static class HospitalEndpoints
             var title = (req.Title ?? "").Trim();
             if (title.Length == 0) return AuthExtensions.Bad("Uygulamayı yazın (ör. Maropitant 1 mg/kg SC).");
             if (title.Length > 120) return AuthExtensions.Bad("Uygulama adı çok uzun.");
-            if (req.Date is not { } date || !TimeOnly.TryParse(req.Time, out var time))
+            if (req.Day is not { } date || !TimeOnly.TryParse(req.Clock, out var time))
                 return AuthExtensions.Bad("Tarih ve saat gerekli.");
 
             var repeat = req.RepeatHours ?? 0;
@@ -245,7 +245,7 @@ public static class HospitalEndpoints
                     ProductId = req.ProductId, Quantity = quantity,
                 });
             await db.SaveChangesAsync();
-            return Results.Ok(new { added = count });
+            return Results.Ok(new { created = count });
         }).Requires("clinical.write");
 
         // --- uygulandı -------------------------------------------------------------------------
@@ -356,7 +356,7 @@ public static class HospitalEndpoints
 
             db.Log("Taburcu", "Hasta", h.AnimalId, $"{h.Animal.Name} taburcu edildi · {days} gün{(skipped > 0 ? $" · {skipped} planlı uygulama yapılmadı" : "")}");
             await db.SaveChangesAsync();
-            return Results.Ok(new { stay = Summary(h), days, plannedSkipped = skipped, invoiceId = invoice?.Id, invoiceNumber = invoice?.Number, invoiceTotal = invoice?.Total ?? 0 });
+            return Results.Ok(new { stay = Summary(h), days, skippedTasks = skipped, invoiceId = invoice?.Id, invoiceNumber = invoice?.Number, total = invoice?.Total ?? 0 });
         }).Requires("clinical.write");
     }
 
@@ -398,13 +398,13 @@ public static class HospitalEndpoints
         var open = h.Tasks.Where(t => !t.DoneAtUtc.HasValue).OrderBy(t => t.DueAtUtc).ToList();
         return new
         {
-            id = h.Id, h.AdmittedAtUtc, h.DischargedAtUtc, h.Reason, h.Cage, vet = h.VetName,
-            h.DailyFee, h.Version, resting = h.DischargedAtUtc == null, days = DaysOf(h),
-            animal = new { a.Id, a.Name, a.Species, a.Breed, photo = a.PhotoKey, a.Tone, a.Alert, weight = a.WeightKg, owner = a.Owner?.FullName, ownerPhone = a.Owner?.Phone },
+            id = h.Id, h.AdmittedAtUtc, h.DischargedAtUtc, h.Reason, h.Cage, vetName = h.VetName,
+            h.DailyFee, h.Version, active = h.DischargedAtUtc == null, days = DaysOf(h),
+            animal = new { a.Id, a.Name, a.Species, a.Breed, photoKey = a.PhotoKey, a.Tone, a.Alert, weight = a.WeightKg, owner = a.Owner?.FullName, ownerPhone = a.Owner?.Phone },
             lastNote = lastNote == null ? null : new
             {
-                lastNote.AtUtc, temperature = lastNote.TemperatureC, pulse = lastNote.PulsePerMin,
-                respiration = lastNote.RespirationPerMin, lastNote.Appetite, lastNote.Note,
+                lastNote.AtUtc, temperatureC = lastNote.TemperatureC, pulsePerMin = lastNote.PulsePerMin,
+                respirationPerMin = lastNote.RespirationPerMin, lastNote.Appetite, lastNote.Note,
             },
             taskCount = h.Tasks.Count(t => t.StockDeducted),
             openTasks = open.Count,
@@ -425,7 +425,7 @@ public static class HospitalEndpoints
     // ---- isteklerin şekli ---------------------------------------------------------------------
     public sealed record AdmitRequest(string? Reason, string? Cage, decimal? DailyFee);
     public sealed record NoteRequest(decimal? TemperatureC, int? PulsePerMin, int? RespirationPerMin, decimal? WeightKg, string? Appetite, string? Note);
-    public sealed record TaskRequest(string? Title, DateOnly? Date, string? Time, int? RepeatHours, int? Count, string? Note, Guid? ProductId, decimal? Quantity);
+    public sealed record TaskRequest(string? Title, DateOnly? Day, string? Clock, int? RepeatHours, int? Count, string? Note, Guid? ProductId, decimal? Quantity);
     public sealed record DoneRequest(string? Note, bool? SkipStock);
     public sealed record DischargeRequest(string? Note, bool? CreateInvoice);
 }

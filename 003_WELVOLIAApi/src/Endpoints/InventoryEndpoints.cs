@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using WELVOLIA.Domain.Entities;
 using WELVOLIA.Infrastructure;
@@ -7,10 +8,10 @@ namespace WELVOLIA.Api.Endpoints;
 public static class InventoryEndpoints
 {
     public record ProductRequest(string Name, string Category, string Unit, string? Barcode,
-        decimal MinQuantity, decimal SalePrice, decimal PurchasePrice, bool IsService,
+        decimal MinQuantity, decimal SalePrice, [property: JsonPropertyName("costPrice")] decimal PurchasePrice, bool IsService,
         string? DrugGroup, long? Version);
 
-    public record MovementRequest(Guid ProductId, decimal Quantity, string Type, string? LotNo,
+    public record MovementRequest(Guid ProductId, decimal Quantity, [property: JsonPropertyName("movementType")] string Type, string? LotNo,
         DateOnly? ExpiresOn, decimal? UnitCost, string? Reason);
 
     public static void MapInventory(this RouteGroupBuilder api)
@@ -45,8 +46,8 @@ public static class InventoryEndpoints
                     p.Id, p.Name, p.Category, p.Unit, p.Barcode, p.MinQuantity, p.SalePrice, p.PurchasePrice,
                     p.DrugGroup, p.Version, quantity, level = Ledger.LevelOf(quantity, p.MinQuantity),
                     needsOrder = quantity < p.MinQuantity,
-                    suggestedOrder = Math.Max(p.MinQuantity * 2 - quantity, 1m),
-                    nearestExpires = soonest?.ExpiresOn, daysToExpire = days,
+                    suggested = Math.Max(p.MinQuantity * 2 - quantity, 1m),
+                    expiresOn = soonest?.ExpiresOn, expiryDays = days,
                     expiring = days is not null and <= 30,
                     lots = lots.Select(l => new { l.Id, l.LotNo, l.ExpiresOn, quantity = lotQty.GetValueOrDefault(l.Id) })
                 };
@@ -55,7 +56,7 @@ public static class InventoryEndpoints
             return Results.Ok(new
             {
                 items = rows,
-                value = rows.Sum(i => i.quantity * i.SalePrice),
+                stockValue = rows.Sum(i => i.quantity * i.SalePrice),
                 needsOrder = rows.Count(i => i.needsOrder),
                 expiring = rows.Count(i => i.expiring)
             });

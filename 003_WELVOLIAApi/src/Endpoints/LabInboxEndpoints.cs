@@ -61,7 +61,7 @@ public static class LabInboxEndpoints
 
     public sealed record RejectRequest(string? Reason);
 
-    public sealed record ImportRequest(string? FileName, string? Text, string? Source);
+    public sealed record ImportRequest(string? FileName, string? Content, string? Source);
 
     public sealed record ConnectorRequest(string? Name);
 
@@ -116,7 +116,7 @@ public static class LabInboxEndpoints
         // Oturumla dosya içe aktarma: UI dosyayı tarayıcıda okuyup METNİ yollar.
         api.MapPost("/lab/inbox/import", async (ImportRequest req, AppDbContext db) =>
         {
-            var text = (req.Text ?? "").TrimStart('\uFEFF');
+            var text = (req.Content ?? "").TrimStart('\uFEFF');
             if (text.Length == 0) return Bad("Dosya boş.");
 
             // Dosya boyutuna sınır.
@@ -199,12 +199,12 @@ public static class LabInboxEndpoints
             // Kendiliğinden dosyaya işlenmeyen sonuçlar gelen kutusunda onay bekler.
             return Results.Ok(new
             {
-                eklenen = created,
-                dosyaya_islenen = filed,
-                eslesmeyen = created - filed,
-                zaten_var = duplicates,
-                hatalar = errors.Take(30),
-                hata_sayisi = errors.Count,
+                created,
+                filed,
+                waiting = created - filed,
+                duplicates,
+                errors = errors.Take(30),
+                errorCount = errors.Count,
             });
         }).Requires("clinical.write");
 
@@ -242,7 +242,7 @@ public static class LabInboxEndpoints
             db.Log("Ekleme", "Laboratuvar bağlantısı", connector.Id, name);
             await db.SaveChangesAsync();
 
-            return Results.Created($"/api/v1/lab/connectors/{connector.Id}", new { connector.Id, connector.Name, connector.Prefix, anahtar = key });
+            return Results.Created($"/api/v1/lab/connectors/{connector.Id}", new { connector.Id, connector.Name, connector.Prefix, key });
         }).Requires("settings.manage");
 
         api.MapDelete("/lab/connectors/{id:guid}", async (Guid id, AppDbContext db) =>
@@ -259,7 +259,7 @@ public static class LabInboxEndpoints
 
         // ── Görevli eylemleri (oturum jetonu ile) ──
 
-        api.MapGet("/lab/inbox", async (AppDbContext db, string status) =>
+        api.MapGet("/lab/inbox", async (AppDbContext db, string? status) =>
         {
             // Geçersiz durum gelirse bekleyenler gösterilir.
             var wanted = LabInboxStatus.All.Contains(status) ? status : "Bekliyor";
@@ -288,14 +288,14 @@ public static class LabInboxEndpoints
 
             return Results.Ok(new
             {
-                durum = wanted,
-                sayilar = new
+                status = wanted,
+                counts = new
                 {
-                    bekleyen = counts.FirstOrDefault(c => c.Key == "Bekliyor")?.N ?? 0,
-                    isleyen = counts.FirstOrDefault(c => c.Key == "Dosyaya işlendi")?.N ?? 0,
-                    reddedilen = counts.FirstOrDefault(c => c.Key == "Reddedildi")?.N ?? 0,
+                    pending = counts.FirstOrDefault(c => c.Key == "Bekliyor")?.N ?? 0,
+                    filed = counts.FirstOrDefault(c => c.Key == "Dosyaya işlendi")?.N ?? 0,
+                    rejected = counts.FirstOrDefault(c => c.Key == "Reddedildi")?.N ?? 0,
                 },
-                kayitlar = recent.Select(i => Shape(i, animals)),
+                items = recent.Select(i => Shape(i, animals)),
             });
         });
 
@@ -314,7 +314,7 @@ public static class LabInboxEndpoints
             var result = File(db, item, animal, current.UserName);
             await db.SaveChangesAsync();
 
-            return Results.Ok(new { id = item.Id, labSonucuId = result.Id, animalId = animal.Id, hastaAdi = animal.Name });
+            return Results.Ok(new { id = item.Id, labSonucuId = result.Id, animalId = animal.Id, animal = animal.Name });
         }).Requires("clinical.write");
 
         // Reddetmek de bir ele alma kaydı bırakır (bkz. LabInboxItem — silinmez).
@@ -486,22 +486,22 @@ public static class LabInboxEndpoints
     {
         static object? Has(Guid? id, Dictionary<Guid, Animal> all) =>
             id is not null && all.TryGetValue(id.Value, out var a)
-                ? new { a.Id, a.Name, a.Species, sahip = a.Owner?.FullName, cip = a.IdentifierNo } : null;
+                ? new { a.Id, a.Name, a.Species, owner = a.Owner?.FullName, cip = a.IdentifierNo } : null;
 
         var values = Values(i);
 
         return new
         {
             i.Id, i.Source, i.ExternalId,
-            hastaAdi = i.PatientName, hastaNo = i.PatientCode, sahip = i.OwnerName,
-            tur = i.Species, panel = i.Panel, i.TakenOn, i.Notes,
-            durum = i.Status, i.MatchNote, i.HandledBy, i.HandledAtUtc,
+            patientName = i.PatientName, patientCode = i.PatientCode, ownerName = i.OwnerName,
+            species = i.Species, panel = i.Panel, i.TakenOn, i.Notes,
+            status = i.Status, i.MatchNote, i.HandledBy, i.HandledAtUtc,
             createdAtUtc = i.CreatedAtUtc,
-            i.LabResultId, eslesen = Has(i.AnimalId, animals),
-            oneri = i.Status == "Bekliyor" ? Has(i.SuggestedAnimalId, animals) : null,
+            i.LabResultId, animal = Has(i.AnimalId, animals),
+            suggestion = i.Status == "Bekliyor" ? Has(i.SuggestedAnimalId, animals) : null,
             // Referans aralığı dışındaki ölçülmüş değerlerin sayısı.
-            atipik = values.Count(v => v.Value is { } n && ((v.RefLow is { } lo && n < lo) || (v.RefHigh is { } hi && n > hi))),
-            sonuclar = values.Select(v => new
+            abnormal = values.Count(v => v.Value is { } n && ((v.RefLow is { } lo && n < lo) || (v.RefHigh is { } hi && n > hi))),
+            values = values.Select(v => new
             {
                 name = v.Name,
                 unit = v.Unit,
