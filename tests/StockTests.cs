@@ -105,13 +105,15 @@ public class StockTests(JobHost fixture) : IClassFixture<JobHost>
     }
 
     [Fact]
-    public async Task Catalogue_answers_and_an_unknown_drug_is_not_added()
+    public async Task A_catalogue_drug_becomes_a_product_and_an_unknown_one_is_not_added()
     {
         var vet = await host.SignInAsync(TestHost.Vet);
         var catalog = await (await vet.GetAsync("/api/v1/catalog")).Read();
-        Assert.Equal(JsonValueKind.Array, catalog.GetProperty("drugs").ValueKind);
-        Assert.Contains(catalog.GetProperty("products").EnumerateArray(), p => p.TryGetProperty("quantity", out _));
+        var drug = catalog.GetProperty("drugs").EnumerateArray().First(d => d.GetProperty("name").GetString() == "Meloksikam");
+        var id = drug.GetProperty("id").GetString();
+        var added = await (await vet.PostAsJsonAsync($"/api/v1/catalog/drugs/{id}/product", new { salePrice = 120m })).Read();
+        Assert.False(added.GetProperty("duplicate").GetBoolean());
+        Assert.Equal(id, await host.DbAsync(db => db.Products.Where(p => p.Name == "Meloksikam").Select(p => p.CatalogId).SingleAsync()));
         Assert.Equal(HttpStatusCode.NotFound, (await vet.PostAsJsonAsync("/api/v1/catalog/drugs/i-yok/product", new { name = "X" })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await vet.GetAsync("/api/v1/catalog/drugs/i-yok")).StatusCode);
     }
 }
