@@ -45,13 +45,13 @@ public static class BackupEndpoints
     {
         var settings = await db.Settings.ToDictionaryAsync(s => s.Key, s => s.Value);
         var block = await BlockAsync(db, backups);
-        // When blocked, no files are listed, so totalSize is 0, lastAuto is null and overdue is
+        // When blocked, no files are listed, so totalSize is 0, lastAuto is null and stale is
         // false.
         var items = block is null ? backups.List() : [];
         return new
         {
-            supported = block is null,
-            unsupportedReason = block,
+            available = block is null,
+            reason = block,
             enabled = EnabledOf(settings),
             keep = KeepOf(settings),
             keepOptions = BackupService.KeepOptions,
@@ -60,7 +60,7 @@ public static class BackupEndpoints
             items,
             totalSize = items.Sum(i => i.Size),
             lastAuto = items.FirstOrDefault()?.CreatedAtUtc,
-            overdue = block is null
+            stale = block is null
                 && (items.Count == 0 || DateTime.UtcNow - items[0].CreatedAtUtc > TimeSpan.FromHours(36))
         };
     }
@@ -132,7 +132,7 @@ public static class BackupEndpoints
                 file,
                 driveUploaded,
                 driveProblem,
-                list = await ShapeAsync(db, backups)
+                state = await ShapeAsync(db, backups)
             });
         }).Requires("settings.manage");
 
@@ -170,60 +170,7 @@ public sealed class BackupWorker(
         {
             try
             {
-                // Local clock is UTC shifted by the fixed Seed.Istanbul offset, so "today" and the
-                // 03:00 threshold follow that offset, not the host's time zone.
-                var local = DateTime.UtcNow + Seed.Istanbul;
-                // Bugün için otomatik yedek zaten var mı?
-                var doneToday = backups.Supported && backups.List().Any(f =>
-                    f.Kind == "Otomatik"
-                    && DateOnly.FromDateTime(f.CreatedAtUtc + Seed.Istanbul) == DateOnly.FromDateTime(local));
-                // Nothing runs while a restore is in progress, so the database is not read or
-                // written mid-restore; the check repeats every pass.
-                if (backups.Supported && !maintenance.Restoring)
-                {
-                    using var scope = scopes.CreateScope();
-                    var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-                    // Yalnız tek bir klinik varken alınır; birkaç klinik varken
-                    // nelerin çekileceğinde önyargı yapmak, kimsenin veya kaçının
-                    // yedeksiz kalacağını sessizce belirlemekti.
-                    var tenants = await db.Tenants.IgnoreQueryFilters().Select(t => t.Id).ToListAsync(ct);
-                    if (tenants.Count == 1)
-                    {
-                        // The worker has no signed-in user, so the scoped CurrentUser is pinned to
-                        // the only tenant before any tenant-filtered query or Drive sync runs in
-                        // this scope.
-                        scope.ServiceProvider.GetRequiredService<CurrentUser>().Override = tenants[0];
-                        var created = false;
-                        // Before 03:00 local nothing is taken; after 03:00 the first 10-minute
-                        // pass without an automatic backup for today takes one, so a server
-                        // started at 09:00 still gets that day's backup.
-                        if (local.Hour >= 3 && !doneToday)
-                        {
-                            var settings = await db.Settings.ToDictionaryAsync(s => s.Key, s => s.Value, ct);
-                            if (BackupEndpoints.EnabledOf(settings))
-                            {
-                                var file = await backups.CreateAsync(db, true, BackupEndpoints.KeepFrom(settings), ct);
-                                log.LogInformation("Otomatik yedek alındı: {Name} ({Size} bayt)", file.Name, file.Size);
-                                created = true;
-                            }
-                        }
-                        // Yeni yedek alındıysa, son eşitleme hatalıysa, hiç yapılmadıysa
-                        // ya da altı saatten eskiyse Drive eşitlenir.
-                        var driveState = await drive.ReadAsync(db, ct);
-                        // Drive sync runs even on days with no new backup: after a fresh backup,
-                        // after a failed or never-run sync, or once the last sync is older than
-                        // six hours.
-                        if (driveState is { Connected: true, Auto: true } &&
-                            (created || driveState.LastError is not null
-                                || driveState.LastSyncUtc is null
-                                || DateTime.UtcNow - driveState.LastSyncUtc > TimeSpan.FromHours(6)))
-                        {
-                            var (uploaded, deleted, drivePass) = await drive.SyncAsync(db, backups, tenants[0], ct);
-                            if (uploaded + deleted > 0)
-                                log.LogInformation("Google Drive: {Uploaded} yedek yüklendi, {Deleted} eski yedek silindi", uploaded, deleted);
-                        }
-                    }
-                }
+                await RunOnceAsync(ct);
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
@@ -231,6 +178,65 @@ public sealed class BackupWorker(
             }
             try { await Task.Delay(TimeSpan.FromMinutes(10), ct); }
             catch (TaskCanceledException) { break; }
+        }
+    }
+
+    /// <summary>One pass of the loop: takes the day's backup if it is due, then syncs Drive.</summary>
+    public async Task RunOnceAsync(CancellationToken ct)
+    {
+        // Local clock is UTC shifted by the fixed Seed.Istanbul offset, so "today" and the
+        // 03:00 threshold follow that offset, not the host's time zone.
+        var local = DateTime.UtcNow + Seed.Istanbul;
+        // Bugün için otomatik yedek zaten var mı?
+        var doneToday = backups.Supported && backups.List().Any(f =>
+            f.Kind == "Otomatik"
+            && DateOnly.FromDateTime(f.CreatedAtUtc + Seed.Istanbul) == DateOnly.FromDateTime(local));
+        // Nothing runs while a restore is in progress, so the database is not read or
+        // written mid-restore; the check repeats every pass.
+        if (backups.Supported && !maintenance.Restoring)
+        {
+            using var scope = scopes.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            // Yalnız tek bir klinik varken alınır; birkaç klinik varken
+            // nelerin çekileceğinde önyargı yapmak, kimsenin veya kaçının
+            // yedeksiz kalacağını sessizce belirlemekti.
+            var tenants = await db.Tenants.IgnoreQueryFilters().Select(t => t.Id).ToListAsync(ct);
+            if (tenants.Count == 1)
+            {
+                // The worker has no signed-in user, so the scoped CurrentUser is pinned to
+                // the only tenant before any tenant-filtered query or Drive sync runs in
+                // this scope.
+                scope.ServiceProvider.GetRequiredService<CurrentUser>().Override = tenants[0];
+                var created = false;
+                // Before 03:00 local nothing is taken; after 03:00 the first 10-minute
+                // pass without an automatic backup for today takes one, so a server
+                // started at 09:00 still gets that day's backup.
+                if (local.Hour >= 3 && !doneToday)
+                {
+                    var settings = await db.Settings.ToDictionaryAsync(s => s.Key, s => s.Value, ct);
+                    if (BackupEndpoints.EnabledOf(settings))
+                    {
+                        var file = await backups.CreateAsync(db, true, BackupEndpoints.KeepFrom(settings), ct);
+                        log.LogInformation("Otomatik yedek alındı: {Name} ({Size} bayt)", file.Name, file.Size);
+                        created = true;
+                    }
+                }
+                // Yeni yedek alındıysa, son eşitleme hatalıysa, hiç yapılmadıysa
+                // ya da altı saatten eskiyse Drive eşitlenir.
+                var driveState = await drive.ReadAsync(db, ct);
+                // Drive sync runs even on days with no new backup: after a fresh backup,
+                // after a failed or never-run sync, or once the last sync is older than
+                // six hours.
+                if (driveState is { Connected: true, Auto: true } &&
+                    (created || driveState.LastError is not null
+                        || driveState.LastSyncUtc is null
+                        || DateTime.UtcNow - driveState.LastSyncUtc > TimeSpan.FromHours(6)))
+                {
+                    var (uploaded, deleted, drivePass) = await drive.SyncAsync(db, backups, tenants[0], ct);
+                    if (uploaded + deleted > 0)
+                        log.LogInformation("Google Drive: {Uploaded} yedek yüklendi, {Deleted} eski yedek silindi", uploaded, deleted);
+                }
+            }
         }
     }
 }
