@@ -103,7 +103,7 @@ public static class ConsentEndpoints
         });
 
         // Rıza ve ileti izni değişiklikleri tarihli kayıt olarak eklenir.
-        api.MapPost("/owners/{id:guid}/consents", async (Guid id, ConsentRequest req, AppDbContext db) =>
+        api.MapPost("/owners/{id:guid}/consents", async (Guid id, ConsentRequest req, AppDbContext db, ICurrentUser current) =>
         {
             var o = await db.Owners.FirstOrDefaultAsync(x => x.Id == id);
             if (o == null) return AuthExtensions.Missing("Sahip");
@@ -121,9 +121,11 @@ public static class ConsentEndpoints
                 // never stored when the method is missing or not one of Methods.
                 if (k && (string.IsNullOrWhiteSpace(req.Method) || !Methods.Contains(req.Method)))
                     return AuthExtensions.Bad("Rıza alınırken yöntem seçilmeli.");
+                // The record keeps the text version in force and who took it; a withdrawal has no method.
                 db.ConsentRecords.Add(new ConsentRecord
-                { TenantId = o.TenantId, OwnerId = o.Id, Kind = "KVKK açık rıza",
-                  Granted = k, AtUtc = now, Method = k ? req.Method : null, Note = req.Note });
+                { TenantId = o.TenantId, OwnerId = o.Id, Kind = "KVKK açık rıza", UserName = current.UserName ?? "",
+                  TextVersion = await db.ConsentTexts.MaxAsync(t => (int?)t.Number),
+                  Granted = k, AtUtc = now, Method = k ? req.Method! : "", Note = req.Note });
                 changed.Add(k ? "KVKK açık rıza verdi" : "KVKK rızası kapatıldı");
             }
 
@@ -134,8 +136,8 @@ public static class ConsentEndpoints
                 if (o.MessagingConsent != m) changed.Add(m ? "ticari ileti izni verdi" : "ticari ileti izni kapattı");
                 o.MessagingConsent = m;
                 db.ConsentRecords.Add(new ConsentRecord
-                { TenantId = o.TenantId, OwnerId = o.Id, Kind = "Ticari ileti izni",
-                  Granted = m, AtUtc = now, Method = req.Method, Note = req.Note });
+                { TenantId = o.TenantId, OwnerId = o.Id, Kind = "Ticari ileti izni", UserName = current.UserName ?? "",
+                  Granted = m, AtUtc = now, Method = req.Method ?? "", Note = req.Note });
             }
 
             await db.SaveChangesAsync();
