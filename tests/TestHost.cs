@@ -39,12 +39,12 @@ public sealed class TestHost : IAsyncDisposable
         {
             ["Database:DataFolder"] = folder, ["Seed:Demo"] = "true", ["Seed:DefaultPassword"] = Password,
             ["Backup:AutoRun"] = "false", ["Messaging:AutoRun"] = "false", ["Iys:AutoRun"] = "false",
-            ["GoogleDrive:AllowTestUrl"] = "true", ["Iys:AllowTestUrl"] = "true",
             ["Logging:LogLevel:Default"] = "Warning",
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) config[key] = value;
 
-        var builder = WebApplication.CreateBuilder();
+        // "environment" (e.g. Development) picks the host environment, as ASPNETCORE_ENVIRONMENT does.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = config.GetValueOrDefault("environment") });
         builder.Configuration.AddInMemoryCollection(config);
         builder.WebHost.UseTestServer();
         Program.AddServices(builder);

@@ -36,8 +36,8 @@ public sealed class DriveService(IHttpClientFactory clients, IConfiguration conf
 
     public sealed class DriveException(string message) : Exception(message);
 
-    /// <summary>Deneme adresi (yalnız localhost) yalnız açıkça izin verilince ya da geliştirmede kullanılır.</summary>
-    public bool AllowsTestUrl => configuration.GetValue("GoogleDrive:AllowTestUrl", environment.IsDevelopment());
+    /// <summary>Deneme adresi (yalnız localhost; kaydederken denetlenir) geliştirme ortamında kullanılır.</summary>
+    public bool AllowsTestUrl => environment.IsDevelopment();
 
     public string Protect(string value) => _protector.Protect(value);
 

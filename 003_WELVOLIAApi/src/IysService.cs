@@ -15,7 +15,7 @@ namespace WELVOLIA.Api;
 /// İYS istemcisi: bekleyen izinleri İYS'ye gönderir, İYS'deki değişiklikleri çekip sahiplere
 /// işler. Şifre veri-koruma anahtarıyla saklanır.
 /// </summary>
-public sealed class IysService(IHttpClientFactory clients, IConfiguration configuration,
+public sealed class IysService(IHttpClientFactory clients,
     IDataProtectionProvider protection, IHostEnvironment environment)
 {
     private readonly IDataProtector _protector = protection.CreateProtector("WELVOLIA.Iys.Secrets.v1");
@@ -23,8 +23,8 @@ public sealed class IysService(IHttpClientFactory clients, IConfiguration config
 
     private sealed class IysException(string message) : Exception(message);
 
-    /// <summary>Deneme adresine (yalnız localhost) açıkça izin verilince ya da geliştirmede.</summary>
-    public bool AllowsCustomUrl => configuration.GetValue("Iys:AllowTestUrl", environment.IsDevelopment());
+    /// <summary>Deneme adresi (yalnız localhost; kaydederken denetlenir) geliştirme ortamında kullanılır.</summary>
+    public bool AllowsCustomUrl => environment.IsDevelopment();
 
     public string Protect(string password) => _protector.Protect(password);
 
