@@ -13,10 +13,10 @@ public static class FinanceEndpoints
 {
     public sealed record LineDto(Guid? ProductId, string Name, decimal Quantity, decimal? UnitPrice);
 
-    public sealed record SaleRequest(Guid? OwnerId, Guid? AnimalId, string? CustomerName,
-        string? Description, LineDto[] Lines, decimal? PaidAmount, string? Method);
+    public sealed record SaleRequest(Guid? OwnerId, Guid? AnimalId, string? Customer,
+        string? Description, LineDto[] Items, decimal? PaidAmount, string? PaymentMethod);
 
-    public sealed record PaymentRequest(Guid InvoiceId, decimal Amount, string? Method, string? Note,
+    public sealed record PaymentRequest(Guid InvoiceId, decimal Amount, string? Method, string? Notes,
         Guid? RegisterId);
 
     public sealed record ExpenseRequest(DateOnly? SpentOn, string? Category, string Description,
@@ -300,7 +300,7 @@ public static class FinanceEndpoints
         // Satış — kardeksli.
         api.MapPost("/finance/invoices", async (SaleRequest req, AppDbContext db, ICurrentUser current) =>
         {
-            if (req.Lines is not { Length: > 0 }) return AuthExtensions.Bad("En az bir kalem ekleyin.");
+            if (req.Items is not { Length: > 0 }) return AuthExtensions.Bad("En az bir kalem ekleyin.");
             var owner = req.OwnerId is { } oid ? await db.Owners.FirstOrDefaultAsync(o => o.Id == oid) : null;
             if (req.OwnerId is not null && owner is null) return AuthExtensions.Missing("Sahip");
 
@@ -312,11 +312,11 @@ public static class FinanceEndpoints
                 Number = await Ledger.NextInvoiceNumber(db),
                 OwnerId = owner?.Id,
                 AnimalId = req.AnimalId,
-                CustomerName = owner?.FullName ?? req.CustomerName?.Trim() ?? "Perakende müşteri",
+                CustomerName = owner?.FullName ?? req.Customer?.Trim() ?? "Perakende müşteri",
                 Description = req.Description?.Trim() ?? ""
             };
 
-            foreach (var line in req.Lines)
+            foreach (var line in req.Items)
             {
                 // Zero or negative quantities are rejected so stock withdrawals and line totals
                 // stay positive.
@@ -363,7 +363,7 @@ public static class FinanceEndpoints
                 {
                     TenantId = current.TenantId ?? Guid.Empty,
                     Amount = paid,
-                    Method = req.Method ?? "Nakit",
+                    Method = req.PaymentMethod ?? "Nakit",
                     UserId = current.UserId,
                     UserName = current.UserName
                 });
@@ -393,7 +393,7 @@ public static class FinanceEndpoints
                 InvoiceId = invoice.Id,
                 Amount = req.Amount,
                 Method = req.Method ?? "Nakit",
-                Note = req.Note?.Trim(),
+                Note = req.Notes?.Trim(),
                 RegisterId = req.RegisterId,
                 UserId = current.UserId,
                 UserName = current.UserName
