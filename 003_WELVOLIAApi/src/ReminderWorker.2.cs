@@ -40,54 +40,58 @@ public sealed partial class ReminderWorker : BackgroundService
         {
             // Shifting UTC by Seed.Istanbul gives a local wall-clock time whose Hour drives the
             // sending window below.
-            DateTime now = DateTime.UtcNow + Seed.Istanbul;
-
-            // Reminders go out only from 09:00 up to 19:59 local time; outside that window the
-            // tick just sleeps, and anything due is picked up by the first pass after 09:00.
-            if (now.Hour >= 9 && now.Hour < 20)
-            {
-                try
-                {
-                    using IServiceScope scope = _scopes.CreateScope();
-                    CurrentUser current = scope.ServiceProvider.GetRequiredService<CurrentUser>();
-                    AppDbContext db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-
-                    // The gym list is read once per pass; a gym added mid-pass waits for the next
-                    // tick.
-                    List<Guid> gymIds = await db.Tenants.Select(t => t.Id).ToListAsync(ct);
-
-                    foreach (Guid gymId in gymIds)
-                    {
-                        // Each pass acts as its own gym.
-                        current.Override = gymId;
-
-                        IMessageSender sender = await _senders.ForAsync(db, ct);
-                        RunSummary total = await Messaging.RunAsync(db, gymId, sender, "Otomatik", ct);
-
-                        // Quiet passes that neither created nor skipped anything are not logged,
-                        // which keeps the log down to gyms with activity.
-                        if (total.Created + total.Skipped > 0)
-                        {
-                            _log.LogInformation(
-                                "Hatırlatma: {Created} üretildi, {Sent} gönderildi, {Simulated} deneme, {Skipped} atlandı, {Failed} hata",
-                                total.Created, total.Sent, total.Simulated, total.Skipped, total.Failed);
-                        }
-
-                        // One scope and context serve every gym in the pass, so tracked entities
-                        // are dropped here to keep one gym's changes out of the next and to stop
-                        // the tracker growing.
-                        db.ChangeTracker.Clear();
-                    }
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    // Never let one bad pass kill every later one; the next tick tries again.
-                    _log.LogError(ex, "Hatırlatma görevi tamamlanamadı");
-                }
-            }
+            await PassAsync(DateTime.UtcNow + Seed.Istanbul, ct);
 
             try { await Task.Delay(every, ct); }
             catch (TaskCanceledException) { break; }   // host is shutting down, exit cleanly
+        }
+    }
+
+    /// <summary>One pass at local time <paramref name="now"/>: every clinic's reminders, inside the sending hours only.</summary>
+    public async Task PassAsync(DateTime now, CancellationToken ct)
+    {
+        // Reminders go out only from 09:00 up to 19:59 local time; outside that window the
+        // tick just sleeps, and anything due is picked up by the first pass after 09:00.
+        if (now.Hour >= 9 && now.Hour < 20)
+        {
+            try
+            {
+                using IServiceScope scope = _scopes.CreateScope();
+                CurrentUser current = scope.ServiceProvider.GetRequiredService<CurrentUser>();
+                AppDbContext db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+
+                // The gym list is read once per pass; a gym added mid-pass waits for the next
+                // tick.
+                List<Guid> gymIds = await db.Tenants.Select(t => t.Id).ToListAsync(ct);
+
+                foreach (Guid gymId in gymIds)
+                {
+                    // Each pass acts as its own gym.
+                    current.Override = gymId;
+
+                    IMessageSender sender = await _senders.ForAsync(db, ct);
+                    RunSummary total = await Messaging.RunAsync(db, gymId, sender, "Otomatik", ct);
+
+                    // Quiet passes that neither created nor skipped anything are not logged,
+                    // which keeps the log down to gyms with activity.
+                    if (total.Created + total.Skipped > 0)
+                    {
+                        _log.LogInformation(
+                            "Hatırlatma: {Created} üretildi, {Sent} gönderildi, {Simulated} deneme, {Skipped} atlandı, {Failed} hata",
+                            total.Created, total.Sent, total.Simulated, total.Skipped, total.Failed);
+                    }
+
+                    // One scope and context serve every gym in the pass, so tracked entities
+                    // are dropped here to keep one gym's changes out of the next and to stop
+                    // the tracker growing.
+                    db.ChangeTracker.Clear();
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // Never let one bad pass kill every later one; the next tick tries again.
+                _log.LogError(ex, "Hatırlatma görevi tamamlanamadı");
+            }
         }
     }
 }

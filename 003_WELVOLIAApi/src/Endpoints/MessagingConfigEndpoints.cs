@@ -13,9 +13,9 @@ public static class MessagingConfigEndpoints
     private static readonly string[] IysFilters = ["NONE", "BRAND", "RETAILER", "BRAND_AND_RETAILER"];
 
     public sealed record ConfigRequest(
-        string? Provider, string? NetGsmUsername, string? NetGsmPassword,
-        string? NetGsmSender, string? NetGsmEncoding, string? NetGsmIysFilter,
-        bool? NetGsmSandbox, string? WebhookUrl, string? WebhookKey, long? Version);
+        string? Provider, string? Username, string? Password,
+        string? Sender, string? NetGsmEncoding, string? IysFilter,
+        bool? Sandbox, string? Url, string? Key, long? Version);
 
     public sealed record TestRequest(string? Phone);
 
@@ -67,7 +67,7 @@ public static class MessagingConfigEndpoints
 
             if (!string.IsNullOrEmpty(req.NetGsmEncoding) && !Encodings.Contains(req.NetGsmEncoding))
                 return AuthExtensions.Bad("Geçersiz karakter kodlaması.");
-            if (!string.IsNullOrEmpty(req.NetGsmIysFilter) && !IysFilters.Contains(req.NetGsmIysFilter))
+            if (!string.IsNullOrEmpty(req.IysFilter) && !IysFilters.Contains(req.IysFilter))
                 return AuthExtensions.Bad("Geçersiz İYS süzgeci.");
 
             var config = await db.MessagingConfigs.FirstOrDefaultAsync(ct);
@@ -81,20 +81,20 @@ public static class MessagingConfigEndpoints
                 db.Entry(config).Property(c => c.Version).OriginalValue = version;
 
             config.Provider = provider;
-            if (req.NetGsmUsername is not null) config.NetGsmUsername = req.NetGsmUsername.Trim();
-            if (req.NetGsmSender is not null) config.NetGsmSender = req.NetGsmSender.Trim();
+            if (req.Username is not null) config.NetGsmUsername = req.Username.Trim();
+            if (req.Sender is not null) config.NetGsmSender = req.Sender.Trim();
             // An empty encoding or filter keeps the stored value, while an empty username, sender
             // or webhook URL clears it, since only null skips those.
             if (req.NetGsmEncoding is { Length: > 0 }) config.NetGsmEncoding = req.NetGsmEncoding;
-            if (req.NetGsmIysFilter is { Length: > 0 }) config.NetGsmIysFilter = req.NetGsmIysFilter;
-            if (req.NetGsmSandbox is { } sandbox) config.NetGsmSandbox = sandbox;
+            if (req.IysFilter is { Length: > 0 }) config.NetGsmIysFilter = req.IysFilter;
+            if (req.Sandbox is { } sandbox) config.NetGsmSandbox = sandbox;
 
             // Boş bırakmak "değiştirme" demek: şifreyi yeniden girmek zorunda kalmasın diye.
-            if (!string.IsNullOrEmpty(req.NetGsmPassword))
-                config.NetGsmPasswordProtected = senders.Protect(req.NetGsmPassword!);
-            if (req.WebhookUrl is not null) config.WebhookUrl = req.WebhookUrl.Trim();
-            if (!string.IsNullOrEmpty(req.WebhookKey))
-                config.WebhookKeyProtected = senders.Protect(req.WebhookKey!);
+            if (!string.IsNullOrEmpty(req.Password))
+                config.NetGsmPasswordProtected = senders.Protect(req.Password!);
+            if (req.Url is not null) config.WebhookUrl = req.Url.Trim();
+            if (!string.IsNullOrEmpty(req.Key))
+                config.WebhookKeyProtected = senders.Protect(req.Key!);
 
             // Lengths are checked after merging, so a value kept from the stored row counts too;
             // an omitted field never clears a stored one.
