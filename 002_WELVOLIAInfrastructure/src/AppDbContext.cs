@@ -174,6 +174,16 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
         var recorded = ChangeTracker.Entries<ConsentRecord>().Where(e => e.State == EntityState.Added).Select(e => (e.Entity.OwnerId, e.Entity.Kind)).ToHashSet();
         changes.RemoveAll(c => recorded.Contains((c.OwnerId, c.Kind)));
         if (changes.Count > 0) ConsentRecords.AddRange(changes);
+        // Messaging consent changes go to the İYS queue; changes that came from İYS are not sent back.
+        var owners = ChangeTracker.Entries<Owner>().Select(e => e.Entity).ToList();
+        foreach (var c in ChangeTracker.Entries<ConsentRecord>().Where(e => e.State == EntityState.Added).Select(e => e.Entity)
+                     .Where(c => c.Kind == ConsentKind.Messaging && c.Method != IysSource.FromIys).ToList())
+            if (owners.FirstOrDefault(o => o.Id == c.OwnerId) is { } o && IysSource.Recipient(o, "MESAJ") is { } recipient)
+                IysSubmissions.Add(new IysSubmission
+                {
+                    TenantId = c.TenantId, OwnerId = o.Id, OwnerName = o.FullName, Recipient = recipient,
+                    Status = c.Granted ? "ONAY" : "RET", Source = IysSource.Map(c.Method), ConsentAtUtc = c.AtUtc
+                });
         // The context applies to one save only. It is cleared so a later save on this context does
         // not reuse the channel or note.
         ConsentContext = null;
