@@ -89,21 +89,21 @@ public sealed class DashboardData
     private DashboardData(System.Text.Json.JsonElement d)
     {
         var appt = d.Obj("appointments");
-        int total = appt?.Int("total") ?? 0, done = appt?.Int("done") ?? 0, awaiting = appt?.Int("awaiting") ?? 0;
+        int total = appt?.Int("total") ?? 0, done = appt?.Int("completed") ?? 0, awaiting = appt?.Int("waiting") ?? 0;
         var pat = d.Obj("patients");
         int patientCount = pat?.Int("total") ?? 0, owners = pat?.Int("owners") ?? 0;
-        int vaccDue = d.Int("vaccinesDue");
+        int vaccDue = d.Int("vaccinationsDue");
         var stk = d.Obj("stock");
-        int stockAlerts = stk?.Int("alerts") ?? 0;
-        decimal revenue = d.Dec("revenue"), collected = d.Dec("collected");
+        int stockAlerts = stk?.Int("lowCount") ?? 0;
+        decimal revenue = d.Dec("todayInvoiced"), collected = d.Dec("todayCollected");
 
         // Tarih / karşılama
-        var date = d.Date("date") ?? Fmt.Today;
+        var date = d.Date("today") ?? Fmt.Today;
         var branch = Api.User?.Branch ?? "";
         DateText = $"{date.ToString("dddd, d MMMM yyyy", Fmt.Tr)}{(branch.Length > 0 ? $" · {branch}" : "")}";
-        // The signed-in user's name takes precedence, and the reply's userName is used only when
+        // The signed-in user's name takes precedence, and the reply's user is used only when
         // that name is missing or empty.
-        var name = Api.User?.Name is { Length: > 0 } un ? un : d.Str("userName", "");
+        var name = Api.User?.Name is { Length: > 0 } un ? un : d.Str("user", "");
         var hour = Fmt.Now.Hour;
         // The greeting depends on the local clock hour, not on the date in the reply.
         string g = hour < 12 ? "Günaydın" : hour < 18 ? "İyi günler" : "İyi akşamlar";
@@ -126,7 +126,7 @@ public sealed class DashboardData
 
         if (d.Obj("next") is { } nx)
         {
-            Next = new NextUp(nx.Str("name", "Adsız"), nx.Str("start", ""), nx.StrOrNull("photoKey"), ToneFor(nx));
+            Next = new NextUp(nx.Str("displayName", "Adsız"), nx.Str("start", ""), nx.StrOrNull("photoKey"), ToneFor(nx));
             NextLead = "Sıradaki hasta ";
             NextName = Next.Name;
             var why = nx.Str("reason", "") is { Length: > 0 } r ? r : nx.Str("type", "");
@@ -156,7 +156,7 @@ public sealed class DashboardData
         ]);
 
         // Bugünkü akış
-        var flow = d.List("flow").ToList();
+        var flow = d.List("list").ToList();
         var flowItems = new List<FlowItem>();
         flowItems.AddRange(flow.Select((f, i) =>
         {
@@ -174,7 +174,7 @@ public sealed class DashboardData
                 "Bekliyor" => Tone.Indigo.Fill,
                 _ => B("#CFD8E2"),
             };
-            return new FlowItem(f.Str("start", ""), f.Str("name", "Adsız"), f.StrOrNull("photoKey"), ToneFor(f), doc,
+            return new FlowItem(f.Str("start", ""), f.Str("displayName", "Adsız"), f.StrOrNull("photoKey"), ToneFor(f), doc,
                 f.Str("reason", "") is { Length: > 0 } rs ? rs : doc, f.Str("ownerName", "—"), day, dot,
                 due ? B("#167C80") : tone.Soft, due ? Brushes.White : tone.Ink, due, i == flow.Count - 1);
         }));
@@ -201,7 +201,7 @@ public sealed class DashboardData
 
         // Tür dağılımı
         const double full = 21.153390534171272;
-        var species = d.List("species").Select(s => (label: s.Str("label", "Diğer"), count: s.Int("count")))
+        var species = d.List("bySpecies").Select(s => (label: s.Str("species", "Diğer"), count: s.Int("count")))
             .Where(s => s.count > 0).ToList();
         int sum = species.Sum(s => s.count);
         var slices = new List<Slice>();
@@ -231,7 +231,7 @@ public sealed class DashboardData
         // Son işlemler + hasta özeti
         PatientTotal = patientCount.ToString("N0", Fmt.Tr);
         var recentItems = new List<RecentPatient>();
-        recentItems.AddRange(d.List("recent").Select(p =>
+        recentItems.AddRange(d.List("recentPatients").Select(p =>
         {
             var breedPart = (p.Str("breed", "") is { Length: > 0 } bb ? bb : p.Str("species", ""))
                 + (p.Date("birthDate") is { } bd ? $" · {Fmt.Age(bd)}" : "");
@@ -248,9 +248,9 @@ public sealed class DashboardData
             FarmTitle = farm.Str("name", "Çiftlik") + "  ↗";
             var nextT = farm.Str("nextVisit", "");
             FarmVisit = nextT.Length > 0 ? nextT : "Planlı ziyaret yok";
-            FarmTotal = farm.Int("total").ToString("N0", Fmt.Tr);
-            FarmPending = farm.Int("pending").ToString("N0", Fmt.Tr);
-            FarmTreated = farm.Int("treated").ToString("N0", Fmt.Tr);
+            FarmTotal = farm.Int("animals").ToString("N0", Fmt.Tr);
+            FarmPending = farm.Int("due").ToString("N0", Fmt.Tr);
+            FarmTreated = farm.Int("sick").ToString("N0", Fmt.Tr);
         }
         NoFarm = !HasFarm;
 

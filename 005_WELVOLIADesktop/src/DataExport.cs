@@ -10,7 +10,7 @@ public static class DataExport
     public static async Task<string?> RunAsync()
     {
         var meta = await Api.GetAsync("/export");
-        var sheets = meta.List("sheets").Select(s => (Key: s.Str("key", ""), Title: s.Str("title", ""), Ranged: s.Bool("ranged"))).ToList();
+        var sheets = meta.List("sheets").Select(s => (Key: s.Str("key", ""), Title: s.Str("title", ""), Ranged: s.Bool("dated"))).ToList();
         var fields = new List<FormField>
         {
             new("info", "Aktarılacak sayfaları seçin. Tarih aralığı yalnızca “dönem” yazan sayfalara uygulanır; boş bırakılırsa tüm kayıtlar aktarılır.", FieldKind.Note),

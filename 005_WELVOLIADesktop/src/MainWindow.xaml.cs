@@ -267,7 +267,7 @@ public partial class MainWindow : Window
         {
             var dash = await Api.GetAsync("/dashboard");
             int appointments = dash.Obj("appointments")?.Int("total") ?? 0;
-            int alerts = dash.Obj("stock")?.Int("alerts") ?? 0;
+            int alerts = dash.Obj("stock")?.Int("lowCount") ?? 0;
             _shell.Item("randevular").Badge = appointments > 0 ? appointments.ToString() : null;
             _shell.Item("stok").Badge = alerts > 0 ? alerts.ToString() : null;
         }

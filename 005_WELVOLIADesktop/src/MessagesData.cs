@@ -54,15 +54,15 @@ public sealed class MessagesData
 
     private MessagesData(JsonElement feed, JsonElement templates)
     {
-        // Missing provider or counts objects become default elements, so the reads below fall back
+        // Missing channel or stats objects become default elements, so the reads below fall back
         // to their defaults instead of throwing.
-        var provider = feed.Obj("provider").GetValueOrDefault();
-        var counts = feed.Obj("counts").GetValueOrDefault();
+        var provider = feed.Obj("channel").GetValueOrDefault();
+        var counts = feed.Obj("stats").GetValueOrDefault();
         ProviderName = provider.Str("name", "Deneme");
         Live = provider.Bool("live");
 
         var rows = new List<MessageRow>();
-        rows.AddRange(feed.List("items").Select(m =>
+        rows.AddRange(feed.List("messages").Select(m =>
         {
             var kind = m.Str("kind");
             var name = m.Str("recipientName");
@@ -75,7 +75,7 @@ public sealed class MessagesData
             // the row.
             var at = m.Time("createdAtUtc")?.ToString("d MMM HH:mm", Fmt.Tr) ?? "";
             return new MessageRow(m.Str("id"), kind, name, animal, phone, body, status, error, at,
-                m.Str("createdByName"), m.StrOrNull("whatsappUrl"));
+                m.Str("createdByName"), m.StrOrNull("url"));
         }));
         All = [.. rows];
 
@@ -100,8 +100,8 @@ public sealed class MessagesData
         Subtitle = $"Randevu ve aşı hatırlatmaları, sahiplere giden iletiler · sağlayıcı: {ProviderName}";
 
         var list = new List<MessageTemplate>();
-        list.AddRange(templates.List("items").Select(t =>
-            new MessageTemplate(t.Str("key"), t.Str("title"), t.Str("text"), t.Str("fallback"), t.Str("preview"))));
+        list.AddRange(templates.List("templates").Select(t =>
+            new MessageTemplate(t.Str("key"), t.Str("name"), t.Str("value"), t.Str("fallback"), t.Str("preview"))));
         Templates = [.. list];
         Placeholders = string.Join("  ", templates.List("placeholders").Select(p => p.GetString()));
 

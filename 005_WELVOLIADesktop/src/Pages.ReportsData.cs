@@ -47,21 +47,21 @@ public static class ReportCsv
     public static CsvFile Revenue(JsonElement summary)
     {
         var rows = new List<object?[]> { new object?[] { "Dönem", "Ciro (₺)" } };
-        rows.AddRange(summary.List("series").Select(s =>
-            new object?[] { s.Str("label"), s.Num("value") }));
+        rows.AddRange(summary.List("buckets").Select(s =>
+            new object?[] { s.Str("label"), s.Num("amount") }));
         rows.Add(new object?[] { "Toplam", summary.Num("revenue") });
         rows.Add(new object?[] { "Tahsil edilen", summary.Num("collected") });
-        rows.Add(new object?[] { "Bekleyen", summary.Num("pending") });
+        rows.Add(new object?[] { "Bekleyen", summary.Num("due") });
         rows.Add(new object?[] { "Gider", summary.Num("expenses") });
         // This blank row splits the period series from the category table in the same sheet.
         rows.Add([]);
         rows.Add(new object?[] { "Kategori", "Tutar (₺)", "Pay (%)" });
-        rows.AddRange(summary.List("categories").Select(c =>
+        rows.AddRange(summary.List("byService").Select(c =>
             new object?[] { c.Str("label"), c.Num("amount"), c.Num("pct") }));
 
         return new CsvFile(
-            $"welvolia-gelir-{summary.Str("from")}_{summary.Str("to")}.csv",
-            Build(rows), summary.List("series").Count());
+            $"welvolia-gelir-{summary.Str("start")}_{summary.Str("end")}.csv",
+            Build(rows), summary.List("buckets").Count());
     }
 
     public static CsvFile Vaccines(JsonElement due)
@@ -76,7 +76,7 @@ public static class ReportCsv
             v.Obj("animal")?.Str("species"),
             v.Str("vaccineName"),
             v.Date("dueOn"),
-            v.IntOrNull("days"),
+            v.IntOrNull("daysUntil"),
             v.Obj("owner")?.Str("name"),
             v.Obj("owner")?.Str("phone"),
         }));

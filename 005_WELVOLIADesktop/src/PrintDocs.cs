@@ -161,8 +161,8 @@ public static class PrintDocs
         var animal = detail.Obj("animal") ?? default;
         // The completion time is preferred. The start time is used for examinations that are not
         // yet completed, and the date line stays empty when neither exists.
-        var stamp = detail.Time("completedAtUtc") ?? detail.Time("startedAtUtc");
-        var done = detail.Bool("completed");
+        var stamp = detail.Time("completedAt") ?? detail.Time("startedAt");
+        var done = detail.Bool("isCompleted");
 
         var doc = NewDocument();
         // Unfinished examinations get a draft badge so that a printout is not mistaken for a final
@@ -223,7 +223,7 @@ public static class PrintDocs
         doc.Blocks.Add(Heading("Sistem Muayenesi"));
         // Only findings in the "anormal" state are listed. Normal or unset systems produce the
         // single "no abnormal finding" sentence instead.
-        var findings = detail.List("findings").Where(f => f.Str("state", "") == "anormal").ToList();
+        var findings = detail.List("findings").Where(f => f.Str("status", "") == "anormal").ToList();
         if (findings.Count == 0) doc.Blocks.Add(Text("Değerlendirilen sistemlerde anormal bulgu kaydedilmedi."));
         else foreach (var f in findings)
         {
@@ -389,8 +389,8 @@ public static class PrintDocs
         // A vaccination counts as applied only when it has an applied date and no due date. Any
         // record with a due date goes to the planned table instead, even if it also carries an
         // applied date.
-        var applied = vaccinations.Where(x => x.Date("appliedOn") != null && x.Date("dueOn") == null).OrderBy(x => x.Date("appliedOn")).ToList();
-        var planned = vaccinations.Where(x => x.Date("dueOn") != null).OrderBy(x => x.Date("dueOn")).ToList();
+        var applied = vaccinations.Where(x => x.Date("applied") != null && x.Date("due") == null).OrderBy(x => x.Date("applied")).ToList();
+        var planned = vaccinations.Where(x => x.Date("due") != null).OrderBy(x => x.Date("due")).ToList();
 
         doc.Blocks.Add(Heading("Uygulanan Aşılar"));
         if (applied.Count == 0) doc.Blocks.Add(Text("Bu hasta için kayıtlı aşı uygulaması yok.", 12.5, null, Slate));
@@ -399,10 +399,10 @@ public static class PrintDocs
             var t = Grid(0.9, 1.5, 1.1, 1.3, 1.2);
             HeaderRow(t, "Tarih", "Aşı", "Parti / seri no", "Uygulayan", "İmza / kaşe");
             foreach (var v in applied)
-                Row(t, Cell(v.Date("appliedOn")!.Value.ToString("dd.MM.yyyy")),
-                    Cell(v.Str("vaccineName", ""), FontWeights.SemiBold),
-                    Cell(v.Str("lotNo", "") is { Length: > 0 } lot ? lot : "—"),
-                    Cell(v.Str("appliedBy", "") is { Length: > 0 } by ? by : "—"),
+                Row(t, Cell(v.Date("applied")!.Value.ToString("dd.MM.yyyy")),
+                    Cell(v.Str("name", ""), FontWeights.SemiBold),
+                    Cell(v.Str("lot", "") is { Length: > 0 } lot ? lot : "—"),
+                    Cell(v.Str("byName", "") is { Length: > 0 } by ? by : "—"),
                     new TableCell(new Paragraph
                     { Margin = new Thickness(0, 0, 0, 14) }) { BorderBrush = Line, BorderThickness = new Thickness(0, 0, 0, 1) });
             doc.Blocks.Add(t);
@@ -419,8 +419,8 @@ public static class PrintDocs
                 // The "days" value is signed: negative means overdue, zero means today, positive
                 // means remaining. For example, -3 prints "3 gün gecikti" in red.
                 var days = v.Int("days", 0);
-                Row(t, Cell(v.Str("vaccineName", ""), FontWeights.SemiBold),
-                    Cell(v.Date("dueOn")!.Value.ToString("d MMMM yyyy", Fmt.Tr)),
+                Row(t, Cell(v.Str("name", ""), FontWeights.SemiBold),
+                    Cell(v.Date("due")!.Value.ToString("d MMMM yyyy", Fmt.Tr)),
                     Cell(days < 0 ? $"{-days} gün gecikti" : days == 0 ? "Bugün" : $"{days} gün kaldı",
                         days < 0 ? FontWeights.SemiBold : null, days < 0 ? Hex("#B23C35") : Ink));
             }
@@ -454,7 +454,7 @@ public static class PrintDocs
 
         var doc = NewDocument();
         Letterhead(doc, clinicTask.Result, "Laboratuvar Sonucu", $"{result.Str("panel", "")} · numune {result.Date("takenOn")?.ToString("d MMMM yyyy", Fmt.Tr)}",
-            result.Int("abnormal", 0) > 0 ? $"{result.Int("abnormal", 0)} değer referans dışı" : null);
+            result.Int("abnormalCount", 0) > 0 ? $"{result.Int("abnormalCount", 0)} değer referans dışı" : null);
         var box = Grid(1.4, 1, 1);
         var breed = animal.Str("breed", "");
         Row(box, Box("Hasta", animal.Str("name", "—"), $"{animal.Str("species", "")}{(breed.Length > 0 ? " · " + breed : "")} · {animal.Str("sex", "")} · {Fmt.Age(animal.Date("birthDate"))}"),
@@ -535,7 +535,7 @@ public static class PrintDocs
                 var reason = i.Str("reason", "");
                 var status = i.Str("status", "");
                 Row(table, Cell(end.Length > 0 ? start + "–" + end : start, FontWeights.SemiBold, null, TextAlignment.Left, 11.5),
-                    Cell(i.Str("name", "—") + (i.StrOrNull("animalId") == null ? " *" : ""), FontWeights.SemiBold, null, TextAlignment.Left, 11.5),
+                    Cell(i.Str("displayName", "—") + (i.StrOrNull("animalId") == null ? " *" : ""), FontWeights.SemiBold, null, TextAlignment.Left, 11.5),
                     Cell(i.Str("ownerName", "—"), null, null, TextAlignment.Left, 11.5), Cell(i.Str("type", "") + (reason.Length > 0 ? " · " + reason : ""), null, null, TextAlignment.Left, 11.5),
                     Cell(res >= 0 && res < resources.Count ? resources[res] : "—", null, null, TextAlignment.Left, 11.5),
                     Cell(status, status == "Gelmedi" ? FontWeights.SemiBold : null, status == "Gelmedi" ? Hex("#B23C35") : status == "Tamamlandı" ? Hex("#12754D") : Ink, TextAlignment.Left, 11.5));
@@ -569,7 +569,7 @@ public static class PrintDocs
 
         var box = Grid(1.4, 1, 1);
         Row(box, Box("Müşteri", invoice.Str("customerName", "—"), o.HasValue ? o.Value.StrOrNull("phone") : null),
-            Box("Hasta", invoice.StrOrNull("animalName") ?? "—"), Box("Açıklama", invoice.Str("description", "—")));
+            Box("Hasta", invoice.StrOrNull("patientName") ?? "—"), Box("Açıklama", invoice.Str("description", "—")));
         doc.Blocks.Add(box);
 
         doc.Blocks.Add(Heading("Kalemler"));
@@ -616,12 +616,12 @@ public static class PrintDocs
     /// boş onay kutuları ve imza alanları.</summary>
     public static async Task<(FlowDocument doc, string title)> ConsentFormAsync(string ownerId)
     {
-        var consentsTask = Api.GetAsync($"/owners/{ownerId}/consents");
+        var consentsTask = Api.GetAsync($"/owners/{ownerId}");
         var textTask = Api.GetAsync("/consent/text");
         var clinicTask = Api.GetAsync("/clinic");
         await Task.WhenAll(consentsTask, textTask, clinicTask);
         var raw = consentsTask.Result;
-        var owner = raw.Obj("owner") ?? default;
+        var owner = raw;
         var text = textTask.Result;
         // A version of 0 or a missing version is labelled as sample text on the date line.
         var version = text.Int("version", 0);
@@ -652,7 +652,7 @@ public static class PrintDocs
         doc.Blocks.Add(sign);
         // The notice about sample text is added only when the server marks the text as the default
         // one.
-        if (text.Bool("isDefault")) doc.Blocks.Add(Text("Bu formdaki metin örnek metindir; klinik kendi metnini web arayüzündeki Ayarlar bölümünden kaydetmelidir.", 10, null, Mute, new Thickness(0, 14, 0, 0)));
+        if (text.Bool("default")) doc.Blocks.Add(Text("Bu formdaki metin örnek metindir; klinik kendi metnini web arayüzündeki Ayarlar bölümünden kaydetmelidir.", 10, null, Mute, new Thickness(0, 14, 0, 0)));
         return (doc, $"KVKK Formu · {owner.Str("fullName", "")}");
     }
 
@@ -711,24 +711,24 @@ public static class PrintDocs
         // caller.
         var clinic = await Api.GetAsync("/clinic");
         var doc = NewDocument();
-        var range = $"{Fmt.Day(summary.Date("from"))} – {Fmt.Day(summary.Date("to"))}";
+        var range = $"{Fmt.Day(summary.Date("start"))} – {Fmt.Day(summary.Date("end"))}";
         Letterhead(doc, clinic, "Dönem Raporu", $"{periodLabel} · {range}");
 
         var revenue = summary.Dec("revenue");
         var collected = summary.Dec("collected");
         doc.Blocks.Add(Heading("Özet"));
         var kpi = Grid(1, 1, 1);
-        Row(kpi, Kpi("Ciro", Fmt.Lira(revenue)), Kpi("Tahsil edilen", Fmt.Lira(collected)), Kpi("Bekleyen", Fmt.Lira(summary.Dec("pending"))));
+        Row(kpi, Kpi("Ciro", Fmt.Lira(revenue)), Kpi("Tahsil edilen", Fmt.Lira(collected)), Kpi("Bekleyen", Fmt.Lira(summary.Dec("due"))));
         // The collection rate is printed as given by the summary, with one optional decimal.
         Row(kpi, Kpi("Tahsilat oranı", "%" + Fmt.Number(summary.Num("collectionRate", 0), "0.#")),
             Kpi("Tamamlanan muayene", summary.Int("examCount", 0).ToString("N0", Fmt.Tr)),
-            Kpi("Yeni hasta", summary.Int("newPatients", 0).ToString("N0", Fmt.Tr)));
+            Kpi("Yeni hasta", summary.Int("newAnimals", 0).ToString("N0", Fmt.Tr)));
         Row(kpi, Kpi("Satış sayısı", summary.Int("invoiceCount", 0).ToString("N0", Fmt.Tr)),
             Kpi("Gider", Fmt.Lira(summary.Dec("expenses"))),
-            Kpi("Kayıtlı hasta", summary.Int("patientCount", 0).ToString("N0", Fmt.Tr)));
+            Kpi("Kayıtlı hasta", summary.Int("totalSpecies", 0).ToString("N0", Fmt.Tr)));
         doc.Blocks.Add(kpi);
 
-        var categories = summary.List("categories").ToList();
+        var categories = summary.List("byService").ToList();
         doc.Blocks.Add(Heading("Gelir Dağılımı"));
         if (categories.Count == 0) doc.Blocks.Add(Text("Bu dönemde satış kaydı yok.", 12.5, null, Slate));
         else
@@ -759,14 +759,14 @@ public static class PrintDocs
             var table = Grid(2, 1);
             HeaderRow(table, 1, "Tür", "Hasta");
             foreach (var p in species)
-                Row(table, Cell(p.Str("label", "")), Cell(p.Int("count", 0).ToString("N0", Fmt.Tr), null, null, TextAlignment.Right));
+                Row(table, Cell(p.Str("species", "")), Cell(p.Int("count", 0).ToString("N0", Fmt.Tr), null, null, TextAlignment.Right));
             doc.Blocks.Add(table);
         }
 
         // Points whose value is zero or less are dropped, so days or months without revenue do not
         // take up rows. If every point is dropped, the "no revenue" line is shown instead of the
         // table.
-        var series = summary.List("series").Where(p => p.Dec("value") > 0).ToList();
+        var series = summary.List("buckets").Where(p => p.Dec("amount") > 0).ToList();
         doc.Blocks.Add(Heading(summary.Bool("monthly") ? "Aylık Ciro" : "Günlük Ciro"));
         if (series.Count == 0) doc.Blocks.Add(Text("Bu dönemde ciro kaydı yok.", 12.5, null, Slate));
         else
@@ -784,9 +784,9 @@ public static class PrintDocs
                 // left entry. The missing right cells are then drawn blank and without a bottom
                 // border.
                 var right = i + half < series.Count ? (JsonElement?)series[i + half] : null;
-                Row(table, Cell(left.Str("label", "")), Cell(Fmt.Lira(left.Dec("value")), null, null, TextAlignment.Right), Cell("", null, null, TextAlignment.Left, 12.5, false),
+                Row(table, Cell(left.Str("label", "")), Cell(Fmt.Lira(left.Dec("amount")), null, null, TextAlignment.Right), Cell("", null, null, TextAlignment.Left, 12.5, false),
                     Cell(right is { } r ? r.Str("label", "") : "", null, null, TextAlignment.Left, 12.5, right.HasValue),
-                    Cell(right is { } r2 ? Fmt.Lira(r2.Dec("value")) : "", null, null, TextAlignment.Right, 12.5, right.HasValue));
+                    Cell(right is { } r2 ? Fmt.Lira(r2.Dec("amount")) : "", null, null, TextAlignment.Right, 12.5, right.HasValue));
             }
             doc.Blocks.Add(table);
         }

@@ -124,7 +124,7 @@ public sealed class ReportsData : Observable
 
     private double Revenue => _summary.Num("revenue");
 
-    public string Range => $"{Fmt.Day(_summary.Date("from"))} – {Fmt.Day(_summary.Date("to"))}";
+    public string Range => $"{Fmt.Day(_summary.Date("start"))} – {Fmt.Day(_summary.Date("end"))}";
 
     public string Subtitle => $"{(Api.User?.Branch is { Length: > 0 } b ? b + " · " : "")}{Range}";
 
@@ -158,7 +158,7 @@ public sealed class ReportsData : Observable
 
     public bool NoSpecies => Species.Count == 0;
 
-    public string PatientText => $"{Whole(_summary.Int("patientCount"))} kayıtlı hasta";
+    public string PatientText => $"{Whole(_summary.Int("totalSpecies"))} kayıtlı hasta";
 
     // ---- Dışa aktarım ---------------------------------------------------------------------------------------------
 
@@ -208,7 +208,7 @@ public sealed class ReportsData : Observable
         const double gapLen = circum * 0.01;
         var offset = 0.0;
         var slices = new List<ServiceSlice>();
-        foreach (var (c, i) in summary.List("categories").Select((c, i) => (c, i)))
+        foreach (var (c, i) in summary.List("byService").Select((c, i) => (c, i)))
         {
             // Clamped so a bad pct cannot make a dash longer than the ring or negative.
             var pct = Math.Clamp(c.Num("pct"), 0, 100);
@@ -261,14 +261,14 @@ public sealed class ReportsData : Observable
         {
             new("Ciro", Fmt.Lira(Revenue), Whole(summary.Int("invoiceCount")) + " satış", "\uE8C7", Tone.Teal),
             new("Muayene", Whole(summary.Int("examCount")), "tamamlanan", "\uE95E", Tone.Indigo),
-            new("Yeni hasta", Whole(summary.Int("newPatients")), "dönemde kaydedilen", "\uE8FA", Tone.Violet),
-            new("Tahsilat oranı", "%" + Fmt.Number(summary.Num("collectionRate"), "0.#"), "bekleyen " + Fmt.Lira(summary.Num("pending")), "\uE73E", Tone.Emerald),
+            new("Yeni hasta", Whole(summary.Int("newAnimals")), "dönemde kaydedilen", "\uE8FA", Tone.Violet),
+            new("Tahsilat oranı", "%" + Fmt.Number(summary.Num("collectionRate"), "0.#"), "bekleyen " + Fmt.Lira(summary.Num("due")), "\uE73E", Tone.Emerald),
         };
         // The expense card appears only when expenses are positive, so Stats holds four or five
         // cards.
         if (summary.Num("expenses") > 0) stats.Add(new ReportStat("Gider", Fmt.Lira(summary.Num("expenses")), "dönemde kaydedilen", "\uE7BF", Tone.Coral));
         Stats = stats;
-        Bars = BuildBars(summary.List("series").Select(s => (Label: s.Str("label"), Value: s.Num("value"))).ToArray());
+        Bars = BuildBars(summary.List("buckets").Select(s => (Label: s.Str("label"), Value: s.Num("amount"))).ToArray());
         Services = BuildSlices(summary);
 
         var vets = summary.List("vets").Select(v => (Name: v.Str("name", "Hekim belirtilmemiş"), Exams: v.Int("exams"), Avg: v.Int("avgMinutes"))).ToList();
@@ -286,11 +286,11 @@ public sealed class ReportsData : Observable
                 "%" + Fmt.Number(v.Exams * 100.0 / vetSum, "0"), Star(v.Exams), Star(vetMax - v.Exams), avatar);
         }).ToList();
 
-        var species = summary.List("species").Select(s => (Label: s.Str("label", "Diğer"), Count: s.Int("count"))).ToList();
+        var species = summary.List("species").Select(s => (Label: s.Str("species", "Diğer"), Count: s.Int("count"))).ToList();
         var speciesMax = Math.Max(1, species.Count == 0 ? 1 : species.Max(s => s.Count));
         // Shares are of the total patient count, not the species sum, so they need not add to 100.
         // The floor of 1 avoids division by zero.
-        var patients = Math.Max(1, summary.Int("patientCount"));
+        var patients = Math.Max(1, summary.Int("totalSpecies"));
         Species = species.Select((s, i) => new SpeciesRow(s.Label, $"{Whole(s.Count)} · %{Fmt.Number(s.Count * 100.0 / patients, "0")}",
             Star(s.Count), Star(speciesMax - s.Count), SpeciesTones[i % SpeciesTones.Length])).ToList();
 

@@ -80,7 +80,7 @@ public sealed class SmsProvider : Observable
         {
             new InfoRow("Sağlayıcı", NetGsm.Bool("sandbox") ? "NetGSM · deneme ortamı" : "NetGSM"),
             new InfoRow("Kullanıcı adı", NetGsm.Str("username", "—")),
-            new InfoRow("API şifresi", NetGsm.Bool("hasPassword") ? "Kayıtlı (gizli)" : "Girilmedi"),
+            new InfoRow("API şifresi", NetGsm.Bool("passwordSet") ? "Kayıtlı (gizli)" : "Girilmedi"),
             new InfoRow("Gönderici başlığı", NetGsm.Str("sender", "—")),
             new InfoRow("İYS süzgeci", NetGsm.Str("iysFilter", "NONE")),
         },
@@ -88,7 +88,7 @@ public sealed class SmsProvider : Observable
         {
             new InfoRow("Sağlayıcı", "Diğer firma (genel HTTP)"),
             new InfoRow("Adres", Webhook.Str("url", "—")),
-            new InfoRow("Anahtar", Webhook.Bool("hasKey") ? "Kayıtlı (gizli)" : "Girilmedi"),
+            new InfoRow("Anahtar", Webhook.Bool("keySet") ? "Kayıtlı (gizli)" : "Girilmedi"),
         },
         _ => new[]
         {
@@ -143,12 +143,12 @@ public sealed class SmsProvider : Observable
             {
                 new FormField("provider", "Sağlayıcı", FieldKind.Choice) { Options = ProviderLabels, Value = current },
                 new FormField("username", "NetGSM kullanıcı adı (abone no)", FieldKind.Text) { Value = NetGsm.Str("username", ""), Half = true },
-                new FormField("password", "NetGSM API şifresi", FieldKind.Password) { Half = true, Hint = NetGsm.Bool("hasPassword") ? "Kayıtlı. Değiştirmek için yazın." : null },
+                new FormField("password", "NetGSM API şifresi", FieldKind.Password) { Half = true, Hint = NetGsm.Bool("passwordSet") ? "Kayıtlı. Değiştirmek için yazın." : null },
                 new FormField("sender", "Gönderici başlığı", FieldKind.Text) { Value = NetGsm.Str("sender", ""), Half = true, Hint = "NetGSM'de onaylı başlıkla birebir aynı." },
                 new FormField("iys", "İYS süzgeci", FieldKind.Choice) { Options = IysFilters, Value = NetGsm.Str("iysFilter", "NONE"), Half = true, Hint = "NONE: yalnızca bilgilendirme iletileri." },
                 new FormField("sandbox", "NetGSM deneme ortamını kullan (telefona ileti gönderilmez)", FieldKind.Check) { Value = NetGsm.Bool("sandbox") ? "1" : "0" },
                 new FormField("url", "Diğer firma: sağlayıcı adresi (https://…)", FieldKind.Text) { Value = Webhook.Str("url", "") },
-                new FormField("key", "Diğer firma: anahtar", FieldKind.Password) { Hint = Webhook.Bool("hasKey") ? "Kayıtlı. Değiştirmek için yazın." : "Authorization: Bearer … olarak gönderilir." },
+                new FormField("key", "Diğer firma: anahtar", FieldKind.Password) { Hint = Webhook.Bool("keySet") ? "Kayıtlı. Değiştirmek için yazın." : "Authorization: Bearer … olarak gönderilir." },
             },
             async f =>
             {
@@ -156,13 +156,13 @@ public sealed class SmsProvider : Observable
                 var saved = await Api.PutAsync("/messaging/config", new
                 {
                     provider = ProviderKeys[Math.Max(0, Array.IndexOf(ProviderLabels, f["provider"]))],
-                    netGsmUsername = f["username"],
-                    netGsmPassword = f.Text("password"),
-                    netGsmSender = f["sender"],
-                    netGsmIysFilter = f["iys"],
-                    netGsmSandbox = f.Checked("sandbox"),
-                    webhookUrl = f["url"],
-                    webhookKey = f.Text("key"),
+                    username = f["username"],
+                    password = f.Text("password"),
+                    sender = f["sender"],
+                    iysFilter = f["iys"],
+                    sandbox = f.Checked("sandbox"),
+                    url = f["url"],
+                    key = f.Text("key"),
                     version = _config.IntOrNull("version").HasValue ? _config.Long("version") : (long?)null,
                 });
                 // The server's reply to the save becomes the new state, so the rows show what was
@@ -178,7 +178,7 @@ public sealed class SmsProvider : Observable
         // A failed test is coral; a success is emerald only when a message was sent or the
         // provider is live, otherwise indigo for a trial run.
         ResultTone = !ok ? Tone.Coral
-            : test.Bool("sent") || test.Bool("live") ? Tone.Emerald
+            : test.Bool("delivered") || test.Bool("live") ? Tone.Emerald
             : Tone.Indigo;
         Result = test.Str("message", "");
     }

@@ -69,18 +69,18 @@ public sealed class StockData : Observable
         FinanceDenied = day is null;
         Sales = [.. (day?.Items() ?? []).Select(i => Sale.From(i, canPay))];
         OpenSales = [.. (open?.Items() ?? []).Select(i => Sale.From(i, canPay))];
-        Debtors = [.. (debtors?.List("items") ?? []).Select(Debtor.From)];
-        var totals = debtors?.Obj("totals");
+        Debtors = [.. (debtors?.List("rows") ?? []).Select(Debtor.From)];
+        var totals = debtors?.Obj("summary");
         // Uses the server total and over-30 figure when present, otherwise sums the balances
         // shown; the over-30 part appears only when positive.
         DebtorNote = Debtors.Count == 0 ? ""
-            : $"{Debtors.Count} müşteri · toplam {Lira(totals?.Dec("balance") ?? Debtors.Sum(d => d.Balance))}"
-              + (totals?.Dec("over30") is { } o30 && o30 > 0 ? $" · 30 günü aşan {Lira(o30)}" : "");
+            : $"{Debtors.Count} müşteri · toplam {Lira(totals?.Dec("totalBalance") ?? Debtors.Sum(d => d.Balance))}"
+              + (totals?.Dec("overdue") is { } o30 && o30 > 0 ? $" · 30 günü aşan {Lira(o30)}" : "");
         var periods = new List<Period>();
         foreach (var (key, label, element) in new (string, string, JsonElement?)[] { ("today", "Bugün", today), ("week", "Bu hafta", week), ("month", "Bu ay", month) })
         {
             if (element is { } e)
-                periods.Add(new Period(key, label, e.Dec("revenue"), e.Dec("collected"), e.Dec("pending")));
+                periods.Add(new Period(key, label, e.Dec("revenue"), e.Dec("collected"), e.Dec("due")));
         }
         // Without report access but with finance access, today's figures are rebuilt from the
         // day's invoices so the stat cards still show something.
@@ -92,7 +92,7 @@ public sealed class StockData : Observable
         _period = periods.FirstOrDefault(p => p.Key == _periodKey) ?? periods.FirstOrDefault();
 
         IncomeDenied = week is null;
-        var series = (week?.List("series") ?? []).Select(s => (Label: s.Str("label"), Value: s.Dec("value"))).ToList();
+        var series = (week?.List("buckets") ?? []).Select(s => (Label: s.Str("label"), Value: s.Dec("amount"))).ToList();
         // Bars scale to the largest value, so the tallest is 104 and others are proportional with
         // a floor of 3; e.g. 500 against a max of 2000 gives 26. With no positive value no bars
         // are built and IncomeEmpty shows.

@@ -347,10 +347,10 @@ public partial class StockView : UserControl
 
                 await Api.PostAsync("/finance/invoices", new
                 {
-                    customerName = values.Text("customer"),
-                    lines = lines.Select(l => new { productId = l.Key.Id, name = l.Key.Name, quantity = l.Value }).ToArray(),
+                    customer = values.Text("customer"),
+                    items = lines.Select(l => new { productId = l.Key.Id, quantity = l.Value }).ToArray(),
                     paidAmount = paid,
-                    method
+                    paymentMethod = method
                 });
                 // For example, a total of 100 with 40 paid gives "40 tahsil edildi, 60 açık
                 // hesapta". Exactly 0 paid uses the open-account message.
@@ -403,7 +403,7 @@ public partial class StockView : UserControl
             // server.
             var result = await Api.PostAsync($"/finance/debtors/{d.OwnerId}/remind", new { });
             _reload();
-            Shell.Notify(JsonExtensions.Str(result, "note", "Hatırlatma hazırlandı."));
+            Shell.Notify(JsonExtensions.Str(result, "detail", "Hatırlatma hazırlandı."));
         }
         catch (ApiException ex)
         {
@@ -449,7 +449,7 @@ public partial class StockView : UserControl
                     invoiceId = sale.Id,
                     amount,
                     method = values["method"],
-                    note = values.Text("note")
+                    notes = values.Text("note")
                 });
             },
             "Tahsilatı Kaydet");
