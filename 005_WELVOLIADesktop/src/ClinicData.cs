@@ -56,7 +56,7 @@ public sealed class ClinicData
         exams.AddRange(open.Items().Select(e =>
         {
             var animal = e.Obj("animal").GetValueOrDefault();
-            var started = e.Time("startedAtUtc");
+            var started = e.Time("startedAt");
             // Günü bugün olanda yalnızca saat, aksi halde tarih + saat.
             var status = started is { } at
                 ? DateOnly.FromDateTime(at) == today
@@ -90,7 +90,7 @@ public sealed class ClinicData
                     ? "Kayıtsız hasta · muayene için önce hasta kaydı açın"
                     : string.Join(" · ", new[] { a.Str("reason") is { Length: > 0 } r ? r : a.Str("type"), a.Str("ownerName") }.Where(s => s.Length > 0));
                 return new WaitingRow(
-                    a.Str("id"), animalId, a.Str("name", "Adsız"), a.StrOrNull("photoKey"),
+                    a.Str("id"), animalId, a.Str("displayName", "Adsız"), a.StrOrNull("photoKey"),
                     Fmt.ToneOf(a.StrOrNull("tone")),
                     a.Str("start"), note, status, Fmt.StatusTone(status),
                     CanWrite && animalId is not null);
@@ -104,7 +104,7 @@ public sealed class ClinicData
                 var owner = v.Obj("owner").GetValueOrDefault();
                 // Negative days means overdue, zero is today; a missing value reads as 0 and shows
                 // as "Bugün".
-                var days = v.Int("days", 0);
+                var days = v.Int("daysUntil", 0);
                 return (days, row: new DueRow(
                     animal.Str("id"), animal.Str("name"), animal.StrOrNull("photoKey"),
                     Fmt.ToneOf(animal.StrOrNull("tone")),

@@ -12,28 +12,31 @@ public static class Consents
     {
         // Fetched on every open, so the state and history always reflect the server, not an
         // earlier dialog.
+        // The records come newest first; the owner carries the current state and the text its
+        // version and the allowed methods.
         var c = await Api.GetAsync($"/owners/{ownerId}/consents");
-        var owner = c.Obj("owner").GetValueOrDefault();
-        var kvkk = c.Obj("kvkk").GetValueOrDefault();
-        var kvkkOn = kvkk.Bool("granted");
-        var messagingOn = c.Obj("messaging").GetValueOrDefault().Bool("granted");
-        var methods = c.List("methods").Select(m => m.GetString() ?? "").Where(m => m.Length > 0).ToArray();
+        var owner = await Api.GetAsync($"/owners/{ownerId}");
+        var text = await Api.GetAsync("/consent/text");
+        var kvkk = c.Items().FirstOrDefault(r => r.Str("kind") == "KVKK açık rıza");
+        var kvkkOn = owner.StrOrNull("kvkkConsentAtUtc") is not null;
+        var messagingOn = owner.Bool("messagingConsent");
+        var methods = text.List("methods").Select(m => m.GetString() ?? "").Where(m => m.Length > 0).ToArray();
 
         // The consent date and text version are shown only when consent is granted; a missing
         // timestamp leaves the date blank.
-        var state = $"KVKK açık rızası: {(kvkkOn ? $"alındı · {kvkk.Time("atUtc")?.ToString("dd MMM yyyy", Fmt.Tr)}{(kvkk.IntOrNull("textVersion") is { } v ? $" · metin sürüm {v}" : "")}" : "alınmadı")}\n"
+        var state = $"KVKK açık rızası: {(kvkkOn ? $"alındı · {owner.Time("kvkkConsentAtUtc")?.ToString("dd MMM yyyy", Fmt.Tr)}{(kvkk.IntOrNull("version") is { } v ? $" · metin sürüm {v}" : "")}" : "alınmadı")}\n"
                      + $"İleti izni: {(messagingOn ? "var" : "yok")}";
         // At most six history lines are shown, in the order the server returns them.
-        var records = c.List("records").Take(6).Select(r =>
-            $"{r.Time("atUtc")?.ToString("dd.MM.yyyy HH:mm")} · {r.Str("kind")} {(r.Bool("granted") ? "alındı" : "geri alındı")} · {r.Str("method")}{(r.Str("userName") is { Length: > 0 } who ? " · " + who : "")}{(r.StrOrNull("note") is { Length: > 0 } n ? " · " + n : "")}").ToList();
+        var records = c.Items().Take(6).Select(r =>
+            $"{r.Time("atUtc")?.ToString("dd.MM.yyyy HH:mm")} · {r.Str("kind")} {(r.Bool("granted") ? "alındı" : "geri alındı")} · {r.Str("method")}{(r.Str("by") is { Length: > 0 } who ? " · " + who : "")}{(r.StrOrNull("note") is { Length: > 0 } n ? " · " + n : "")}").ToList();
 
         var fields = new List<FormField>
         {
             new("state", state, FieldKind.Note),
         };
-        if (c.Bool("outdated"))
+        if (kvkkOn && kvkk.IntOrNull("version") < text.Int("version", 0))
         {
-            fields.Add(new("outdated", $"Rıza, aydınlatma metninin eski sürümüyle (sürüm {kvkk.Int("textVersion", 0)}) alınmış; güncel sürüm {c.Int("textVersion", 0)}. Yeni formu imzalatıp rızayı yenilemeniz önerilir.", FieldKind.Note));
+            fields.Add(new("outdated", $"Rıza, aydınlatma metninin eski sürümüyle (sürüm {kvkk.Int("version", 0)}) alınmış; güncel sürüm {text.Int("version", 0)}. Yeni formu imzalatıp rızayı yenilemeniz önerilir.", FieldKind.Note));
         }
         // Read-only users see only notes, so the submit handler has nothing to send and returns
         // without a request.
@@ -71,7 +74,7 @@ public static class Consents
                 }
                 var done = await Api.PostAsync($"/owners/{ownerId}/consents",
                     new { kvkk = wantsKvkk, messaging = wantsMessaging, method = f["method"], note = f.Text("note") });
-                var s = done.Str("summary");
+                var s = string.Join(", ", done.List("changed").Select(x => x.GetString()));
                 // The server summary is capitalised with Turkish casing and given a full stop; an
                 // empty summary falls back to a fixed text.
                 summary = s.Length > 0 ? char.ToUpper(s[0], Fmt.Tr) + s[1..] + "." : "İzinler kaydedildi.";

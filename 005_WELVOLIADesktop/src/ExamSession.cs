@@ -80,7 +80,7 @@ public sealed class ExamSession : Observable
         else
         {
             var file = await Api.GetAsync($"/animals/{animalId}");
-            var open = JsonExtensions.StrOrNull(file, "openExamId");
+            var open = JsonExtensions.StrOrNull(file, "activeExamId");
             if (string.IsNullOrEmpty(open))
             {
                 throw new ApiException("Bu hastanın açık muayenesi yok. Muayene başlatmak için klinik kayıt yetkisi gerekir.", 403);
@@ -127,7 +127,7 @@ public sealed class ExamSession : Observable
         var (tempLow, tempHigh) = Range("temperature");
         var (pulseLow, pulseHigh) = Range("pulse");
         var (respLow, respHigh) = Range("respiration");
-        var (crtLow, crtHigh) = Range("crt");
+        var (crtLow, crtHigh) = Range("refillSec");
         Vitals =
         [
             new VitalInput("Vücut ısısı", "°C", "\uE9CA", tempLow, tempHigh),
@@ -177,7 +177,7 @@ public sealed class ExamSession : Observable
         var visits = JsonExtensions.List(file, "timeline").ToList();
         Visits = [.. visits.Take(5).Select(t => new TimelineEntry(
             Fmt.Day(JsonExtensions.Time(t, "at")) + " · " + JsonExtensions.Str(t, "kind"), JsonExtensions.Str(t, "kind"),
-            JsonExtensions.Str(t, "title"), JsonExtensions.Str(t, "by"), JsonExtensions.Str(t, "note"),
+            JsonExtensions.Str(t, "title"), JsonExtensions.Str(t, "byName"), JsonExtensions.Str(t, "detail"),
             Fmt.ToneOf(JsonExtensions.StrOrNull(t, "tone"))))];
         VisitsNote = visits.Count > 5 ? $"Son 5 kayıt · toplam {visits.Count}" : "";
         Rx.CollectionChanged += (_, _) => Touch();
@@ -193,9 +193,9 @@ public sealed class ExamSession : Observable
         _loading = true;
         _id = JsonExtensions.Str(e, "id");
         _version = JsonExtensions.Long(e, "version");
-        _completed = JsonExtensions.Bool(e, "completed");
-        _started = JsonExtensions.Time(e, "startedAtUtc") ?? Fmt.Now;
-        _completedAt = JsonExtensions.Time(e, "completedAtUtc");
+        _completed = JsonExtensions.Bool(e, "isCompleted");
+        _started = JsonExtensions.Time(e, "startedAt") ?? Fmt.Now;
+        _completedAt = JsonExtensions.Time(e, "completedAt");
         _vet = JsonExtensions.Str(e, "vetName");
         _complaint = JsonExtensions.Str(e, "complaint");
         _duration = JsonExtensions.Str(e, "symptomDuration");
@@ -214,7 +214,7 @@ public sealed class ExamSession : Observable
         var findings = JsonExtensions.List(e, "findings").ToDictionary(f => JsonExtensions.Str(f, "system"), f => f);
         foreach (var system in Systems)
         {
-            var state = findings.TryGetValue(system.Name, out var f) ? JsonExtensions.Str(f, "state") : "";
+            var state = findings.TryGetValue(system.Name, out var f) ? JsonExtensions.Str(f, "status") : "";
             // Only "normal" and "anormal" are mapped. Any other value, or a missing finding, loads
             // as not yet reviewed (null).
             system.Load(state == "normal" ? true : state == "anormal" ? false : null,
@@ -588,7 +588,7 @@ public sealed class ExamSession : Observable
     {
         // Server warnings are keyed by drug name, and only the first one per name is used. An
         // empty message falls back to the local check.
-        var warnings = JsonExtensions.List(e, "warnings").GroupBy(w => JsonExtensions.Str(w, "name"))
+        var warnings = JsonExtensions.List(e, "allergyWarnings").GroupBy(w => JsonExtensions.Str(w, "name"))
             .ToDictionary(g => g.Key, g => JsonExtensions.Str(g.First(), "message"));
         foreach (var line in Rx)
         {
@@ -931,7 +931,7 @@ public sealed class ExamSession : Observable
             }
             var result = await Api.PostAsync($"/examinations/{_id}/complete", new { });
             _invoiceNumber = JsonExtensions.StrOrNull(result, "invoiceNumber") is { Length: > 0 } number ? number : null;
-            _invoiceTotal = JsonExtensions.Dec(result, "total");
+            _invoiceTotal = JsonExtensions.Dec(result, "invoiceTotal");
             // If the completion response includes the exam, Apply takes the server's state. If
             // not, the session is only marked completed locally.
             if (JsonExtensions.Obj(result, "exam") is { } exam)

@@ -47,9 +47,9 @@ public sealed class HospitalDetail
          NoteNote = Notes.Count == 0 ? "Ateş, nabız, solunum, kilo ve iştah" : $"{Notes.Count} kayıt · en yenisi üstte";
 
          // Yatış süresince tüketilen ürünler.
-         List<UsedProduct> used = [.. d.List("usage").Select(u => new UsedProduct(
+         List<UsedProduct> used = [.. d.List("usedProducts").Select(u => new UsedProduct(
             Name: u.Str("name"),
-            Detail: $"{Fmt.Number(u.Num("quantity"), "0.##")} {u.Str("unit")} × {Fmt.Lira(u.Dec("salePrice"))}",
+            Detail: $"{Fmt.Number(u.Num("quantity"), "0.##")} {u.Str("unit")} × {Fmt.Lira(u.Dec("unitPrice"))}",
             Total: u.Dec("total")))];
          Used = used;
          // UsedTotal is the sum of the totals the server sends; the quantity × unit price text in
@@ -193,7 +193,7 @@ public sealed class HospitalDetail
          }
          JsonElement r = await Api.PostAsync($"/hospitalizations/{Stay.Id}/tasks", new
          {
-            title = f["title"], date = f["date"], time = at.ToString("HH:mm"),
+            title = f["title"], day = f["date"], clock = at.ToString("HH:mm"),
             repeatHours = f.Whole("repeatHours"), count = f.Whole("count"),
             note = f.Text("note"), productId = chosen, quantity = chosen is null ? null : f.Number("quantity"),
          });

@@ -63,7 +63,7 @@ public sealed class PatientsData
         var patients = await Api.GetAsync("/animals");
         var all = new List<PatientRecord>();
         all.AddRange(patients.List("items").Select(PatientRecord.From));
-        return new PatientsData(all, patients.Int("ownerCount"));
+        return new PatientsData(all, patients.Int("owners"));
     }
 
     public IReadOnlyList<PatientRecord> All { get; }

@@ -293,7 +293,7 @@ public static class PrintDocs
         var clinicTask = Api.GetAsync("/clinic");
         await Task.WhenAll(detailTask, clinicTask);
         var detail = detailTask.Result;
-        var stay = detail.Obj("stay") ?? default;
+        var stay = detail.Obj("summary") ?? default;
         var animal = stay.Obj("animal") ?? default;
         var discharged = stay.Time("dischargedAtUtc");
 
@@ -304,7 +304,7 @@ public static class PrintDocs
 
         var box = Grid(1.5, 1, 1);
         Row(box, Box("Hasta", animal.Str("name", "—"), $"{animal.Str("species", "")} {animal.Str("breed", "")}".Trim()),
-            Box("Sahibi", animal.Str("owner", "—"), animal.StrOrNull("ownerPhone")), Box("Hekim", stay.Str("vet", "—")));
+            Box("Sahibi", animal.Str("owner", "—"), animal.StrOrNull("ownerPhone")), Box("Hekim", stay.Str("vetName", "—")));
         Row(box, Field("Yatış nedeni", stay.Str("reason", "—")), Field("Kafes", stay.Str("cage", "") is { Length: > 0 } cage ? cage : "—"),
             Field("Süre", $"{stay.Int("days")} gün"));
         doc.Blocks.Add(box);
@@ -616,12 +616,11 @@ public static class PrintDocs
     /// boş onay kutuları ve imza alanları.</summary>
     public static async Task<(FlowDocument doc, string title)> ConsentFormAsync(string ownerId)
     {
-        var consentsTask = Api.GetAsync($"/owners/{ownerId}/consents");
+        var ownerTask = Api.GetAsync($"/owners/{ownerId}");
         var textTask = Api.GetAsync("/consent/text");
         var clinicTask = Api.GetAsync("/clinic");
-        await Task.WhenAll(consentsTask, textTask, clinicTask);
-        var raw = consentsTask.Result;
-        var owner = raw.Obj("owner") ?? default;
+        await Task.WhenAll(ownerTask, textTask, clinicTask);
+        var owner = ownerTask.Result;
         var text = textTask.Result;
         // A version of 0 or a missing version is labelled as sample text on the date line.
         var version = text.Int("version", 0);
@@ -652,7 +651,7 @@ public static class PrintDocs
         doc.Blocks.Add(sign);
         // The notice about sample text is added only when the server marks the text as the default
         // one.
-        if (text.Bool("isDefault")) doc.Blocks.Add(Text("Bu formdaki metin örnek metindir; klinik kendi metnini web arayüzündeki Ayarlar bölümünden kaydetmelidir.", 10, null, Mute, new Thickness(0, 14, 0, 0)));
+        if (text.Bool("default")) doc.Blocks.Add(Text("Bu formdaki metin örnek metindir; klinik kendi metnini web arayüzündeki Ayarlar bölümünden kaydetmelidir.", 10, null, Mute, new Thickness(0, 14, 0, 0)));
         return (doc, $"KVKK Formu · {owner.Str("fullName", "")}");
     }
 

@@ -63,7 +63,7 @@ public static class SettingsExtras
         var items = new List<JsonElement>();
         async Task ReloadAsync()
         {
-            items = (await Api.GetAsync("/vaccine-protocols")).List("items").ToList();
+            items = (await Api.GetAsync("/vaccine-protocols")).List("data").ToList();
             // An empty protocol list is shown in amber as a warning instead of green.
             card.State($"{items.Count} protokol", items.Count > 0 ? Tone.Emerald : Tone.Amber);
             card.Rows(items.GroupBy(p => p.Str("species"))
@@ -109,7 +109,7 @@ public static class SettingsExtras
         {
             // isDefault means nothing has been saved yet, so the version number is not shown and
             // the state is amber.
-            var isDefault = text.Bool("isDefault");
+            var isDefault = text.Bool("default");
             card.State(isDefault ? "Örnek metin" : $"Sürüm {text.Int("version")}", isDefault ? Tone.Amber : Tone.Emerald);
             // Line endings are flattened so the preview stays on one row. It is cut at 150
             // characters and an ellipsis is appended.
@@ -124,7 +124,7 @@ public static class SettingsExtras
         {
             // Read before the dialog opens so the note and button label match the state at that
             // moment.
-            var isDefault = text.Bool("isDefault");
+            var isDefault = text.Bool("default");
             var saved = FormDialog.Show("KVKK Aydınlatma ve Açık Rıza Metni",
                 "{klinik} yazdığınız yere klinik adınız gelir. Paragraflar arasında boş satır bırakın.",
                 [
@@ -218,8 +218,8 @@ public static class SettingsExtras
         // the path is shown in the message so it can be copied by hand.
         copy = card.Button("Yolu Kopyala", "Randevu bağlantı yolunu kopyala", false, () =>
         {
-            try { Clipboard.SetText(settings.Str("path")); card.Result("Bağlantı yolu panoya kopyalandı. Tam bağlantı: site adresiniz + bu yol.", Tone.Indigo); }
-            catch (System.Runtime.InteropServices.COMException) { card.Result("Pano kullanılamadı. Yol: " + settings.Str("path"), Tone.Amber); }
+            try { Clipboard.SetText(settings.Str("link")); card.Result("Bağlantı yolu panoya kopyalandı. Tam bağlantı: site adresiniz + bu yol.", Tone.Indigo); }
+            catch (System.Runtime.InteropServices.COMException) { card.Result("Pano kullanılamadı. Yol: " + settings.Str("link"), Tone.Amber); }
             return Task.CompletedTask;
         });
         renew = card.Button("Yenile", "Randevu bağlantısını yenile", false, async () =>

@@ -23,7 +23,7 @@ public sealed record Debtor(
         : "Borç hatırlatması gönder (SMS)";
 
     /// <summary>
-    /// Set only from the "canRemind" field; ShowRemind does not read it, so the button can be
+    /// Set only from the "remindable" field; ShowRemind does not read it, so the button can be
     /// visible while the tip reports a block.
     /// </summary>
     public bool CanRemind { get; init; }
@@ -38,10 +38,10 @@ public sealed record Debtor(
         d.StrOrNull("ownerId") ?? "",
         d.Str("name", "Perakende müşteri"),
         d.StrOrNull("phone") ?? "",
-        d.Dec("balance"), d.Int("count", 0), d.Int("daysOld", 0),
-        d.Time("lastPaymentAtUtc"))
-    { CanRemind = d.Bool("canRemind"), RemindBlock = d.StrOrNull("remindBlock") ?? "",
-      LastReminder = d.Time("lastReminderAtUtc") };
+        d.Dec("balance"), d.Int("invoices", 0), d.Int("daysOld", 0),
+        d.Time("lastPayment"))
+    { CanRemind = d.Bool("remindable"), RemindBlock = d.StrOrNull("why") ?? "",
+      LastReminder = d.Time("remindedAt") };
 
     public string BalanceText => StockData.Lira(Balance);
     /// <summary>

@@ -24,30 +24,30 @@ public static class VaccineWizard
         };
 
         var items = new List<(string Key, string Vaccine, string Due)>();
-        if (wiz.Bool("noProtocols"))
+        if (wiz.Bool("allPlanned"))
         {
             fields.Add(new FormField("none", $"“{animal.Str("species")}” türü için tanımlı aşı protokolü yok. Ayarlar ekranındaki “Aşı Protokolleri” kartından ekleyebilirsiniz.", FieldKind.Note));
         }
-        foreach (var g in wiz.List("groups"))
+        foreach (var g in wiz.List("plan"))
         {
             var p = g.Obj("protocol").GetValueOrDefault();
             var vacc = p.Str("vaccineName");
-            fields.Add(new FormField($"g:{p.Str("id")}", $"{vacc} — {g.Str("status")}\n{g.Str("note")} ({p.Str("summary")})", FieldKind.Note));
+            fields.Add(new FormField($"g:{p.Str("id")}", $"{vacc} — {g.Str("label")}\n{g.Str("note")} ({p.Str("summary")})", FieldKind.Note));
             foreach (var it in g.List("items"))
             {
                 // Keys come from the running item count, so they stay unique across groups even if
                 // two groups share a vaccine or a due date.
                 var key = $"i:{items.Count}";
                 var due = it.Date("dueOn");
-                // A missing due date is sent as an empty string, not null.
-                items.Add((key, vacc, due is { } d ? Fmt.Iso(d) : ""));
+                // A missing due date is sent as null.
+                items.Add((key, vacc, due is { } d ? Fmt.Iso(d) : null));
                 fields.Add(new FormField(key, $"{vacc} · {it.Str("label")} · {due?.ToString("dd MMM yyyy", Fmt.Tr)}", FieldKind.Check) { Value = "1" });
             }
         }
-        if (items.Count == 0 && !wiz.Bool("noProtocols"))
+        if (items.Count == 0 && !wiz.Bool("allPlanned"))
             fields.Add(new FormField("uptodate", "Önerilecek yeni aşı yok: protokoldeki aşılar ya planlı ya da güncel.", FieldKind.Note));
         else if (items.Count > 0)
-            fields.Add(new FormField("hint", $"{wiz.Str("hint")} Tarihleri tek tek değiştirmek için web arayüzündeki sihirbazı kullanabilirsiniz.", FieldKind.Note));
+            fields.Add(new FormField("hint", $"{wiz.Str("note")} Tarihleri tek tek değiştirmek için web arayüzündeki sihirbazı kullanabilirsiniz.", FieldKind.Note));
 
         int created = 0;
         if (!FormDialog.Show($"{animal.Str("name")} · Aşı Sihirbazı", "Türün aşı protokollerine göre önerilen takvim. İşaretli aşılar planlanır.", fields,
@@ -61,7 +61,7 @@ public static class VaccineWizard
                     // empty list.
                     if (chosen.Length == 0) throw new ApiException("Planlanacak en az bir aşı seçin.", 400);
                     var res = await Api.PostAsync($"/animals/{animalId}/vaccine-plan", new { items = chosen });
-                    created = res.Int("created");
+                    created = res.Int("added");
                 }, items.Count == 0 ? "Tamam" : "Seçilenleri Planla") || items.Count == 0)
             return null;
         // The server reports how many were newly created. Zero means every selected vaccine was

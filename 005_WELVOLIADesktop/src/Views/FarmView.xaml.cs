@@ -77,8 +77,8 @@ public partial class FarmView : UserControl
                 var created = await Api.PostAsync("/farms", new
                 {
                     name = f["name"],
-                    place = f["place"],
-                    ownerName = f["owner"],
+                    farmNo = f["place"],
+                    managerName = f["owner"],
                     phone = f["phone"],
                     campaign = f["campaign"],
                     holdingNo = f["holdingNo"],
@@ -177,8 +177,8 @@ public partial class FarmView : UserControl
                 var updated = await Api.PatchAsync($"/farms/{farm.Id}", new
                 {
                     name = f["name"],
-                    place = f["place"],
-                    ownerName = f["owner"],
+                    farmNo = f["place"],
+                    managerName = f["owner"],
                     phone = f["phone"],
                     campaign = f["campaign"],
                     holdingNo = f["holdingNo"],
@@ -239,8 +239,8 @@ public partial class FarmView : UserControl
                 group = f["group"],
                 birthDate = f.Text("birthDate"),
                 health = f["health"],
-                dailyMilkLitres = f.Number("milk"),
-                expectedCalvingOn = f.Text("calvingOn"),
+                dailyMilkLt = f.Number("milk"),
+                calvingOn = f.Text("calvingOn"),
                 version = animal.Version, // iyimser kilit: başkası araya girdiyse kayıt reddedilir
             });
         }, "Değişiklikleri Kaydet");
@@ -417,8 +417,8 @@ public partial class FarmView : UserControl
                 var result = await Api.PostAsync($"/farms/{farm.Id}/batch-treatments", new
                 {
                     earTags = tags,
-                    productName = f.Text("product"),
-                    lotNo = f.Text("lot"),
+                    product = f.Text("product"),
+                    lotCode = f.Text("lot"),
                     dose = f.Text("dose"),
                     withdrawalDays = withdrawal,
                 });

@@ -220,10 +220,10 @@ public sealed class IysView : UserControl
 
         var enabled = d.Bool("enabled");
         var sandbox = d.Bool("sandbox");
-        var saved = d.Bool("saved");
-        // A missing "counts" object falls back to default, and every count read from it below uses
+        var saved = d.Bool("configured");
+        // A missing "outbox" object falls back to default, and every count read from it below uses
         // 0.
-        var counts = d.Obj("counts") ?? default;
+        var counts = d.Obj("outbox") ?? default;
         _sub.Text = !enabled
             ? "Kapalı · izin değişiklikleri İYS'ye gönderilmiyor"
             : $"Açık · {(sandbox ? "test ortamı" : "canlı ortam")} · "
@@ -248,12 +248,12 @@ public sealed class IysView : UserControl
             + (d.Bool("includeEmail") ? ", e-posta" : ""));
 
         // A server-reported problem is shown only while the link is on; with it off, neither
-        // "problem" nor "lastSyncError" is displayed.
-        var problem = enabled ? d.StrOrNull("problem") : null;
-        // "problem" wins over the last sync error, so at most one red box appears; an empty error
+        // "readyToSend" nor "lastError" is displayed.
+        var problem = enabled ? d.StrOrNull("readyToSend") : null;
+        // "readyToSend" wins over the last sync error, so at most one red box appears; an empty error
         // string counts as no error.
         if (problem is null && enabled
-            && d.StrOrNull("lastSyncError") is { Length: > 0 } serr)
+            && d.StrOrNull("lastError") is { Length: > 0 } serr)
         {
             problem = "Son eşitleme tamamlanamadı: " + serr;
         }
@@ -281,9 +281,9 @@ public sealed class IysView : UserControl
         foreach (var (label, count, tone2) in new[]
         {
             ("Bekliyor", counts.Int("pending", 0), Tone.Amber),
-            ("Gönderildi", counts.Int("sent", 0), Tone.Emerald),
-            ("Hata", counts.Int("failed", 0), Tone.Coral),
-            ("İYS'den geldi", counts.Int("incoming", 0), Tone.Violet)
+            ("Gönderildi", counts.Int("done", 0), Tone.Emerald),
+            ("Hata", counts.Int("error", 0), Tone.Coral),
+            ("İYS'den geldi", d.Int("inboundDone", 0), Tone.Violet)
         })
         {
             var c = new StackPanel();
@@ -315,13 +315,13 @@ public sealed class IysView : UserControl
         _syncNote.Text = !enabled
             ? "Bağlantı kapalıyken izin değişiklikleri kuyruğa alınmaz."
             : "Eşitleme yarım saatte bir kendiliğinden çalışır"
-              + (d.Time("lastSyncAtUtc") is { } t ? " · son: " + t.ToString("d MMM HH:mm", Fmt.Tr) : "")
+              + (d.Time("lastSyncAt") is { } t ? " · son: " + t.ToString("d MMM HH:mm", Fmt.Tr) : "")
               + ".";
 
         // Son hareketler
         _rows.Children.Clear();
         // At most 40 movements are drawn, however many the server sends.
-        var rows = d.List("rows").Take(40).ToList();
+        var rows = d.List("submissions").Take(40).ToList();
         if (rows.Count == 0)
         {
             _rows.Children.Add(new TextBlock
@@ -562,10 +562,10 @@ public sealed class IysView : UserControl
         try
         {
             var r = await Api.PostAsync("/iys/sync", new { });
-            var problem = r.StrOrNull("problem");
+            var problem = r.StrOrNull("message");
             var failed = r.Int("failed", 0);
             var skipped = r.Int("skipped", 0);
-            var applied = r.Int("applied", 0);
+            var applied = r.Int("prepared", 0);
             // A server problem message replaces the whole summary. Otherwise, e.g. sent 3, skipped
             // 0, failed 1, pulled 5, applied 2 gives "3 izin İYS'ye gönderildi, 1 hata aldı ·
             // İYS'den 5 hareket alındı, 2 sahibin izni güncellendi."

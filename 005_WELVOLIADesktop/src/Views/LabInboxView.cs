@@ -121,9 +121,9 @@ public sealed class LabInboxView : UserControl
 
         // When the response has no counts object, the default element is used. Its Int lookups
         // then feed zeros into the labels and headline.
-        var counts = doc.Obj("sayilar") ?? default;
+        var counts = doc.Obj("counts") ?? default;
 
-        var pending = counts.Int("bekleyen");
+        var pending = counts.Int("pending");
         _sub.Text = (pending > 0 ? $"{pending} sonuç hasta eşleşmesi bekliyor" : "Eşleşme bekleyen sonuç yok")
             + " · cihaz, dış laboratuvar ve dosyadan gelen sonuçlar";
 
@@ -133,11 +133,11 @@ public sealed class LabInboxView : UserControl
         // The index is saved before the swap and restored after it. This keeps the user's filter
         // when the counts in the labels change, e.g. "Eşleşme bekleyen (3)" becomes "(2)".
         var keep = Math.Max(0, _status.SelectedIndex);
-        _status.ItemsSource = new[] { $"Eşleşme bekleyen ({pending})", $"Dosyaya işlenen ({counts.Int("isleyen")})", $"Reddedilen ({counts.Int("reddedilen")})" };
+        _status.ItemsSource = new[] { $"Eşleşme bekleyen ({pending})", $"Dosyaya işlenen ({counts.Int("filed")})", $"Reddedilen ({counts.Int("rejected")})" };
         _status.SelectedIndex = keep;
         _filling = false;
 
-        var items = doc.List("kayitlar").ToList();
+        var items = doc.List("items").ToList();
         _cards.Children.Clear();
         // With no items, the single empty-state card gets the full width instead of half of a
         // two-column grid.
@@ -161,12 +161,12 @@ public sealed class LabInboxView : UserControl
     private System.Windows.UIElement Card(JsonElement i)
     {
         var id = i.Str("id");
-        var status = i.Str("durum");
+        var status = i.Str("status");
         // Display name falls back in order: sent name, then patient code, then a fixed
         // placeholder. An empty string counts as missing.
-        var patient = i.Str("hastaAdi").Length > 0 ? i.Str("hastaAdi") : i.Str("hastaNo") is { Length: > 0 } given ? given : "Adsız hasta";
+        var patient = i.Str("patientName").Length > 0 ? i.Str("patientName") : i.Str("patientCode") is { Length: > 0 } given ? given : "Adsız hasta";
         var panel = i.Str("panel");
-        var abnormal = i.Int("atipik");
+        var abnormal = i.Int("abnormal");
         var tone = abnormal > 0 ? Tone.Coral : Tone.Teal;
 
         var body = new StackPanel();
@@ -181,12 +181,12 @@ public sealed class LabInboxView : UserControl
 
         var info = new StackPanel();
         info.Children.Add(new TextBlock { Text = patient + " · " + panel, FontSize = 15.5, FontWeight = System.Windows.FontWeights.Bold, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
-        var code = i.Str("hastaNo");
+        var code = i.Str("patientCode");
         var external = i.Str("externalId");
         info.Children.Add(new TextBlock
         {
             Style = Res<System.Windows.Style>("Muted"), FontSize = 12.5, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
-            Text = string.Join(" · ", new[] { i.Str("tur"), i.Str("sahip"), code.Length > 0 ? "no " + code : "", i.Date("takenOn")?.ToString("d MMM yyyy", Fmt.Tr) ?? "", external.Length > 0 ? "numune " + external : "" }.Where(x => x.Length > 0))
+            Text = string.Join(" · ", new[] { i.Str("species"), i.Str("ownerName"), code.Length > 0 ? "no " + code : "", i.Date("takenOn")?.ToString("d MMM yyyy", Fmt.Tr) ?? "", external.Length > 0 ? "numune " + external : "" }.Where(x => x.Length > 0))
         });
         heading.Children.Add(info);
         body.Children.Add(heading);
@@ -198,7 +198,7 @@ public sealed class LabInboxView : UserControl
         table.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
         table.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
         var row = 0;
-        foreach (var v in i.List("sonuclar"))
+        foreach (var v in i.List("values"))
         {
             table.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
             // Cell captures the current row. Incrementing row after each value puts the next value
@@ -227,8 +227,8 @@ public sealed class LabInboxView : UserControl
         body.Children.Add(table);
 
         // Gerekçe ve öneri
-        var suggestion = i.Obj("oneri");
-        var animal = i.Obj("eslesen");
+        var suggestion = i.Obj("suggestion");
+        var animal = i.Obj("animal");
         var note = i.StrOrNull("matchNote");
         // Reasoning or a suggestion is shown only while the result is pending. A suggestion gets
         // the green box; a bare match note gets the amber box.
@@ -236,7 +236,7 @@ public sealed class LabInboxView : UserControl
         {
             var box = suggestion is not null;
             var text = suggestion is { } s
-                ? $"Öneri: {s.Str("name")} ({string.Join(" · ", new[] { s.Str("species"), s.StrOrNull("sahip") ?? "" }.Where(x => x.Length > 0))}). {note}"
+                ? $"Öneri: {s.Str("name")} ({string.Join(" · ", new[] { s.Str("species"), s.StrOrNull("owner") ?? "" }.Where(x => x.Length > 0))}). {note}"
                 : note!;
             body.Children.Add(new Border
             {
@@ -321,7 +321,7 @@ public sealed class LabInboxView : UserControl
         try
         {
             var created = await Api.PostAsync("/lab/inbox/" + id + "/assign", new { animalId });
-            Shell.Notify("Sonuç " + created.Str("hastaAdi") + " dosyasına işlendi.");
+            Shell.Notify("Sonuç " + created.Str("animal") + " dosyasına işlendi.");
             await LoadAsync();
         }
         catch (ApiException ex) { Shell.Notify(ex.Message); }
@@ -345,13 +345,13 @@ public sealed class LabInboxView : UserControl
         }
         if (options.Count == 0) { Shell.Notify("Kayıtlı hasta yok; önce hastayı ekleyin."); return; }
 
-        var suggestion = item.Obj("oneri");
+        var suggestion = item.Obj("suggestion");
         // The suggested animal is preselected when it is in the list. Otherwise Key is null and
         // nothing is preselected.
         var start = suggestion is not null ? options.FirstOrDefault(o => o.Value == suggestion.Value.Str("id")).Key : null;
 
         var animal = "";
-        var ok = FormDialog.Show("Sonucu Hastaya İşle", $"{item.Str("panel")} · kaynak: {item.Str("source")} · gelen ad: {item.Str("hastaAdi")}" + (item.Str("hastaNo") is { Length: > 0 } c ? " · no: " + c : ""),
+        var ok = FormDialog.Show("Sonucu Hastaya İşle", $"{item.Str("panel")} · kaynak: {item.Str("source")} · gelen ad: {item.Str("patientName")}" + (item.Str("patientCode") is { Length: > 0 } c ? " · no: " + c : ""),
             new[] { new FormField("animal", "Hasta", FieldKind.Choice) { Options = options.Keys.ToArray(), Value = start, Required = true, Hint = "Hasta listede yoksa önce Hasta & Sahipler ekranından ekleyin." } },
             async f =>
             {
@@ -359,7 +359,7 @@ public sealed class LabInboxView : UserControl
                 // surfaces as an ApiException. The dialog then stays open.
                 if (!options.TryGetValue(f["animal"], out var animalId)) throw new ApiException("Hastayı seçin.", 400);
                 var created = await Api.PostAsync("/lab/inbox/" + item.Str("id") + "/assign", new { animalId });
-                animal = created.Str("hastaAdi");
+                animal = created.Str("animal");
             }, "Dosyaya İşle");
         if (!ok) return;
         Shell.Notify("Sonuç " + animal + " dosyasına işlendi.");
@@ -386,18 +386,18 @@ public sealed class LabInboxView : UserControl
             // The whole file is read as text and sent in one request; the server does the parsing
             // and duplicate detection.
             var content = await File.ReadAllTextAsync(dialog.FileName);
-            var result = await Api.PostAsync("/lab/inbox/import", new { fileName = Path.GetFileName(dialog.FileName), text = content });
-            var created = result.Int("eklenen");
-            var errors = result.Int("hata_sayisi");
+            var result = await Api.PostAsync("/lab/inbox/import", new { fileName = Path.GetFileName(dialog.FileName), content });
+            var created = result.Int("created");
+            var errors = result.Int("errorCount");
             // With nothing created, the message tells apart "everything already imported" from
             // "nothing usable".
             Shell.Notify(created > 0
-                ? $"{created} sonuç alındı: {result.Int("dosyaya_islenen")} dosyaya işlendi, {result.Int("eslesmeyen")} eşleşme bekliyor."
-                : result.Int("zaten_var") > 0 ? "Dosyadaki sonuçlar daha önce alınmış." : "Dosyadan sonuç alınamadı.");
+                ? $"{created} sonuç alındı: {result.Int("filed")} dosyaya işlendi, {result.Int("waiting")} eşleşme bekliyor."
+                : result.Int("duplicates") > 0 ? "Dosyadaki sonuçlar daha önce alınmış." : "Dosyadan sonuç alınamadı.");
             // The warning box is cleared on a clean import, so errors from an earlier import do
             // not linger.
             _warningBox.Visibility = errors > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-            _warning.Text = $"{errors} satır alınamadı: " + string.Join(" ", result.List("hatalar").Select(e => e.GetString()));
+            _warning.Text = $"{errors} satır alınamadı: " + string.Join(" ", result.List("errors").Select(e => e.GetString()));
             await LoadAsync();
         }
         catch (ApiException ex) { Shell.Notify(ex.Message); }
@@ -455,7 +455,7 @@ public sealed class LabInboxView : UserControl
             if (f["name"].Trim().Length > 0)
             {
                 var created = await Api.PostAsync("/lab/connectors", new { name = f["name"] });
-                key = created.Str("anahtar");
+                key = created.Str("key");
                 made = created.Str("name");
             }
             else if (!removed) throw new ApiException("Yeni bağlantı adı yazın ya da kaldırılacak bağlantıyı seçin.", 400);

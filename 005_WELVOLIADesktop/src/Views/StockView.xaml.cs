@@ -218,7 +218,7 @@ public partial class StockView : UserControl
                 {
                     productId = product.Id,
                     quantity,
-                    type,
+                    movementType = type,
                     lotNo = incoming ? values.Text("lotNo") : null,
                     expiresOn = incoming ? values.Date("expiresOn") is { } date ? Fmt.Iso(date) : null : null,
                     unitCost = incoming ? values.Number("unitCost") : (decimal?)null,
@@ -270,7 +270,7 @@ public partial class StockView : UserControl
                     barcode = values.Text("barcode"),
                     minQuantity = values.Number("min") ?? 0,
                     salePrice = values.Number("price") ?? 0,
-                    purchasePrice = values.Number("cost") ?? 0,
+                    costPrice = values.Number("cost") ?? 0,
                     isService = false,
                     drugGroup = values.Text("drugGroup")
                 });
@@ -347,10 +347,10 @@ public partial class StockView : UserControl
 
                 await Api.PostAsync("/finance/invoices", new
                 {
-                    customerName = values.Text("customer"),
-                    lines = lines.Select(l => new { productId = l.Key.Id, name = l.Key.Name, quantity = l.Value }).ToArray(),
+                    customer = values.Text("customer"),
+                    items = lines.Select(l => new { productId = l.Key.Id, quantity = l.Value }).ToArray(),
                     paidAmount = paid,
-                    method
+                    paymentMethod = method
                 });
                 // For example, a total of 100 with 40 paid gives "40 tahsil edildi, 60 açık
                 // hesapta". Exactly 0 paid uses the open-account message.
@@ -403,7 +403,7 @@ public partial class StockView : UserControl
             // server.
             var result = await Api.PostAsync($"/finance/debtors/{d.OwnerId}/remind", new { });
             _reload();
-            Shell.Notify(JsonExtensions.Str(result, "note", "Hatırlatma hazırlandı."));
+            Shell.Notify(JsonExtensions.Str(result, "detail", "Hatırlatma hazırlandı."));
         }
         catch (ApiException ex)
         {
@@ -449,7 +449,7 @@ public partial class StockView : UserControl
                     invoiceId = sale.Id,
                     amount,
                     method = values["method"],
-                    note = values.Text("note")
+                    notes = values.Text("note")
                 });
             },
             "Tahsilatı Kaydet");
@@ -496,7 +496,7 @@ public partial class StockView : UserControl
             async values =>
             {
                 action = values["action"];
-                result = await Api.PostAsync("/inventory/scan", new { code = values["code"] });
+                result = await Api.PostAsync("/inventory/scan", new { raw = values["code"] });
             },
             "Bul");
         if (!ok) return;
@@ -582,7 +582,7 @@ public partial class StockView : UserControl
                 // flow switches to creating a product. The barcode is not bound here; it is
                 // carried into NewProduct once this dialog closes.
                 if (!choices.TryGetValue(values["product"], out var target)) { create = true; return; }
-                await Api.PutAsync($"/inventory/products/{target.Id}/barcode", new { barcode = scanned });
+                await Api.PutAsync($"/inventory/products/{target.Id}/barcode", new { raw = scanned });
                 bound = target.Name;
             },
             "Devam");
