@@ -87,25 +87,7 @@ public static class TableReader
         catch (DecoderFallbackException) { throw new InvalidDataException("CSV dosyası UTF-8 olarak kaydedilmeli."); }
         var firstLine = text.Split('\n')[0];
         var sep = new[] { ';', ',', '\t' }.OrderByDescending(c => firstLine.Count(x => x == c)).First();
-        var rows = new List<string[]>();
-        var row = new List<string>();
-        var cell = new StringBuilder();
-        var quoted = false;
-        for (var i = 0; i < text.Length; i++)
-        {
-            var ch = text[i];
-            if (quoted)
-            {
-                if (ch == '"' && i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
-                else if (ch == '"') quoted = false;
-                else cell.Append(ch);
-            }
-            else if (ch == '"') quoted = true;
-            else if (ch == sep) { row.Add(cell.ToString().Trim()); cell.Clear(); }
-            else if (ch == '\n') { row.Add(cell.ToString().Trim()); cell.Clear(); rows.Add([.. row]); row.Clear(); }
-            else if (ch != '\r') cell.Append(ch);
-        }
-        if (cell.Length > 0 || row.Count > 0) { row.Add(cell.ToString().Trim()); rows.Add([.. row]); }
-        return rows;
+        return [.. text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)
+            .Select(l => Endpoints.LabInboxEndpoints.SplitLine(l, sep).ToArray())];
     }
 }

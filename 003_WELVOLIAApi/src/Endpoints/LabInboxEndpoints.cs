@@ -518,7 +518,7 @@ public static class LabInboxEndpoints
     }
 
     /// Tırnaklı hücreleri ("" kaçışıyla) destekleyen CSV satır bölücü.
-    private static List<string> SplitLine(string line, char sep)
+    internal static List<string> SplitLine(string line, char sep)
     {
         var cells = new List<string>();
         var current = new StringBuilder();
