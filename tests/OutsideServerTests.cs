@@ -53,7 +53,7 @@ public class OutsideServerTests(OutsideServers outside) : IClassFixture<OutsideS
 
     Task<JsonElement> SaveNetGsmAsync(string password) => Json(outside.Admin.PutAsJsonAsync("/api/v1/messaging/config", new
     {
-        provider = "NetGSM", netGsmUsername = "welvolia", netGsmPassword = password, netGsmSender = "WELVOLIA", netGsmSandbox = false,
+        provider = "NetGSM", username = "welvolia", password, sender = "WELVOLIA", sandbox = false,
     }));
 
     [Fact]
@@ -96,7 +96,7 @@ public class OutsideServerTests(OutsideServers outside) : IClassFixture<OutsideS
     {
         await Json(outside.Admin.PutAsJsonAsync("/api/v1/messaging/config", new
         {
-            provider = "Webhook", webhookUrl = outside.StubUrl + "/webhook", webhookKey = "kanca-anahtari",
+            provider = "Webhook", url = outside.StubUrl + "/webhook", key = "kanca-anahtari",
         }));
         var test = await Json(outside.Admin.PostAsJsonAsync("/api/v1/messaging/config/test", new { phone = "0532 400 20 01" }));
         Assert.True(test.GetProperty("delivered").GetBoolean(), test.ToString());
