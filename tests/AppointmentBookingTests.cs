@@ -6,14 +6,14 @@ using Microsoft.EntityFrameworkCore;
 namespace WELVOLIA.Tests;
 
 /// <summary>Day calendar, booking and changing appointments; online booking settings, the public page, slots and requests.</summary>
-public class AppointmentBookingTests(ApiFixture fx) : IClassFixture<ApiFixture>
+public class AppointmentBookingTests(JobHost fx) : IClassFixture<JobHost>
 {
     private static string Day(int daysAhead) => DateOnly.FromDateTime(DateTime.UtcNow.AddHours(3)).AddDays(daysAhead).ToString("yyyy-MM-dd");
 
     [Fact]
     public async Task Appointment_is_booked_shown_on_the_day_and_moved()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         var day = Day(40);
         var book = await c.PostAsJsonAsync("/api/v1/appointments", new { date = day, start = "10:00", durationMinutes = 30, resource = 1, displayName = "Misket", ownerName = "Ece T.", type = "Aşı" });
         Assert.Equal(HttpStatusCode.Created, book.StatusCode);
@@ -39,7 +39,7 @@ public class AppointmentBookingTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Booking_refuses_clashes_and_bad_values()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         var day = Day(41);
         Assert.Equal(HttpStatusCode.Created, (await c.PostAsJsonAsync("/api/v1/appointments", new { date = day, start = "14:00", durationMinutes = 60, displayName = "Bal" })).StatusCode);
         var clash = await c.PostAsJsonAsync("/api/v1/appointments", new { date = day, start = "14:30", displayName = "Şeker" });
@@ -61,10 +61,10 @@ public class AppointmentBookingTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Booking_settings_are_for_settings_managers_and_a_new_link_drops_the_old()
     {
-        var vet = await fx.SignInAsync(TestHost.Vet);
+        var vet = await fx.Host.SignInAsync(TestHost.Vet);
         Assert.Equal(HttpStatusCode.Forbidden, (await vet.GetAsync("/api/v1/booking/settings")).StatusCode);
 
-        var admin = await fx.SignInAsync(TestHost.Admin);
+        var admin = await fx.Host.SignInAsync(TestHost.Admin);
         var on = await (await admin.PutAsJsonAsync("/api/v1/booking/settings", new { enabled = true })).Content.ReadFromJsonAsync<JsonElement>();
         var key = on.GetProperty("key").GetString()!;
         Assert.True(on.GetProperty("enabled").GetBoolean());
@@ -85,7 +85,7 @@ public class AppointmentBookingTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Public_request_takes_a_free_slot_and_approval_notifies_the_owner()
     {
-        var admin = await fx.SignInAsync(TestHost.Admin);
+        var admin = await fx.Host.SignInAsync(TestHost.Admin);
         var key = (await (await admin.PutAsJsonAsync("/api/v1/booking/settings", new { enabled = true })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("key").GetString();
         var web = fx.Host.Client();
 
@@ -109,7 +109,7 @@ public class AppointmentBookingTests(ApiFixture fx) : IClassFixture<ApiFixture>
         Assert.Equal("Onay bekliyor", booked.Status);
 
         // The slot is no longer offered once both rooms are taken: book the other room, then ask again.
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         await c.PostAsJsonAsync("/api/v1/appointments", new { date = day, start = slot, resource = 1 - booked.Resource, displayName = "Yerinde" });
         Assert.Equal(HttpStatusCode.Conflict, (await web.PostAsJsonAsync($"/api/v1/public/booking/{key}", Request("0555 800 00 02"))).StatusCode);
 

@@ -11,17 +11,8 @@ using WELVOLIA.Domain.Entities;
 
 namespace WELVOLIA.Tests;
 
-/// <summary>One server for the backup, network, seat, owner portal and licence tests.</summary>
-public sealed class BackupAndLicenceFixture : IAsyncLifetime
-{
-    public TestHost Host { get; private set; } = null!;
-    public Stopwatch Started { get; } = Stopwatch.StartNew();
-    public async Task InitializeAsync() => Host = await TestHost.StartAsync();
-    public async Task DisposeAsync() => await Host.DisposeAsync();
-}
-
 /// <summary>Backups and the backup worker, network info, connected computers, the owner portal, the licence and its worker.</summary>
-public class BackupAndLicenceTests(BackupAndLicenceFixture fixture) : IClassFixture<BackupAndLicenceFixture>
+public class BackupAndLicenceTests(JobHost fixture) : IClassFixture<JobHost>
 {
     private TestHost Host => fixture.Host;
 

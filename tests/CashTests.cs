@@ -5,16 +5,9 @@ using System.Text.Json;
 namespace WELVOLIA.Tests;
 
 /// <summary>Cash desk: registers, manual entries, transfers and the day closing.</summary>
-public class CashTests(CashTests.Host fx) : IClassFixture<CashTests.Host>
+public class CashTests(JobHost fx) : IClassFixture<JobHost>
 {
-    public sealed class Host : IAsyncLifetime
-    {
-        public TestHost Server = null!;
-        public async Task InitializeAsync() => Server = await TestHost.StartAsync();
-        public async Task DisposeAsync() => await Server.DisposeAsync();
-    }
-
-    TestHost H => fx.Server;
+    TestHost H => fx.Host;
 
     static async Task<JsonElement> Register(HttpClient client, string name)
     {

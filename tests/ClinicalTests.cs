@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace WELVOLIA.Tests;
 
 /// <summary>Examinations (open, read, save, complete with invoice), vaccinations and due list, vaccine protocols, the vaccine-plan wizard.</summary>
-public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
+public class ClinicalTests(JobHost fx) : IClassFixture<JobHost>
 {
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow.AddHours(3));
 
@@ -23,7 +23,7 @@ public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Examination_is_opened_saved_and_completed_with_an_invoice()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var animal = await NewPatientAsync(c, "Paşa");
         var start = await c.PostAsJsonAsync($"/api/v1/animals/{animal}/examinations", new { appointmentId = (string?)null });
         Assert.Equal(HttpStatusCode.Created, start.StatusCode);
@@ -62,9 +62,9 @@ public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Examination_rules_permission_values_and_version()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var animal = await NewPatientAsync(c, "Kuzu");
-        var reception = await fx.SignInAsync(TestHost.Reception);
+        var reception = await fx.Host.SignInAsync(TestHost.Reception);
         Assert.Equal(HttpStatusCode.Forbidden, (await reception.PostAsJsonAsync($"/api/v1/animals/{animal}/examinations", new { })).StatusCode);
 
         var exam = await (await c.PostAsJsonAsync($"/api/v1/animals/{animal}/examinations", new { })).Content.ReadFromJsonAsync<JsonElement>();
@@ -79,7 +79,7 @@ public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Vaccination_is_recorded_planned_from_the_protocol_and_listed_as_due()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var animal = await NewPatientAsync(c, "Tekir");
         var applied = Today.AddDays(-300);
         var rec = await (await c.PostAsJsonAsync($"/api/v1/animals/{animal}/vaccinations", new { vaccineName = "Kuduz", appliedOn = applied, lotNo = "K-1" })).Content.ReadFromJsonAsync<JsonElement>();
@@ -104,10 +104,10 @@ public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Vaccine_protocols_are_kept_by_settings_managers()
     {
-        var vet = await fx.SignInAsync(TestHost.Vet);
+        var vet = await fx.Host.SignInAsync(TestHost.Vet);
         Assert.Equal(HttpStatusCode.Forbidden, (await vet.PostAsJsonAsync("/api/v1/vaccine-protocols", new { species = "Kuş", vaccineName = "Polyoma" })).StatusCode);
 
-        var c = await fx.SignInAsync(TestHost.Admin);
+        var c = await fx.Host.SignInAsync(TestHost.Admin);
         var add = await c.PostAsJsonAsync("/api/v1/vaccine-protocols", new { species = "Kuş", vaccineName = "Polyoma", repeatDays = 365, doses = 2, doseIntervalDays = 14 });
         Assert.Equal(HttpStatusCode.Created, add.StatusCode);
         var id = (await add.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
@@ -127,7 +127,7 @@ public class ClinicalTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Vaccine_plan_wizard_proposes_doses_and_plans_them_once()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var animal = await NewPatientAsync(c, "Yavru", "Köpek", Today.AddDays(-14));
         var wiz = await c.GetFromJsonAsync<JsonElement>($"/api/v1/animals/{animal}/vaccine-plan");
         var karma = wiz.GetProperty("plan").EnumerateArray().Single(g => g.GetProperty("protocol").GetProperty("vaccineName").GetString() == "Karma aşı");

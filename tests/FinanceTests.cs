@@ -8,16 +8,9 @@ using WELVOLIA.Domain.Entities;
 namespace WELVOLIA.Tests;
 
 /// <summary>Sales, payments, expenses, debtors and the owner statement, as the desktop calls them.</summary>
-public class FinanceTests(FinanceTests.Host fx) : IClassFixture<FinanceTests.Host>
+public class FinanceTests(JobHost fx) : IClassFixture<JobHost>
 {
-    public sealed class Host : IAsyncLifetime
-    {
-        public TestHost Server = null!;
-        public async Task InitializeAsync() => Server = await TestHost.StartAsync();
-        public async Task DisposeAsync() => await Server.DisposeAsync();
-    }
-
-    TestHost H => fx.Server;
+    TestHost H => fx.Host;
 
     Task<Guid> OwnerAsync(string name) => H.DbAsync(db => db.Owners.Where(o => o.FullName == name).Select(o => o.Id).FirstAsync());
     Task<Product> ProductAsync(string name) => H.DbAsync(db => db.Products.FirstAsync(p => p.Name == name));

@@ -6,28 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WELVOLIA.Tests;
 
-/// <summary>One demo server shared by the tests of a class (each class gets its own).</summary>
-public sealed class JobHost : IAsyncLifetime
-{
-    public TestHost Host { get; private set; } = null!;
-    public async Task InitializeAsync() => Host = await TestHost.StartAsync();
-    public async Task DisposeAsync() => await Host.DisposeAsync();
-}
-
-static class JobJson
-{
-    public static async Task<JsonElement> Read(this HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
-    public static async Task<string> Error(this HttpResponseMessage r, HttpStatusCode code)
-    {
-        Assert.Equal(code, r.StatusCode);
-        return await r.Content.ReadAsStringAsync();
-    }
-}
-
 /// <summary>Lab: panels, results by hand, connector keys, keyed ingest, CSV import and the inbox.</summary>
 public class LabTests(JobHost fixture) : IClassFixture<JobHost>
 {

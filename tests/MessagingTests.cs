@@ -12,16 +12,9 @@ using WELVOLIA.Domain.Entities;
 namespace WELVOLIA.Tests;
 
 /// <summary>Messages, templates, reminders (by hand and by the worker) and the SMS provider settings.</summary>
-public class MessagingTests(MessagingTests.Host fx) : IClassFixture<MessagingTests.Host>
+public class MessagingTests(JobHost fx) : IClassFixture<JobHost>
 {
-    public sealed class Host : IAsyncLifetime
-    {
-        public TestHost Server = null!;
-        public async Task InitializeAsync() => Server = await TestHost.StartAsync();
-        public async Task DisposeAsync() => await Server.DisposeAsync();
-    }
-
-    TestHost H => fx.Server;
+    TestHost H => fx.Host;
 
     Task<Animal> AnimalAsync(string name) => H.DbAsync(db => db.Animals.Include(a => a.Owner).FirstAsync(a => a.Name == name));
 

@@ -43,13 +43,7 @@ public sealed class OutsideServers : IAsyncLifetime
 
 public class OutsideServerTests(OutsideServers outside) : IClassFixture<OutsideServers>
 {
-    static async Task<JsonElement> Json(Task<HttpResponseMessage> call)
-    {
-        using var response = await call;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, body);
-        return JsonDocument.Parse(body).RootElement.Clone();
-    }
+    static async Task<JsonElement> Json(Task<HttpResponseMessage> call) => await (await call).Read();
 
     Task<JsonElement> SaveNetGsmAsync(string password) => Json(outside.Admin.PutAsJsonAsync("/api/v1/messaging/config", new
     {

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace WELVOLIA.Tests;
 
 /// <summary>Owners, owner directory/tags/recall, consent text and records; patients, weights and attachments.</summary>
-public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
+public class OwnerPatientTests(JobHost fx) : IClassFixture<JobHost>
 {
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0x0D, 0x49, 0x48, 0x44, 0x52];
 
@@ -26,7 +26,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Owner_is_registered_found_and_edited_with_a_version_check()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         var created = await c.PostAsJsonAsync("/api/v1/owners", new { fullName = "Zeynep Arı", phone = "0555 444 11 22", kvkkConsent = true });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
@@ -47,7 +47,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Owner_and_patient_need_name_and_phone()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/v1/owners", new { fullName = "Ad", phone = " " })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/v1/animals", new { name = "Bulut", species = "Kedi", sex = "Dişi" })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await c.PostAsJsonAsync("/api/v1/animals", new { ownerId = Guid.NewGuid(), name = "Bulut", species = "Kedi", sex = "Dişi" })).StatusCode);
@@ -56,7 +56,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Directory_tags_and_recall_queue_messages()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         var (owner, _) = await NewPatientAsync(c, "Fındık", "0555 700 00 01");
 
         var tags = await c.PutAsJsonAsync($"/api/v1/owners/{owner}/tags", new { tags = new[] { "Kedi kulübü", "KEDİ KULÜBÜ", "Aşı" } });
@@ -85,7 +85,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Consent_text_is_versioned_and_only_settings_managers_save_it()
     {
-        var admin = await fx.SignInAsync(TestHost.Admin);
+        var admin = await fx.Host.SignInAsync(TestHost.Admin);
         var body = "{klinik} olarak kişisel verilerinizi KVKK kapsamında muayene ve iletişim amacıyla işliyoruz. Açık rıza veriyorum.";
         var saved = await (await admin.PutAsJsonAsync("/api/v1/consent/text", new { body })).Content.ReadFromJsonAsync<JsonElement>();
         var version = saved.GetProperty("version").GetInt32();
@@ -98,14 +98,14 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
         var old = await admin.GetFromJsonAsync<JsonElement>($"/api/v1/consent/text/{version}");
         Assert.Equal(body, old.GetProperty("body").GetString());
 
-        var vet = await fx.SignInAsync(TestHost.Vet);
+        var vet = await fx.Host.SignInAsync(TestHost.Vet);
         Assert.Equal(HttpStatusCode.Forbidden, (await vet.PutAsJsonAsync("/api/v1/consent/text", new { body = body + " Ek." })).StatusCode);
     }
 
     [Fact]
     public async Task Consent_records_are_added_and_withdrawn_with_a_method()
     {
-        var c = await fx.SignInAsync(TestHost.Reception);
+        var c = await fx.Host.SignInAsync(TestHost.Reception);
         var created = await c.PostAsJsonAsync("/api/v1/owners", new { fullName = "Rıza Sahibi", phone = "0555 700 00 02" });
         var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
 
@@ -128,7 +128,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Patient_is_registered_found_edited_and_weighed()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var (_, id) = await NewPatientAsync(c, "Karamel", "0555 700 00 03");
 
         var list = await c.GetFromJsonAsync<JsonElement>("/api/v1/animals?q=karamel");
@@ -151,7 +151,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Demo_patient_file_shows_its_history()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var luna = (await c.GetFromJsonAsync<JsonElement>("/api/v1/animals?q=Luna")).GetProperty("items")[0].GetProperty("id").GetString();
         var file = await c.GetFromJsonAsync<JsonElement>($"/api/v1/animals/{luna}");
         Assert.Equal("Ayşe Demir", file.GetProperty("owner").GetProperty("name").GetString());
@@ -162,7 +162,7 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Attachment_is_uploaded_listed_downloaded_made_photo_and_deleted()
     {
-        var c = await fx.SignInAsync(TestHost.Vet);
+        var c = await fx.Host.SignInAsync(TestHost.Vet);
         var (_, id) = await NewPatientAsync(c, "Duman", "0555 700 00 04");
 
         async Task<HttpResponseMessage> Upload(byte[] bytes, string name)
@@ -197,13 +197,4 @@ public class OwnerPatientTests(ApiFixture fx) : IClassFixture<ApiFixture>
         Assert.Equal(JsonValueKind.Null, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/animals/{id}")).GetProperty("photoKey").ValueKind);
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/v1/files/{fileId}")).StatusCode);
     }
-}
-
-/// <summary>One server for a test class; each test signs in as it needs.</summary>
-public sealed class ApiFixture : IAsyncLifetime
-{
-    public TestHost Host { get; private set; } = null!;
-    public Task<HttpClient> SignInAsync(string email) => Host.SignInAsync(email);
-    public async Task InitializeAsync() => Host = await TestHost.StartAsync();
-    public async Task DisposeAsync() => await Host.DisposeAsync();
 }

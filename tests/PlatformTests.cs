@@ -5,16 +5,8 @@ using Microsoft.AspNetCore.TestHost;
 
 namespace WELVOLIA.Tests;
 
-/// <summary>One server for the platform tests; each test leaves the demo users as it found them.</summary>
-public sealed class PlatformFixture : IAsyncLifetime
-{
-    public TestHost Host { get; private set; } = null!;
-    public async Task InitializeAsync() => Host = await TestHost.StartAsync();
-    public async Task DisposeAsync() => await Host.DisposeAsync();
-}
-
 /// <summary>Sign-in and out, admin recovery, profile and lists, staff accounts, clinic, audit, roles.</summary>
-public class PlatformTests(PlatformFixture fixture) : IClassFixture<PlatformFixture>
+public class PlatformTests(JobHost fixture) : IClassFixture<JobHost>
 {
     private TestHost Host => fixture.Host;
 

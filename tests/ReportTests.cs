@@ -8,16 +8,9 @@ using WELVOLIA.Api.Endpoints;
 namespace WELVOLIA.Tests;
 
 /// <summary>Dashboard, period reports, the detailed report and its workbook, and the data export.</summary>
-public class ReportTests(ReportTests.Host fx) : IClassFixture<ReportTests.Host>
+public class ReportTests(JobHost fx) : IClassFixture<JobHost>
 {
-    public sealed class Host : IAsyncLifetime
-    {
-        public TestHost Server = null!;
-        public async Task InitializeAsync() => Server = await TestHost.StartAsync();
-        public async Task DisposeAsync() => await Server.DisposeAsync();
-    }
-
-    TestHost H => fx.Server;
+    TestHost H => fx.Host;
     static string Today => Ledger.Today.ToString("yyyy-MM-dd");
 
     // The demo clinic's sales today: 5950 + 1370 unpaid, 480 + 650 + 2400 paid; one 840 expense.

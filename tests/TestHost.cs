@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
@@ -94,5 +97,29 @@ public sealed class TestHost : IAsyncDisposable
         await App.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(DataFolder, recursive: true); } catch (IOException) { }
+    }
+}
+
+/// <summary>One demo server shared by the tests of a class (each class gets its own).</summary>
+public sealed class JobHost : IAsyncLifetime
+{
+    /// <summary>Time since the fixture was made (the server starts right after).</summary>
+    public Stopwatch Started { get; } = Stopwatch.StartNew();
+    public TestHost Host { get; private set; } = null!;
+    public async Task InitializeAsync() => Host = await TestHost.StartAsync();
+    public async Task DisposeAsync() => await Host.DisposeAsync();
+}
+
+static class JobJson
+{
+    public static async Task<JsonElement> Read(this HttpResponseMessage r)
+    {
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
+        return await r.Content.ReadFromJsonAsync<JsonElement>();
+    }
+    public static async Task<string> Error(this HttpResponseMessage r, HttpStatusCode code)
+    {
+        Assert.Equal(code, r.StatusCode);
+        return await r.Content.ReadAsStringAsync();
     }
 }
