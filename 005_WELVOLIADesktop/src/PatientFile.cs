@@ -147,17 +147,17 @@ public sealed class PatientFile : Observable
         var panels = catalog.List("panels").ToList();
         var names = panels.Select(p => p.Str("name")).ToList();
         if (names.Count == 0) throw new ApiException("Laboratuvar paneli tanımlı değil.", 0);
-        string? chosen = null;
+        FormValues? chosen = null;
         if (!FormDialog.Show("Laboratuvar Sonucu", catalog.Str("note"),
                 [
                     new FormField("panel", "Panel", FieldKind.Choice) { Options = names, Value = names[0], Half = true },
                     new FormField("on", "Numune tarihi", FieldKind.Date) { Half = true, Value = Fmt.Iso(Fmt.Today) },
                 ],
-                f => { chosen = f["panel"] + "|" + f["on"]; return Task.CompletedTask; }, "Devam"))
+                f => { chosen = f; return Task.CompletedTask; }, "Devam"))
             return false;
 
-        var panelName = chosen!.Split('|')[0];
-        var takenOn = DateOnly.TryParse(chosen.Split('|')[1], out var d) ? d : (DateOnly?)null;
+        var panelName = chosen!["panel"];
+        var takenOn = chosen.Date("on");
         var analytes = panels.First(p => p.Str("name") == panelName).List("analytes").ToList();
         var fields = analytes.Select((a, i) => new FormField("v" + i, $"{a.Str("name")} ({a.Str("unit")})", FieldKind.Number)
         {

@@ -46,7 +46,7 @@ public sealed class DriveView : UserControl
         var disconnect = Link("Bağlantıyı kes", "Google Drive bağlantısını kes", () => Try(DisconnectAsync));
         _state.Children.Add(Row(d.Bool("connected") ? d.Str("account") : "Hesap bağlı değil",
             (d.Bool("auto") ? $"Otomatik gönderim açık · Drive'da son {d.Int("keep")} yedek tutulur" : "Otomatik gönderim kapalı")
-            + (d.Time("lastSyncUtc") is { } t ? $" · son eşitleme {t:d MMM HH:mm}" : "") + (d.Int("pending") > 0 ? $" · {d.Int("pending")} yedek gönderilmeyi bekliyor" : ""),
+            + (d.Time("lastSyncUtc") is { } t ? " · son eşitleme " + t.ToString("d MMM HH:mm", Fmt.Tr) : "") + (d.Int("pending") > 0 ? $" · {d.Int("pending")} yedek gönderilmeyi bekliyor" : ""),
             d.Bool("connected") ? [disconnect, Pill("Bağlı", Tone.Emerald)] : [Pill(d.Bool("configured") ? "Bağlı değil" : "Ayarlanmadı", Tone.Slate)]));
         _state.Children.Add(Note("Google Cloud'da izin verilen yönlendirme adresi: " + d.Str("redirectUri")));
         if (d.StrOrNull("lastError") is { Length: > 0 } err) _state.Children.Add(Note("Son hata: " + err));

@@ -69,7 +69,7 @@ public sealed class TarbilView : UserControl
             if (fields.Count > 0)
                 right.Add(Link("Kopyala", t.Str("title") + " alanlarını kopyala", () => { Clipboard.SetText(string.Join(Environment.NewLine, fields)); Shell.Notify("Alanlar panoya kopyalandı."); }));
             right.Add(Pill(t.Str("system"), t.Str("system") == "PetVet" ? Tone.Violet : Tone.Teal));
-            var done = t.Time("reportedAtUtc") is { } at ? $" · bildirildi {at:d MMM HH:mm} {t.Str("reportedBy")}" + (t.StrOrNull("reference") is { } r ? $" (no: {r})" : "") : "";
+            var done = t.Time("reportedAtUtc") is { } at ? $" · bildirildi {at.ToString("d MMM HH:mm", Fmt.Tr)} {t.Str("reportedBy")}" + (t.StrOrNull("reference") is { } r ? $" (no: {r})" : "") : "";
             _rows.Children.Add(Row($"{t.Str("title")}" + (t.Str("subject") is { Length: > 0 } s ? " · " + s : ""),
                 $"{Fmt.Day(t.Date("occurredOn"))} · {t.Str("kind")}" + (fields.Count > 0 ? " · " + string.Join(" · ", fields) : "")
                 + (t.StrOrNull("note") is { } n ? " · " + n : "") + done, right.ToArray()));
