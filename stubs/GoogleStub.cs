@@ -27,7 +27,6 @@ public static class GoogleStub
         public List<string> Parents = [];
         public byte[]? Content;
         public DateTime Created = DateTime.UtcNow;
-        public bool Trashed;
     }
 
     public static void Map(RouteGroupBuilder g, IConfiguration config)
@@ -105,7 +104,8 @@ public static class GoogleStub
             {
                 if (clause.StartsWith("name='")) { var v = clause[6..^1]; tests.Add(i => i.Name == v); }
                 else if (clause.StartsWith("mimeType='")) { var v = clause[10..^1]; tests.Add(i => i.MimeType == v); }
-                else if (clause is "trashed=false" or "trashed=true") { var v = clause.EndsWith("true"); tests.Add(i => i.Trashed == v); }
+                // Deleted files are gone at once here: nothing is ever in the trash.
+                else if (clause is "trashed=false" or "trashed=true") { var v = clause.EndsWith("true"); tests.Add(_ => !v); }
                 else if (clause.StartsWith('\'') && clause.EndsWith("' in parents")) { var v = clause[1..^12]; tests.Add(i => i.Parents.Contains(v)); }
                 else return Fail(400, "Invalid Value: " + clause);
             }

@@ -10,7 +10,7 @@ namespace WELVOLIA.Api.Endpoints;
 /// </summary>
 public static class TarbilEndpoints
 {
-    public sealed record TaskRequest(string? System, string Title, string? Subject, DateOnly? OccurredOn, Guid? FarmId, string? Fields, string? Note);
+    public sealed record TaskRequest(string? System, string Title, string? Subject, DateOnly? OccurredOn, string? Fields, string? Note);
     public sealed record StatusRequest(string Status, string? Reference);
 
     static object Shape(TarbilTask t) => new
@@ -41,12 +41,11 @@ public static class TarbilEndpoints
             if (string.IsNullOrWhiteSpace(req.Title)) return AuthExtensions.Bad("Bildirimin başlığını yazın.");
             var system = string.IsNullOrWhiteSpace(req.System) ? TarbilTask.Turkvet : req.System.Trim();
             if (!TarbilTask.Systems.Contains(system)) return AuthExtensions.Bad("Geçersiz sistem.");
-            if (req.FarmId is { } farmId && !await db.Farms.AnyAsync(f => f.Id == farmId)) return AuthExtensions.Missing("İşletme");
             var task = new TarbilTask
             {
                 System = system, Kind = TarbilTask.Manual, Title = req.Title.Trim(), Subject = req.Subject?.Trim() ?? "",
                 OccurredOn = req.OccurredOn ?? DateOnly.FromDateTime(DateTime.UtcNow + Seed.Istanbul),
-                FarmId = req.FarmId, Fields = req.Fields ?? "", Note = req.Note?.Trim(),
+                Fields = req.Fields ?? "", Note = req.Note?.Trim(),
             };
             db.TarbilTasks.Add(task);
             db.Log("Ekleme", "TarBIL", task.Id, $"{task.System}: {task.Title}");
@@ -60,7 +59,7 @@ public static class TarbilEndpoints
             var task = await db.TarbilTasks.FirstOrDefaultAsync(t => t.Id == id);
             if (task is null) return AuthExtensions.Missing("Bildirim");
             task.Status = req.Status;
-            // Bekliyor'a dönen iş bildirim izini de bırakır.
+            // Bekliyor'a (ya da Gerekmiyor'a) alınan işin bildirim izi silinir.
             var reported = req.Status == TarbilStatus.Reported;
             task.ReportedAtUtc = reported ? DateTime.UtcNow : null;
             task.ReportedBy = reported ? current.UserName : null;

@@ -124,16 +124,9 @@ public static class Installer
         var dataFolder = options.DataFolder ?? DefaultDataFolder;
         var fresh = !options.IsClient && !HasExistingData(options.DataFolder);
 
-        // Sessiz kurulumda sihirbazın denetimleri yapılmadığından burada yapılır.
-        if (!options.IsClient)
-        {
-            if ((fresh || options.Key.Length > 0) && !LicenseServer.IsValidKey(options.Key))
-                throw new InstallException("Lisans anahtarı NESTA-XXXX-XXXX-XXXX biçiminde olmalı.");
-            if (fresh && options.AdminName.Trim().Length < 2) throw new InstallException("Yönetici adını yazın.");
-            if (fresh && (!options.AdminEmail.Contains('@') || options.AdminEmail.Contains(' ')))
-                throw new InstallException("Geçerli bir e-posta adresi yazın.");
-            if (fresh && options.AdminPassword.Length < 8) throw new InstallException("Şifre en az 8 karakter olmalı.");
-        }
+        // İlk kurulum anahtarsız tamamlanmaz (sessiz kurulumda sihirbaz sormaz); yönetici bilgilerini sunucu etkinleştirirken denetler.
+        if (!options.IsClient && (fresh || options.Key.Length > 0) && !LicenseServer.IsValidKey(options.Key))
+            throw new InstallException("Lisans anahtarı NESTA-XXXX-XXXX-XXXX biçiminde olmalı.");
         var source = AppContext.BaseDirectory;
         if (!File.Exists(Path.Combine(source, AppDir, DesktopExe)) || (!options.IsClient && !File.Exists(Path.Combine(source, AppDir, ServerExe))))
             throw new InstallException("Kurulum dosyaları eksik: kurulum programı “uygulama” klasörüyle birlikte çalıştırılmalı.");
