@@ -213,7 +213,7 @@ public static class HospitalSms
             }
             await db.SaveChangesAsync(ct);
             var failed = messages.Count(m => m.Status == "Hata");
-            // Only the first failure's error text is returned; sent is the number of messages
+            // Only the first failure's error text is returned; count is the number of messages
             // attempted, including failures.
             return Results.Ok(new { count = messages.Count, failed, sender.Live, provider = sender.Name, error = messages.FirstOrDefault(m => m.Status == "Hata")?.Error });
         }).Requires("settings.manage");
