@@ -26,6 +26,9 @@ public class ApiStartTests
         var license = await client.GetFromJsonAsync<JsonElement>("/api/v1/license");
         Assert.Equal("none", license.GetProperty("state").GetString());
         Assert.False(license.GetProperty("usable").GetBoolean());
+
+        // WebApplicationFactory runs in Development, where Program serves the Swagger document.
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/swagger/v1/swagger.json")).StatusCode);
     }
 
     [Fact]

@@ -85,7 +85,7 @@ public static class ImportEndpoints
         // Herd import for one farm. Without apply=true nothing is added to the context and nothing
         // is saved, so the same request doubles as the preview; counts, problems and warnings are
         // computed identically in both modes.
-        api.MapPost("/farms/{id:guid}/animals/import", async (Guid id, [FromForm] IFormFile file, bool? apply, AppDbContext db) =>
+        api.MapPost("/farms/{id:guid}/animals/import", async (Guid id, IFormFile file, bool? apply, AppDbContext db) =>
         {
             var farm = await db.Farms.Include(f => f.Animals).FirstOrDefaultAsync(f => f.Id == id);
             if (farm is null) return Missing("İşletme");
@@ -307,7 +307,7 @@ public static class ImportEndpoints
 
         // Owner and patient import. Parse validates rows; this loop matches owners by normalised
         // name plus the last ten phone digits and decides which records are new.
-        api.MapPost("/import/owners-animals", async ([FromForm] IFormFile file, bool? apply, AppDbContext db, ICurrentUser current) =>
+        api.MapPost("/import/owners-animals", async (IFormFile file, bool? apply, AppDbContext db, ICurrentUser current) =>
         {
             if (file is null || file.Length == 0) return Bad("Bir dosya seçin.");
             if (file.Length > MaxBytes) return Bad("Dosya 5 MB'den büyük olamaz.");

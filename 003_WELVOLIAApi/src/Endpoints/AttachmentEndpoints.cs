@@ -56,7 +56,7 @@ public static class AttachmentEndpoints
             return Results.Ok(new { Kinds, MaxBytes, Items = rows.Select(f => Shape(f, animal.PhotoKey)) });
         });
 
-        api.MapPost("/animals/{animalId:guid}/attachments", async (Guid animalId, [FromForm(Name = "file")] IFormFile file,
+        api.MapPost("/animals/{animalId:guid}/attachments", async (Guid animalId, IFormFile file,
             [FromForm] string? kind, [FromForm] string? note, [FromForm] Guid? examinationId, [FromForm] bool? setAsPhoto,
             AppDbContext db, ICurrentUser current, IConfiguration configuration, CancellationToken ct) =>
         {
