@@ -111,6 +111,9 @@ public class StockTests(JobHost fixture) : IClassFixture<JobHost>
         var catalog = await (await vet.GetAsync("/api/v1/catalog")).Read();
         var drug = catalog.GetProperty("drugs").EnumerateArray().First(d => d.GetProperty("name").GetString() == "Meloksikam");
         var id = drug.GetProperty("id").GetString();
+        // The picker turns a species' "mg/kg" dose into an amount by the patient's weight.
+        var doses = (await (await vet.GetAsync($"/api/v1/catalog/drugs/{id}")).Read()).GetProperty("doses");
+        Assert.EndsWith("mg/kg", doses.EnumerateArray().Single(d => d.GetProperty("species").GetString() == "Köpek").GetProperty("dose").GetString());
         var added = await (await vet.PostAsJsonAsync($"/api/v1/catalog/drugs/{id}/product", new { salePrice = 120m })).Read();
         Assert.False(added.GetProperty("duplicate").GetBoolean());
         Assert.Equal(id, await host.DbAsync(db => db.Products.Where(p => p.Name == "Meloksikam").Select(p => p.CatalogId).SingleAsync()));
