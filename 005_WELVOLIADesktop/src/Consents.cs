@@ -72,8 +72,10 @@ public static class Consents
                 {
                     throw new ApiException("İznin nasıl alındığını seçin.", 400);
                 }
+                // Only a flag that changed is sent; the server records every flag it receives, so an
+                // unchanged one goes as null.
                 var done = await Api.PostAsync($"/owners/{ownerId}/consents",
-                    new { kvkk = wantsKvkk, messaging = wantsMessaging, method = f["method"], note = f.Text("note") });
+                    new { kvkk = wantsKvkk != kvkkOn ? wantsKvkk : (bool?)null, messaging = wantsMessaging != messagingOn ? wantsMessaging : (bool?)null, method = f["method"], note = f.Text("note") });
                 var s = string.Join(", ", done.List("changed").Select(x => x.GetString()));
                 // The server summary is capitalised with Turkish casing and given a full stop; an
                 // empty summary falls back to a fixed text.
