@@ -386,11 +386,10 @@ public static class PrintDocs
         }
 
         var vaccinations = detail.List("vaccinations").ToList();
-        // A vaccination counts as applied only when it has an applied date and no due date. Any
-        // record with a due date goes to the planned table instead, even if it also carries an
-        // applied date.
-        var applied = vaccinations.Where(x => x.Date("applied") != null && x.Date("due") == null).OrderBy(x => x.Date("applied")).ToList();
-        var planned = vaccinations.Where(x => x.Date("due") != null).OrderBy(x => x.Date("due")).ToList();
+        // A vaccination counts as applied when it has an applied date, even if it keeps the due
+        // date it was planned for; it is planned only while it has a due date and no applied date.
+        var applied = vaccinations.Where(x => x.Date("applied") != null).OrderBy(x => x.Date("applied")).ToList();
+        var planned = vaccinations.Where(x => x.Date("applied") == null && x.Date("due") != null).OrderBy(x => x.Date("due")).ToList();
 
         doc.Blocks.Add(Heading("Uygulanan Aşılar"));
         if (applied.Count == 0) doc.Blocks.Add(Text("Bu hasta için kayıtlı aşı uygulaması yok.", 12.5, null, Slate));
