@@ -110,7 +110,7 @@ public sealed class HospitalData
         var fields = new List<FormField>();
         if (animalId == null)
         {
-            var animal = new FormField("animal", "Hasta", FieldKind.Choice) { Options = [.. animals.Select(a => a.Label)], Hint = "Şu an yatmayan hastalar listelenir." };
+            var animal = new FormField("animal", "Hasta", FieldKind.Choice) { Options = [.. animals.Select(a => a.Label)], Required = true, Hint = "Şu an yatmayan hastalar listelenir." };
             fields.Add(animal);
         }
         fields.Add(new FormField("reason", "Yatış nedeni", FieldKind.Text) { Required = true, Hint = "ör. Akut gastroenterit, sıvı tedavisi" });
