@@ -30,7 +30,7 @@ public static class ServerLauncher
             WorkingDirectory = AppContext.BaseDirectory,
         };
         start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add($"http://{(Api.Shares ? "0.0.0.0" : "localhost")}:{Api.InstalledPort()}");
+        start.ArgumentList.Add($"http://{(Api.Shares ? "*" : "localhost")}:{Api.InstalledPort()}");
         if (Api.Setting("Database:DataFolder") is { Length: > 0 } folder)
         {
             start.ArgumentList.Add("--Database:DataFolder");

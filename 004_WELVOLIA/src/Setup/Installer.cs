@@ -272,7 +272,7 @@ public static class Installer
         };
         foreach (var arg in new[]
                  {
-                     "--urls", $"http://{(options.Share ? "0.0.0.0" : "localhost")}:{options.Port}",
+                     "--urls", $"http://{(options.Share ? "*" : "localhost")}:{options.Port}",
                      "--Database:DataFolder", dataFolder,
                      "--Network:Share", options.Share ? "true" : "false",
                  })
