@@ -197,7 +197,8 @@ public static class Installer
     /// <summary>Program dosyalarını, kısayolları ve kayıtları kaldırır; veri klasörüne dokunmaz.</summary>
     public static void Uninstall(string? folder)
     {
-        if (folder is null) return;
+        // Yalnızca kurulumun sunucu.json'unu taşıyan klasör kaldırılır.
+        if (folder is null || !File.Exists(Path.Combine(folder, SettingsName))) return;
         var settings = ReadSettings(folder);
         StopRunning(folder);
         foreach (var place in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs })
@@ -214,8 +215,13 @@ public static class Installer
         try { if (Directory.Exists(Path.Combine(folder, AppDir))) Directory.Delete(Path.Combine(folder, AppDir), true); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         var self = Environment.ProcessPath;
+        // Üst düzeyde kurulumun yazdıkları: ayarlar, günlük ve kopyalanan kurulum programının kendi dosyaları.
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { SettingsName, "kurulum.log", Path.GetFileName(self) ?? SettingsName };
+        foreach (var name in new[] { typeof(Installer).Assembly.GetName().Name, typeof(LicenseServer).Assembly.GetName().Name })
+            foreach (var ext in new[] { ".exe", ".dll", ".pdb", ".deps.json", ".runtimeconfig.json" }) written.Add(name + ext);
         foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder) : [])
         {
+            if (!written.Contains(Path.GetFileName(file))) continue;
             if (self is not null && SamePath(file, self))
             {
                 // Çalışan kurulum programı kendini silemez: kapandıktan sonra silinir.
