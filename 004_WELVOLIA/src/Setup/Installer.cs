@@ -79,11 +79,11 @@ public static class Installer
         return $"{uri.Scheme}://{uri.Host}:{port}";
     }
 
-    /// <summary>Veri klasöründe önceki kurulumun veritabanı ya da lisansı var mı?</summary>
+    /// <summary>Veri klasöründe sunucunun etkinleştirmede yazdığı lisans var mı? (Veritabanını sunucu etkinleştirmeden önce açar.)</summary>
     public static bool HasExistingData(string? dataFolder)
     {
         var folder = dataFolder ?? DefaultDataFolder;
-        return File.Exists(Path.Combine(folder, "welvolia.db")) || File.Exists(Path.Combine(folder, "lisans.json"));
+        return File.Exists(Path.Combine(folder, "lisans.json"));
     }
 
     /// <summary>Ana bilgisayar bu adreste yanıt veriyor mu? Başarılıysa pencere başlığı, değilse kullanıcıya mesaj.</summary>
