@@ -140,7 +140,7 @@ public static class Installer
 
         progress("Ayarlar yazılıyor…", 45);
         var serverId = options.ServerId;
-        if (options.IsClient && serverId is null) serverId = (await ServerInfoAsync(options.ServerUrl!)).machineId;
+        if (options.IsClient) serverId = (await ServerInfoAsync(options.ServerUrl!)).machineId ?? serverId;
         WriteSettings(folder, options, dataFolder, serverId);
 
         var desktop = Path.Combine(folder, AppDir, DesktopExe);

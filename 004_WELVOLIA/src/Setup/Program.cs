@@ -36,7 +36,7 @@ public static class Program
                         ?? (Has("ag") || Arg("anahtar") is not null
                             ? null
                             : settings.GetValueOrDefault("sunucu")),
-            ServerId = settings.GetValueOrDefault("sunucuKimlik"),
+            ServerId = Arg("anabilgisayar") is null ? settings.GetValueOrDefault("sunucuKimlik") : null,
             Firewall = !Has("guvenlikduvariyok"),
             Register = !Has("kayitsiz"),
         };
