@@ -3,6 +3,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -139,6 +142,30 @@ public class BackupAndLicenceTests(JobHost fixture) : IClassFixture<JobHost>
         var refresh = await admin.PostAsJsonAsync("/api/v1/license/refresh", new { });
         Assert.False((await refresh.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("serverReached").GetBoolean());
         var status = await Host.Client().GetFromJsonAsync<JsonElement>("/api/v1/license");
+        Assert.Equal(("none", false), (status.GetProperty("state").GetString(), status.GetProperty("usable").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task Licence_activation_goes_to_the_License_ServerUrl_and_a_refusal_leaves_no_licence()
+    {
+        // A listener on loopback stands in for the licence server and refuses every key.
+        var asked = new List<string>();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var licenceServer = builder.Build();
+        licenceServer.MapPost("/{**path}", (HttpContext http) =>
+        {
+            asked.Add(http.Request.Path);
+            return Results.Json(new { code = "anahtar_gecersiz", message = "Bu anahtar tanınmıyor." }, statusCode: 403);
+        });
+        await licenceServer.StartAsync();
+
+        await using var host = await TestHost.StartAsync(new Dictionary<string, string?> { ["License:ServerUrl"] = licenceServer.Urls.Single() });
+        var admin = await host.SignInAsync(TestHost.Admin);
+        var refused = await admin.PostAsJsonAsync("/api/v1/license/activate", new { key = "NESTA-AAAA-BBBB-CCCC" });
+        Assert.Contains("Bu anahtar tanınmıyor.", await refused.Error(HttpStatusCode.BadRequest));
+        Assert.Equal(["/api/v1/activate"], asked);
+        var status = await host.Client().GetFromJsonAsync<JsonElement>("/api/v1/license");
         Assert.Equal(("none", false), (status.GetProperty("state").GetString(), status.GetProperty("usable").GetBoolean()));
     }
 

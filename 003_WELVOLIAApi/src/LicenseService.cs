@@ -85,7 +85,7 @@ public sealed class LicenseService
         // Program HER ortamda lisans ister: yerelde/denemede de (tüm güvenlik özellikleriyle test edilebilsin diye),
         // kurulu halde de. Uygulama çalışırken Lisanslar menüsünden etkinleştirilir.
         Enforced = true;
-        _serverUrl = "https://lisans.example";
+        _serverUrl = configuration["License:ServerUrl"] ?? "https://lisans.example";
         // Sunucunun özel anahtarıyla imzalanır; burada sadece imzayı doğrulayan açık anahtar olur.
         _publicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAECdpS3RxQB0yxMhghSl1X7e+75GwLCAI8nkCYC7vn+GCgASwMsoB2cXtuh++QzNOUJWKPS4LDdMO8GszKDawh4Q==";
         _stored = Load();

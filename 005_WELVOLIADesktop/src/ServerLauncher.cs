@@ -36,6 +36,11 @@ public static class ServerLauncher
             start.ArgumentList.Add("--Database:DataFolder");
             start.ArgumentList.Add(folder);
         }
+        if (Api.Setting("License:ServerUrl") is { Length: > 0 } licenseServer)
+        {
+            start.ArgumentList.Add("--License:ServerUrl");
+            start.ArgumentList.Add(licenseServer);
+        }
         start.ArgumentList.Add("--Network:Share");
         start.ArgumentList.Add(Api.Shares ? "true" : "false");
         Process.Start(start)?.Dispose();

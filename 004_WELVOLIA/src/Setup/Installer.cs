@@ -283,6 +283,7 @@ public static class Installer
                      "--Network:Share", options.Share ? "true" : "false",
                  })
             info.ArgumentList.Add(arg);
+        if (options.LicenseServerUrl is not null) { info.ArgumentList.Add("--License:ServerUrl"); info.ArgumentList.Add(options.LicenseServerUrl); }
 
         Process server;
         try { server = Process.Start(info) ?? throw new InstallException("Sunucu başlatılamadı."); }

@@ -438,7 +438,7 @@ public sealed class Wizard : Window
                     // Bounds the online check to 20 seconds, so a network that never answers can't
                     // leave the wizard stuck as busy.
                     using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                    var reply = await LicenseServer.ActivateAsync(http, "https://license.vendor.example", key, MachineIdentity.Get(_options.DataFolder ?? Installer.DefaultDataFolder), null);
+                    var reply = await LicenseServer.ActivateAsync(http, _options.LicenseServerUrl ?? "https://license.vendor.example", key, MachineIdentity.Get(_options.DataFolder ?? Installer.DefaultDataFolder), null);
                     // Both the Ok flag and a grant are required. Without them the message is shown
                     // and nothing is stored.
                     if (!reply.Ok || reply.Grant is null) { Fail(reply.Message); _next.Content = "Doğrula ve İlerle"; return; }
