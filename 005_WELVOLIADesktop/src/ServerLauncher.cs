@@ -30,11 +30,16 @@ public static class ServerLauncher
             WorkingDirectory = AppContext.BaseDirectory,
         };
         start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add($"http://{(Api.Shares ? "0.0.0.0" : "localhost")}:{Api.InstalledPort()}");
+        start.ArgumentList.Add($"http://{(Api.Shares ? "*" : "localhost")}:{Api.InstalledPort()}");
         if (Api.Setting("Database:DataFolder") is { Length: > 0 } folder)
         {
             start.ArgumentList.Add("--Database:DataFolder");
             start.ArgumentList.Add(folder);
+        }
+        if (Api.Setting("License:ServerUrl") is { Length: > 0 } licenseServer)
+        {
+            start.ArgumentList.Add("--License:ServerUrl");
+            start.ArgumentList.Add(licenseServer);
         }
         start.ArgumentList.Add("--Network:Share");
         start.ArgumentList.Add(Api.Shares ? "true" : "false");

@@ -79,11 +79,11 @@ public static class Installer
         return $"{uri.Scheme}://{uri.Host}:{port}";
     }
 
-    /// <summary>Veri klasöründe önceki kurulumun veritabanı ya da lisansı var mı?</summary>
+    /// <summary>Veri klasöründe sunucunun etkinleştirmede yazdığı lisans var mı? (Veritabanını sunucu etkinleştirmeden önce açar.)</summary>
     public static bool HasExistingData(string? dataFolder)
     {
         var folder = dataFolder ?? DefaultDataFolder;
-        return File.Exists(Path.Combine(folder, "welvolia.db")) || File.Exists(Path.Combine(folder, "lisans.json"));
+        return File.Exists(Path.Combine(folder, "lisans.json"));
     }
 
     /// <summary>Ana bilgisayar bu adreste yanıt veriyor mu? Başarılıysa pencere başlığı, değilse kullanıcıya mesaj.</summary>
@@ -140,7 +140,7 @@ public static class Installer
 
         progress("Ayarlar yazılıyor…", 45);
         var serverId = options.ServerId;
-        if (options.IsClient && serverId is null) serverId = (await ServerInfoAsync(options.ServerUrl!)).machineId;
+        if (options.IsClient) serverId = (await ServerInfoAsync(options.ServerUrl!)).machineId ?? serverId;
         WriteSettings(folder, options, dataFolder, serverId);
 
         var desktop = Path.Combine(folder, AppDir, DesktopExe);
@@ -197,7 +197,8 @@ public static class Installer
     /// <summary>Program dosyalarını, kısayolları ve kayıtları kaldırır; veri klasörüne dokunmaz.</summary>
     public static void Uninstall(string? folder)
     {
-        if (folder is null) return;
+        // Yalnızca kurulumun sunucu.json'unu taşıyan klasör kaldırılır.
+        if (folder is null || !File.Exists(Path.Combine(folder, SettingsName))) return;
         var settings = ReadSettings(folder);
         StopRunning(folder);
         foreach (var place in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs })
@@ -214,8 +215,13 @@ public static class Installer
         try { if (Directory.Exists(Path.Combine(folder, AppDir))) Directory.Delete(Path.Combine(folder, AppDir), true); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         var self = Environment.ProcessPath;
+        // Üst düzeyde kurulumun yazdıkları: ayarlar, günlük ve kopyalanan kurulum programının kendi dosyaları.
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { SettingsName, "kurulum.log", Path.GetFileName(self) ?? SettingsName };
+        foreach (var name in new[] { typeof(Installer).Assembly.GetName().Name, typeof(LicenseServer).Assembly.GetName().Name })
+            foreach (var ext in new[] { ".exe", ".dll", ".pdb", ".deps.json", ".runtimeconfig.json" }) written.Add(name + ext);
         foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder) : [])
         {
+            if (!written.Contains(Path.GetFileName(file))) continue;
             if (self is not null && SamePath(file, self))
             {
                 // Çalışan kurulum programı kendini silemez: kapandıktan sonra silinir.
@@ -272,11 +278,12 @@ public static class Installer
         };
         foreach (var arg in new[]
                  {
-                     "--urls", $"http://{(options.Share ? "0.0.0.0" : "localhost")}:{options.Port}",
+                     "--urls", $"http://{(options.Share ? "*" : "localhost")}:{options.Port}",
                      "--Database:DataFolder", dataFolder,
                      "--Network:Share", options.Share ? "true" : "false",
                  })
             info.ArgumentList.Add(arg);
+        if (options.LicenseServerUrl is not null) { info.ArgumentList.Add("--License:ServerUrl"); info.ArgumentList.Add(options.LicenseServerUrl); }
 
         Process server;
         try { server = Process.Start(info) ?? throw new InstallException("Sunucu başlatılamadı."); }
