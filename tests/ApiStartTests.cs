@@ -55,7 +55,8 @@ public class ApiStartTests
     }
 }
 
-file sealed class TempFolder(string path) : IDisposable
+/// <summary>Deletes a test's own data folder when disposed.</summary>
+sealed class TempFolder(string path) : IDisposable
 {
     public void Dispose()
     {

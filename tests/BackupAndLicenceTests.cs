@@ -71,35 +71,28 @@ public class BackupAndLicenceTests(JobHost fixture) : IClassFixture<JobHost>
     public async Task Restore_script_brings_back_the_newest_backup_with_the_server_stopped()
     {
         var folder = Path.Combine(Path.GetTempPath(), $"welvolia-restore-{Guid.NewGuid():N}");
+        using var cleanup = new TempFolder(folder);
         var settings = new Dictionary<string, string?> { ["Database:DataFolder"] = folder };
-        try
+        string name;
+        await using (var before = await TestHost.StartAsync(settings))
         {
-            string name;
-            await using (var before = await TestHost.StartAsync(settings))
-            {
-                var admin = await before.SignInAsync(TestHost.Admin);
-                name = (await (await admin.PostAsJsonAsync("/api/v1/backups", new { })).Read()).GetProperty("file").GetProperty("name").GetString()!;
-                await (await admin.PostAsJsonAsync("/api/v1/owners", new { fullName = "Yedekten Sonra", phone = "0555 800 00 01" })).Read();
-            }
-
-            // The script ships beside the server (and so beside the tests that reference it).
-            var script = Path.Combine(AppContext.BaseDirectory, "yedekten-don.ps1");
-            using var pwsh = Process.Start(new ProcessStartInfo("pwsh", ["-NoProfile", "-NonInteractive", "-File", script, "-Veri", folder])
-                { RedirectStandardOutput = true, RedirectStandardError = true })!;
-            var output = await pwsh.StandardOutput.ReadToEndAsync() + await pwsh.StandardError.ReadToEndAsync();
-            await pwsh.WaitForExitAsync();
-            Assert.True(pwsh.ExitCode == 0, output);
-            Assert.Contains(name, output);
-
-            await using var after = await TestHost.StartAsync(settings);
-            Assert.False(await after.DbAsync(db => db.Owners.AnyAsync(o => o.FullName == "Yedekten Sonra")));
-            Assert.True(await after.DbAsync(db => db.Owners.AnyAsync()));
+            var admin = await before.SignInAsync(TestHost.Admin);
+            name = (await (await admin.PostAsJsonAsync("/api/v1/backups", new { })).Read()).GetProperty("file").GetProperty("name").GetString()!;
+            await (await admin.PostAsJsonAsync("/api/v1/owners", new { fullName = "Yedekten Sonra", phone = "0555 800 00 01" })).Read();
         }
-        finally
-        {
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
-        }
+
+        // The script ships beside the server (and so beside the tests that reference it).
+        var script = Path.Combine(AppContext.BaseDirectory, "yedekten-don.ps1");
+        using var pwsh = Process.Start(new ProcessStartInfo("pwsh", ["-NoProfile", "-NonInteractive", "-File", script, "-Veri", folder])
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = await pwsh.StandardOutput.ReadToEndAsync() + await pwsh.StandardError.ReadToEndAsync();
+        await pwsh.WaitForExitAsync();
+        Assert.True(pwsh.ExitCode == 0, output);
+        Assert.Contains(name, output);
+
+        await using var after = await TestHost.StartAsync(settings);
+        Assert.False(await after.DbAsync(db => db.Owners.AnyAsync(o => o.FullName == "Yedekten Sonra")));
+        Assert.True(await after.DbAsync(db => db.Owners.AnyAsync()));
     }
 
     [Fact]
