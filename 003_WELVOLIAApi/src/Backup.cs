@@ -132,9 +132,12 @@ public sealed partial class BackupService(Microsoft.Extensions.Configuration.ICo
         {
             // Geçici anlık kopyayı her koşulda temizle — ağ paylaşımı kopup yarım
             // kalırsa bir sonraki alımda eski dosyalarla karışmasın.
-            foreach (var leftover in ((string[])[snapshot]).Concat(Directory.EnumerateFiles(folder, "*.yarim")))
-                try { File.Delete(leftover); } catch (IOException) { }
-            _gate.Release();
+            try
+            {
+                foreach (var leftover in ((string[])[snapshot]).Concat(Directory.EnumerateFiles(folder, "*.yarim")))
+                    try { File.Delete(leftover); } catch (IOException) { }
+            }
+            finally { _gate.Release(); }
         }
     }
 
