@@ -34,6 +34,12 @@ public class AppointmentBookingTests(JobHost fx) : IClassFixture<JobHost>
         // The card the move started from is now stale.
         var stale = await c.PatchAsJsonAsync($"/api/v1/appointments/{id}", new { status = "İptal", version = a.GetProperty("version").GetInt64() });
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
+
+        // The month's marks reach its last day, also after a shorter month.
+        var last = new DateOnly(DateTime.UtcNow.Year + 1, 3, 31).ToString("yyyy-MM-dd");
+        Assert.Equal(HttpStatusCode.Created, (await c.PostAsJsonAsync("/api/v1/appointments", new { date = last, start = "10:00", displayName = "Pamuk" })).StatusCode);
+        var month = await c.GetFromJsonAsync<JsonElement>($"/api/v1/appointments?date={last[..8]}01");
+        Assert.Contains(31, month.GetProperty("markedDays").EnumerateArray().Select(d => d.GetInt32()));
     }
 
     [Fact]

@@ -64,7 +64,7 @@ public static partial class AppointmentEndpoints
             var monthFrom = ToUtc(new DateOnly(day.Year, day.Month, 1), TimeOnly.MinValue);
             // The month window uses the same local-midnight boundary, so a booking at 01:00 local
             // on the 1st counts in that month.
-            var monthTo = monthFrom.AddMonths(1);
+            var monthTo = ToUtc(new DateOnly(day.Year, day.Month, 1).AddMonths(1), TimeOnly.MinValue);
             var monthStarts = await db.Appointments
                 .Where(a => a.StartUtc >= monthFrom && a.StartUtc < monthTo && a.Status != "İptal")
                 .Select(a => a.StartUtc)
