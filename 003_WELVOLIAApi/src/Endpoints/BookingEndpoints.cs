@@ -33,14 +33,14 @@ public static partial class BookingEndpoints
         options.AddPolicy("booking-write", http => RateLimitPartition.GetFixedWindowLimiter(ClientKey(http), _ => new() { PermitLimit = 6, Window = TimeSpan.FromMinutes(10), QueueLimit = 0 }));
     });
 
-    /// <summary>Yerel bir vekilden gelen istekte X-Forwarded-For'daki ilk adres kullanılır.</summary>
+    /// <summary>Yerel bir vekilden gelen istekte X-Forwarded-For'daki son adres kullanılır.</summary>
     private static string ClientKey(HttpContext http)
     {
-        // The forwarded header is read only when the direct peer is loopback. The first address in
-        // the list becomes the rate-limit partition.
+        // The forwarded header is read only when the direct peer is loopback. The last address in
+        // the list, the one appended by the local proxy, becomes the rate-limit partition.
         if (http.Connection.RemoteIpAddress is { } address && IPAddress.IsLoopback(address)
-            && http.Request.Headers["X-Forwarded-For"].FirstOrDefault() is { Length: > 0 } forwarded)
-            return forwarded.Split(',')[0].Trim();
+            && http.Request.Headers["X-Forwarded-For"].LastOrDefault() is { Length: > 0 } forwarded)
+            return forwarded.Split(',')[^1].Trim();
         return http.Connection.RemoteIpAddress?.ToString() ?? "bilinmiyor";
     }
 
