@@ -69,6 +69,16 @@ public class HospitalTests(JobHost fixture) : IClassFixture<JobHost>
     }
 
     [Fact]
+    public async Task Discharge_gives_back_the_status_the_animal_had_before_admission()
+    {
+        var vet = await host.SignInAsync(TestHost.Vet);
+        var animal = await host.DbAsync(db => db.Animals.Where(a => a.Status == "Tedavide").Select(a => a.Id).FirstAsync());
+        var id = (await (await vet.PostAsJsonAsync($"/api/v1/animals/{animal}/hospitalizations", new { reason = "Gözlem" })).Read()).GetProperty("id").GetGuid();
+        await (await vet.PostAsJsonAsync($"/api/v1/hospitalizations/{id}/discharge", new { })).Read();
+        Assert.Equal("Tedavide", await host.DbAsync(db => db.Animals.Where(a => a.Id == animal).Select(a => a.Status).FirstAsync()));
+    }
+
+    [Fact]
     public async Task Alert_settings_refuse_bad_phones_and_need_settings_permission()
     {
         var vet = await host.SignInAsync(TestHost.Vet);

@@ -306,9 +306,9 @@ public static class HospitalEndpoints
             // the end, so the discharge, status change, invoice and log are saved together.
             h.DischargedAtUtc = Now;
             h.DischargeNote = string.IsNullOrWhiteSpace(req.Note) ? null : req.Note.Trim();
-            // The status is set to a fixed value here; StatusBefore, stored at admission, is not
-            // restored.
-            h.Animal.Status = "Sağlıklı";
+            // The status is set back to StatusBefore, stored at admission; a stay without one
+            // falls back to a fixed value.
+            h.Animal.Status = string.IsNullOrEmpty(h.StatusBefore) ? "Sağlıklı" : h.StatusBefore;
             h.Animal.LastVisitUtc = Now;
 
             var days = DaysOf(h);
