@@ -40,7 +40,9 @@ public static class Ledger
         if (product.IsService) return null; // hizmet stoksuz
 
         var lots = await LotQuantities(db, productId);
-        var onHand = lots.Values.Sum();
+        var onHand = product.Lots
+            .Where(l => !l.IsArchived && lots.GetValueOrDefault(l.Id) > 0)
+            .Sum(l => lots[l.Id]);
         if (onHand < quantity) return $"{product.Name} için stok yetersiz (mevcut {onHand:0.##} {product.Unit}).";
 
         var need = quantity;
