@@ -200,55 +200,60 @@ public static class OwnerDirectoryEndpoints
             int sent = 0, attempted = 0, failed = 0;
             var notRecallable = new List<object>();
 
-            foreach (var o in owners.OrderBy(o => o.FullName))
+            try
             {
-                var patients = o.Animals.Where(a => !a.IsArchived).OrderBy(a => a.LastVisitUtc ?? DateTime.MinValue).ToList();
-                DateTime? last = patients.Where(a => a.LastVisitUtc != null).Select(a => a.LastVisitUtc).DefaultIfEmpty().Max();
-
-                // Listede "çağrılabilir" sayılanla aynı ölçü.
-                string? skip = patients.Count == 0 ? "Hastası yok"
-                    : last != null && (DateTime.UtcNow - last.Value).TotalDays < RecallMinDays ? "Yakın zamanda geldi"
-                    : Messaging.NormalizePhone(o.Phone) == null ? "Geçerli cep telefonu yok"
-                    : !o.MessagingConsent ? "İleti izni yok"
-                    : recentlyCalled.Contains(o.Id) ? $"Son {RecallCooldownDays} günde çağrıldı" : null;
-                // Owners skipped here get no message row, so the next call judges them afresh.
-                if (skip != null)
+                foreach (var o in owners.OrderBy(o => o.FullName))
                 {
-                    notRecallable.Add(new { id = o.Id, fullName = o.FullName, reason = skip });
-                    continue;
-                }
+                    var patients = o.Animals.Where(a => !a.IsArchived).OrderBy(a => a.LastVisitUtc ?? DateTime.MinValue).ToList();
+                    DateTime? last = patients.Where(a => a.LastVisitUtc != null).Select(a => a.LastVisitUtc).DefaultIfEmpty().Max();
 
-                // Patients are sorted by last visit ascending, with no visit treated as earliest.
-                // The names shown are therefore the longest-unseen pets. With three or more pets,
-                // only the first two are named.
-                var animalNames = patients.Count switch { 0 => "", 1 => patients[0].Name, 2 => $"{patients[0].Name} ve {patients[1].Name}", _ => $"{patients[0].Name}, {patients[1].Name} ve diğerleri" };
-
-                var msg = new OutboundMessage
-                {
-                    Kind = "Geri çağırma", OwnerId = o.Id, AnimalId = patients.FirstOrDefault()?.Id,
-                    RecipientName = o.FullName, AnimalName = patients.FirstOrDefault()?.Name ?? "",
-                    Phone = Messaging.NormalizePhone(o.Phone), CreatedByName = current.UserName,
-                    Body = Messaging.Render(template, new Dictionary<string, string>
+                    // Listede "çağrılabilir" sayılanla aynı ölçü.
+                    string? skip = patients.Count == 0 ? "Hastası yok"
+                        : last != null && (DateTime.UtcNow - last.Value).TotalDays < RecallMinDays ? "Yakın zamanda geldi"
+                        : Messaging.NormalizePhone(o.Phone) == null ? "Geçerli cep telefonu yok"
+                        : !o.MessagingConsent ? "İleti izni yok"
+                        : recentlyCalled.Contains(o.Id) ? $"Son {RecallCooldownDays} günde çağrıldı" : null;
+                    // Owners skipped here get no message row, so the next call judges them afresh.
+                    if (skip != null)
                     {
-                        ["sahip"] = o.FullName, ["hasta"] = animalNames, ["klinik"] = clinic.Name, ["telefon"] = clinic.Phone,
-                        ["tarih"] = "", ["saat"] = "", ["asi"] = "", ["tutar"] = "",
-                    }),
-                };
-                // The message is added before dispatch, so the status set by DispatchAsync is
-                // saved. Rows saved with status "Hata" are ignored by the cooldown query, so those
-                // owners can be recalled again at once.
-                db.Messages.Add(msg);
-                await Messaging.DispatchAsync(msg, sender, ct);
+                        notRecallable.Add(new { id = o.Id, fullName = o.FullName, reason = skip });
+                        continue;
+                    }
 
-                // Any status other than these two, including an unknown one, counts as failed.
-                if (msg.Status == "Gönderildi") sent++;
-                else if (msg.Status == "Deneme") attempted++;
-                else failed++;
+                    // Patients are sorted by last visit ascending, with no visit treated as earliest.
+                    // The names shown are therefore the longest-unseen pets. With three or more pets,
+                    // only the first two are named.
+                    var animalNames = patients.Count switch { 0 => "", 1 => patients[0].Name, 2 => $"{patients[0].Name} ve {patients[1].Name}", _ => $"{patients[0].Name}, {patients[1].Name} ve diğerleri" };
+
+                    var msg = new OutboundMessage
+                    {
+                        Kind = "Geri çağırma", OwnerId = o.Id, AnimalId = patients.FirstOrDefault()?.Id,
+                        RecipientName = o.FullName, AnimalName = patients.FirstOrDefault()?.Name ?? "",
+                        Phone = Messaging.NormalizePhone(o.Phone), CreatedByName = current.UserName,
+                        Body = Messaging.Render(template, new Dictionary<string, string>
+                        {
+                            ["sahip"] = o.FullName, ["hasta"] = animalNames, ["klinik"] = clinic.Name, ["telefon"] = clinic.Phone,
+                            ["tarih"] = "", ["saat"] = "", ["asi"] = "", ["tutar"] = "",
+                        }),
+                    };
+                    // The message is added before dispatch, so the status set by DispatchAsync is
+                    // saved. Rows saved with status "Hata" are ignored by the cooldown query, so those
+                    // owners can be recalled again at once.
+                    db.Messages.Add(msg);
+                    await Messaging.DispatchAsync(msg, sender, ct);
+
+                    // Any status other than these two, including an unknown one, counts as failed.
+                    if (msg.Status == "Gönderildi") sent++;
+                    else if (msg.Status == "Deneme") attempted++;
+                    else failed++;
+                }
             }
-
-            db.Log("İleti", "Sahip", "-", $"Geri çağırma: {sent} gönderildi, {attempted} deneme, {failed} hata, {notRecallable.Count} atlandı");
-            // Messages and the log entry are saved together in one call after the loop.
-            await db.SaveChangesAsync(ct);
+            finally
+            {
+                db.Log("İleti", "Sahip", "-", $"Geri çağırma: {sent} gönderildi, {attempted} deneme, {failed} hata, {notRecallable.Count} atlandı");
+                // Messages and the log entry are saved together in one call after the loop, even if it stops early.
+                await db.SaveChangesAsync(CancellationToken.None);
+            }
 
             return Results.Ok(new
             {
