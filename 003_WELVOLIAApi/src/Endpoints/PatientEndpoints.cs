@@ -138,7 +138,7 @@ public static class PatientEndpoints
             {
                 // The next vaccine is the earliest due, unapplied, non-archived entry; days is
                 // negative when it is overdue.
-                var next = a.Vaccinations.Where(v => !v.IsArchived && v.AppliedOn is null)
+                var next = a.Vaccinations.Where(v => !v.IsArchived && v.AppliedOn is null && v.DueOn is not null)
                     .OrderBy(v => v.DueOn).FirstOrDefault();
                 return new
                 {
