@@ -235,12 +235,17 @@ public static class Messaging
         // Each run sends at most 200 of the oldest pending messages; the rest wait for later runs.
         var pending = await db.Messages.Where(m => m.Status == "Bekliyor")
             .OrderBy(m => m.CreatedAtUtc).Take(200).ToListAsync(ct);
-        foreach (var message in pending)
+        try
         {
-            await DispatchAsync(message, sender, ct);
+            foreach (var message in pending)
+            {
+                await DispatchAsync(message, sender, ct);
+            }
         }
-
-        await db.SaveChangesAsync(ct);
+        finally
+        {
+            await db.SaveChangesAsync(CancellationToken.None);
+        }
 
         // Sent, trial and failed counts cover only this run's dispatched batch, which may include
         // older pending messages; created and skipped cover only newly queued ones.
