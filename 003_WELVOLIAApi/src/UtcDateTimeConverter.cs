@@ -17,8 +17,10 @@ public sealed class UtcDateTimeConverter : JsonConverter<DateTime>
         reader.GetDateTime().ToUniversalTime();
 
     /// <summary>
-    /// SpecifyKind only relabels: a Local 14:00 is written as 14:00Z, not shifted.
+    /// A Local value is converted to UTC; any other kind is only relabelled as UTC.
     /// </summary>
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options) =>
-        writer.WriteStringValue(DateTime.SpecifyKind(value, DateTimeKind.Utc));
+        writer.WriteStringValue(value.Kind == DateTimeKind.Local
+            ? value.ToUniversalTime()
+            : DateTime.SpecifyKind(value, DateTimeKind.Utc));
 }
