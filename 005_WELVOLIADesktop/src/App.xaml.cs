@@ -8,7 +8,7 @@ namespace WELVOLIA.Desktop;
 /// </summary>
 public partial class App
 {
-    private void OnStartup(object sender, StartupEventArgs e)
+    private async void OnStartup(object sender, StartupEventArgs e)
     {
         // Every unhandled UI exception is marked handled so the app keeps running; ApiException
         // messages are shown as they are and are not written to the log.
@@ -43,7 +43,17 @@ public partial class App
         // No window is open while OpenAsync awaits, so the default shutdown mode would not hold
         // the process; the last-window rule is restored once a window is shown.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        _ = OpenAsync(null);
+        try
+        {
+            await OpenAsync(null);
+        }
+        catch (Exception problem)
+        {
+            if (problem is not ApiException) LogError(problem);
+            MessageBox.Show(problem is ApiException ? problem.Message : "Beklenmeyen bir hata oluştu: " + problem.Message,
+                "WELVOLIA", MessageBoxButton.OK, MessageBoxImage.Warning);
+            Shutdown();
+        }
     }
 
     /// <summary>Beklenmeyen hataları yerel günlük dosyasına yazar; dosya büyüyünce baştan başlar.</summary>
