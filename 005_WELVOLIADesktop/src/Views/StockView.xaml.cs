@@ -82,6 +82,15 @@ public partial class StockView : UserControl
     // Satırdaki düğmeler için: hangi ürüne tıklandığı.
     private static Product? Of(object sender) => (sender as FrameworkElement)?.DataContext as Product;
 
+    /// <summary>Seçim metni → ürün; aynı metni veren ürünler sıra numarasıyla ayrılır, hepsi seçilebilir kalır.</summary>
+    private static Dictionary<string, Product> Choices(IEnumerable<Product> products, Func<Product, string> text)
+    {
+        var choices = new Dictionary<string, Product>();
+        foreach (var p in products)
+            for (var n = 1; !choices.TryAdd(n == 1 ? text(p) : $"{text(p)} ({n})", p); n++) { }
+        return choices;
+    }
+
     private void OnToggleOrder(object sender, RoutedEventArgs e)
     {
         if (Of(sender) is { } p) _data.Toggle(p);
@@ -181,9 +190,9 @@ public partial class StockView : UserControl
         // throw on an empty list.
         if (_data.All.Count == 0) { Shell.Notify("Önce bir ürün tanımlayın."); return; }
 
-        // StockChoice is the dictionary key, so two products with the same StockChoice make
-        // ToDictionary throw before the form opens.
-        var choices = _data.All.ToDictionary(p => p.StockChoice, p => p);
+        // StockChoice is the dictionary key; two products with the same StockChoice get a running
+        // number.
+        var choices = Choices(_data.All, p => p.StockChoice);
         Product? product = null;
         decimal quantity = 0;
         var incoming = true;
@@ -191,7 +200,7 @@ public partial class StockView : UserControl
         var ok = FormDialog.Show("Stok Girişi",
             "Hareket; parti ve son kullanma tarihiyle stok defterine yazılır.",
         [
-            new FormField("product", "Ürün", FieldKind.Choice) { Options = [.. choices.Keys], Value = (preset ?? _data.All[0]).StockChoice },
+            new FormField("product", "Ürün", FieldKind.Choice) { Options = [.. choices.Keys], Value = choices.First(c => c.Value == (preset ?? _data.All[0])).Key },
             new FormField("type", "Hareket türü", FieldKind.Choice)
             {
                 Options = [.. Incoming, .. Outgoing],
@@ -291,9 +300,9 @@ public partial class StockView : UserControl
 
     private void Sale(Product? preset = null)
     {
-        // Only products with positive stock can be sold. SaleChoice keys must be unique, or
-        // ToDictionary throws.
-        var choices = _data.All.Where(p => p.Qty > 0).ToDictionary(p => p.SaleChoice, p => p);
+        // Only products with positive stock can be sold. Repeated SaleChoice texts get a running
+        // number.
+        var choices = Choices(_data.All.Where(p => p.Qty > 0), p => p.SaleChoice);
         if (choices.Count == 0) { Shell.Notify("Stokta satılabilir ürün yok."); return; }
 
         var items = choices.Keys.ToArray();
@@ -306,7 +315,7 @@ public partial class StockView : UserControl
             "Ürünler stoktan düşer; tahsilat aynı anda yazılır. Fiyat, ürünün satış fiyatıdır.",
         [
             new FormField("customer", "Müşteri", FieldKind.Text) { Hint = "Boş bırakılırsa “Perakende müşteri” yazılır." },
-            new FormField("p1", "Ürün", FieldKind.Choice) { Options = items, Half = true, Value = preset is not null && choices.ContainsKey(preset.SaleChoice) ? preset.SaleChoice : null },
+            new FormField("p1", "Ürün", FieldKind.Choice) { Options = items, Half = true, Value = choices.FirstOrDefault(c => c.Value == preset).Key },
             new FormField("q1", "Miktar", FieldKind.Number) { Value = "1", Required = true, Half = true },
             new FormField("p2", "2. ürün", FieldKind.Choice) { Options = extra, Half = true },
             new FormField("q2", "2. ürün miktarı", FieldKind.Number) { Half = true },
@@ -555,10 +564,10 @@ public partial class StockView : UserControl
         }
 
         // Barkodsuz ürünler üstte; barkodlu olanlara işaret konur.
-        var choices = _data.All
+        var choices = Choices(_data.All
             .OrderBy(p => p.Barcode is not null)
-            .ThenBy(p => p.Name, StringComparer.Create(Fmt.Tr, false))
-            .ToDictionary(p => p.Name + (p.Barcode is null ? "" : " · barkodu var (değişir)"), p => p);
+            .ThenBy(p => p.Name, StringComparer.Create(Fmt.Tr, false)),
+            p => p.Name + (p.Barcode is null ? "" : " · barkodu var (değişir)"));
         var bound = "";
         var create = false;
         var flags = JsonExtensions.Bool(result, "dataMatrix")
