@@ -106,6 +106,16 @@ public class BackupAndLicenceTests(JobHost fixture) : IClassFixture<JobHost>
     }
 
     [Fact]
+    public async Task Lan_responder_answers_a_discovery_probe_while_sharing_is_on()
+    {
+        int port;
+        using (var free = new System.Net.Sockets.UdpClient(0)) port = ((IPEndPoint)free.Client.LocalEndPoint!).Port;
+        await using var host = await TestHost.StartAsync(new Dictionary<string, string?> { ["Network:Share"] = "true", ["Network:DiscoveryPort"] = port.ToString() });
+        var found = await WELVOLIA.Lan.LanDiscovery.FindAsync(1500, port);
+        Assert.Contains(found, server => server.Clinic == "WELVOLIA Merkez Klinik");
+    }
+
+    [Fact]
     public async Task Admin_lists_and_removes_connected_computers()
     {
         await Host.DbAsync(async db =>
