@@ -120,17 +120,23 @@ public static class HospitalSms
             Body = body,
             CreatedByName = actor,
         }).ToList();
-        foreach (var m in messages)
+        try
         {
-            db.Messages.Add(m);
-            // Each message is queued in the context before it is tried; its status is then read
-            // back for the summary counts.
-            await Messaging.DispatchAsync(m, sender, ct);
+            foreach (var m in messages)
+            {
+                db.Messages.Add(m);
+                // Each message is queued in the context before it is tried; its status is then read
+                // back for the summary counts.
+                await Messaging.DispatchAsync(m, sender, ct);
+            }
         }
-        // Tasks are stamped even when every send failed, so a later call never re-alerts them; a
-        // failed SMS is not retried by this path.
-        foreach (var t in due) t.AlertedAtUtc = now;
-        await db.SaveChangesAsync(ct);
+        finally
+        {
+            // Tasks are stamped even when every send failed or the run stopped partway, so a later
+            // call never re-alerts them; a failed SMS is not retried by this path.
+            foreach (var t in due) t.AlertedAtUtc = now;
+            await db.SaveChangesAsync(CancellationToken.None);
+        }
 
         return new(due.Count, messages.Count,
             messages.Count(m => m.Status == "Gönderildi"),
