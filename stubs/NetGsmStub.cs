@@ -1,4 +1,4 @@
-// Stand-in for NetGSM, the SMS provider (003_WELVOLIAApi/src/NetGsmSender.2.cs). Point the program at it with
+// Stand-in for NetGSM, the SMS provider (003_WELVOLIAApi/src/NetGsmSender.Members.cs). Point the program at it with
 // Messaging:NetGSM:BaseUrl = http://127.0.0.1:5199/netgsm. Written from what NetGsmSender sends and reads:
 //   POST /auth/v3/token {usercode, password, appname}  -> {access_token, expires_in} or 401 {code:"invalid_credentials"}
 //   POST /sms/v3/send (Bearer) {header, messages:[{msg, no}], encoding, iysfilter}

@@ -8,7 +8,7 @@ namespace WELVOLIA.Api;
 /// carrying the configured sender, encoding and IYS filter.
 public sealed partial class NetGsmSender : IMessageSender
 {
-    // Üyeler: NetGsmSender.2.cs (aynı üyelerin daha dolu kopyası).
+    // Üyeler: NetGsmSender.Members.cs.
 }
 
 /// NetGSM settings as they come from the configuration.

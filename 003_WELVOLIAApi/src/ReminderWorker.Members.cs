@@ -60,20 +60,20 @@ public sealed partial class ReminderWorker : BackgroundService
                 CurrentUser current = scope.ServiceProvider.GetRequiredService<CurrentUser>();
                 AppDbContext db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
 
-                // The gym list is read once per pass; a gym added mid-pass waits for the next
+                // The clinic list is read once per pass; a clinic added mid-pass waits for the next
                 // tick.
-                List<Guid> gymIds = await db.Tenants.Select(t => t.Id).ToListAsync(ct);
+                List<Guid> clinicIds = await db.Tenants.Select(t => t.Id).ToListAsync(ct);
 
-                foreach (Guid gymId in gymIds)
+                foreach (Guid clinicId in clinicIds)
                 {
-                    // Each pass acts as its own gym.
-                    current.Override = gymId;
+                    // Each pass acts as its own clinic.
+                    current.Override = clinicId;
 
                     IMessageSender sender = await _senders.ForAsync(db, ct);
-                    RunSummary total = await Messaging.RunAsync(db, gymId, sender, "Otomatik", ct);
+                    RunSummary total = await Messaging.RunAsync(db, clinicId, sender, "Otomatik", ct);
 
                     // Quiet passes that neither created nor skipped anything are not logged,
-                    // which keeps the log down to gyms with activity.
+                    // which keeps the log down to clinics with activity.
                     if (total.Created + total.Skipped > 0)
                     {
                         _log.LogInformation(
@@ -81,8 +81,8 @@ public sealed partial class ReminderWorker : BackgroundService
                             total.Created, total.Sent, total.Simulated, total.Skipped, total.Failed);
                     }
 
-                    // One scope and context serve every gym in the pass, so tracked entities
-                    // are dropped here to keep one gym's changes out of the next and to stop
+                    // One scope and context serve every clinic in the pass, so tracked entities
+                    // are dropped here to keep one clinic's changes out of the next and to stop
                     // the tracker growing.
                     db.ChangeTracker.Clear();
                 }
