@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace WELVOLIA.Desktop;
 
 /// <summary>
-/// <c>ReportsPage.cs</c> (Raporlar) — dönem seçimli KPI ızgarası, ciro çubuk grafiği, hizmet kompozisyonu (donut + açıklama),
+/// <c>ReportsData</c> (Raporlar) — dönem seçimli KPI ızgarası, ciro çubuk grafiği, hizmet kompozisyonu (donut + açıklama),
 /// hekim performansı ve tür dağılımı; canlı panolardan (<c>/reports/summary</c>) beslenir.
 /// </summary>
 public sealed class ReportsData : Observable
