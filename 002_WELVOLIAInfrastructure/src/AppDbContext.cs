@@ -127,7 +127,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
     }
 
     /// <summary>
-    /// KVKK açık rıza geçmişi (13.2): Owner'da rıza alanı değiştiğinde tenant-kapsamlı bir rıza kaydı düş.
+    /// KVKK açık rıza geçmişi: Owner'da rıza alanı değiştiğinde tenant-kapsamlı bir rıza kaydı düş.
     /// UI tarafındaki rıza işaretleme <c>ConsentContext</c> üzerinden kanal/not verebilir; aksi halde sistem.
     /// </summary>
     public (string Method, string? Note)? ConsentContext { get; set; }
@@ -190,7 +190,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
     }
 
     /// <summary>
-    /// Kasa (13.3): işletmenin kasası yoksa varsayılan set (nakit, POS, banka) oluşturulur.
+    /// Kasa: işletmenin kasası yoksa varsayılan set (nakit, POS, banka) oluşturulur.
     /// <paramref name="tenantId"/> için kasalar sorgu filtresi dışında okunur.
     /// </summary>
     public async Task<List<CashRegister>> EnsureRegistersAsync(Guid tenantId, CancellationToken ct = default)
@@ -280,7 +280,7 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
     }
 
     /// <summary>
-    /// Türkvet/PetVet kayıt sırası (13.6): yeni toplu uygulamalar ve son 30 günde yapılan kuduz aşıları
+    /// Türkvet/PetVet kayıt sırası: yeni toplu uygulamalar ve son 30 günde yapılan kuduz aşıları
     /// <c>TarbilTask</c> olarak kuyruğa yazılır; oturum açmış kullanıcı yoksa atlanır.
     /// </summary>
     async Task TrackTarbilAsync(CancellationToken ct)
