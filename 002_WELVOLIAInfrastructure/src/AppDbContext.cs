@@ -161,11 +161,11 @@ public sealed class AppDbContext(DbContextOptions<AppDbContext> options, ICurren
                 if (e.Entity.MessagingConsent) Add(ConsentKind.Messaging, true, e.Entity);
                 continue;
             }
-            var health = e.Property(x => x.KvkkConsentAtUtc);
+            var kvkk = e.Property(x => x.KvkkConsentAtUtc);
             // Values are compared as boxed objects, so only a real change of the flag writes a
             // history row. Setting the same value again writes nothing.
-            if (Equals(health.OriginalValue is null, health.CurrentValue is null) is false)
-                Add(ConsentKind.Kvkk, health.CurrentValue is not null, e.Entity);
+            if (Equals(kvkk.OriginalValue is null, kvkk.CurrentValue is null) is false)
+                Add(ConsentKind.Kvkk, kvkk.CurrentValue is not null, e.Entity);
             var contact = e.Property(x => x.MessagingConsent);
             if (Equals(contact.OriginalValue, contact.CurrentValue) is false)
                 Add(ConsentKind.Messaging, contact.CurrentValue, e.Entity);
