@@ -354,14 +354,14 @@ public static class Seed
             {
                 var product = random.Next(3) == 0 ? products[random.Next(products.Count)]
                     : services[random.Next(services.Count)];
-                var owner = patientAnimals[random.Next(patientAnimals.Length)];
+                var patient = patientAnimals[random.Next(patientAnimals.Length)];
                 // Next(1, 3) gives a quantity of 1 or 2. Services are always billed once.
                 var qty = product.IsService ? 1 : random.Next(1, 3);
                 var inv = new Invoice
                 {
                     TenantId = t, BranchId = branch.Id,
                     Number = $"{day:yyyyMMdd}-{i + 1:000}",
-                    OwnerId = owner.OwnerId, AnimalId = owner.Id, CustomerName = owner.Owner!.FullName,
+                    OwnerId = patient.OwnerId, AnimalId = patient.Id, CustomerName = patient.Owner!.FullName,
                     Description = product.Name,
                     Total = qty * product.SalePrice, IssuedAtUtc = Utc(day, "09:00").AddMinutes(i * 35)
                 };
