@@ -249,10 +249,10 @@ namespace WELVOLIA.Desktop.Views
             _busy = true;
             try
             {
-                var request = await AppointmentsData.SetStatusAsync(appointment, status);
-                Shell.Notify(request == null
+                var notice = await AppointmentsData.SetStatusAsync(appointment, status);
+                Shell.Notify(notice == null
                     ? appointment.Pet + ": " + status
-                    : $"{appointment.Pet}: {status}. {request}");
+                    : $"{appointment.Pet}: {status}. {notice}");
                 // After a status change the same day reloads, keeping the selected visit and
                 // scroll position.
                 Keep(appointment);
@@ -283,9 +283,9 @@ namespace WELVOLIA.Desktop.Views
             {
                 return;
             }
-            var request = AppointmentsData.LastNotice;
-            Shell.Notify(request != null
-                ? appointment.Pet + ": randevu iptal edildi. " + request
+            var notice = AppointmentsData.LastNotice;
+            Shell.Notify(notice != null
+                ? appointment.Pet + ": randevu iptal edildi. " + notice
                 : appointment.Pet + ": randevu iptal edildi.");
             _reload(_data.Date);
         }
