@@ -251,7 +251,7 @@ public sealed class LabInboxView : UserControl
         // İşlendiyse nereye işlendiği, reddedildiyse neden
         if (status != "Bekliyor")
         {
-            var note2 = i.Time("handledAtUtc") is { } at ? at.ToString("d MMM yyyy HH:mm", Fmt.Tr) : "";
+            var handledAt = i.Time("handledAtUtc") is { } at ? at.ToString("d MMM yyyy HH:mm", Fmt.Tr) : "";
             // For rejected items the match note doubles as the reason text. It falls back to
             // "Reddedildi" when there is none.
             var line = status == "Dosyaya işlendi" ? (animal.HasValue ? animal.Value.Str("name") : "") + " dosyasına işlendi" : (note ?? "Reddedildi");
@@ -265,7 +265,7 @@ public sealed class LabInboxView : UserControl
                 DockPanel.SetDock(open, System.Windows.Controls.Dock.Right);
                 foot.Children.Add(open);
             }
-            foot.Children.Add(new TextBlock { Text = string.Join(" · ", new[] { line, i.StrOrNull("handledBy") ?? "", note2 }.Where(x => x.Length > 0)), Style = Res<System.Windows.Style>("Muted"), FontSize = 12.5, TextWrapping = System.Windows.TextWrapping.Wrap });
+            foot.Children.Add(new TextBlock { Text = string.Join(" · ", new[] { line, i.StrOrNull("handledBy") ?? "", handledAt }.Where(x => x.Length > 0)), Style = Res<System.Windows.Style>("Muted"), FontSize = 12.5, TextWrapping = System.Windows.TextWrapping.Wrap });
             body.Children.Add(foot);
         }
 
