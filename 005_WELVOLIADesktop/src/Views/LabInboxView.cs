@@ -234,17 +234,17 @@ public sealed class LabInboxView : UserControl
         // the green box; a bare match note gets the amber box.
         if (status == "Bekliyor" && (suggestion is not null || !string.IsNullOrEmpty(note)))
         {
-            var box = suggestion is not null;
+            var hasSuggestion = suggestion is not null;
             var text = suggestion is { } s
                 ? $"Öneri: {s.Str("name")} ({string.Join(" · ", new[] { s.Str("species"), s.StrOrNull("owner") ?? "" }.Where(x => x.Length > 0))}). {note}"
                 : note!;
             body.Children.Add(new Border
             {
                 CornerRadius = new System.Windows.CornerRadius(10),
-                Background = box ? Tone.Emerald.Soft : Hex("#FDF1DC"),
+                Background = hasSuggestion ? Tone.Emerald.Soft : Hex("#FDF1DC"),
                 Padding = new System.Windows.Thickness(11, 8, 11, 8),
                 Margin = new System.Windows.Thickness(0, 12, 0, 0),
-                Child = new TextBlock { Text = text, FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = box ? Tone.Emerald.Ink : Hex("#8A5A0B"), TextWrapping = System.Windows.TextWrapping.Wrap }
+                Child = new TextBlock { Text = text, FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = hasSuggestion ? Tone.Emerald.Ink : Hex("#8A5A0B"), TextWrapping = System.Windows.TextWrapping.Wrap }
             });
         }
 
