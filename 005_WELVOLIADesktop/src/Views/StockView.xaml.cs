@@ -230,7 +230,7 @@ public partial class StockView : UserControl
                     movementType = type,
                     lotNo = incoming ? values.Text("lotNo") : null,
                     expiresOn = incoming ? values.Date("expiresOn") is { } date ? Fmt.Iso(date) : null : null,
-                    unitCost = incoming ? values.Number("unitCost") : (decimal?)null,
+                    unitCost = incoming ? values.Number("unitCost") : null,
                     reason = values.Text("reason") ?? (incoming ? "Stok girişi" : type)
                 });
             },
