@@ -32,7 +32,7 @@ public partial class PatientsView : UserControl
             .Select(f => new FilterOption(f, data.All.Count(p => PatientsData.Matches(p, f))))
             .ToList();
         // The query is set before a filter is selected. OnSearchChanged therefore skips Refresh,
-        // and the selection at 432 runs the single Refresh with both applied.
+        // and the selection below runs the single Refresh with both applied.
         if (query is not null)
         {
             SearchBox.Text = query;
