@@ -144,14 +144,14 @@ public static class AdvancedReportEndpoints
             .Select(p => new { p.Amount, p.Method, p.AtUtc }).ToListAsync();
         // Every animal of the tenant is loaded, including filtered ones. Species lookup and
         // new-patient counts then work for any animal referenced in the period.
-        var all2 = await db.Animals.IgnoreQueryFilters()
+        var animals = await db.Animals.IgnoreQueryFilters()
             .Where(a => a.TenantId == tenant)
             .Select(a => new { a.Id, a.Species, a.CreatedAtUtc, a.IsArchived }).ToListAsync();
         var newOwners = await db.Owners.CountAsync(o => o.CreatedAtUtc >= rangeFrom && o.CreatedAtUtc < rangeTo);
         var appointmentRows = await db.Appointments
             .Where(a => a.StartUtc >= rangeFrom && a.StartUtc < rangeTo)
             .Select(a => new { a.StartUtc, a.Status, a.Type, a.Source }).ToListAsync();
-        var dueNow = await db.Vaccinations
+        var appliedVaccines = await db.Vaccinations
             .Where(x => x.AppliedOn >= from && x.AppliedOn <= to)
             .Select(v => v.VaccineName).ToListAsync();
 
@@ -262,7 +262,7 @@ public static class AdvancedReportEndpoints
             counted.GroupBy(a => a.Type).Select(g => new CountRow(g.Key, g.Count()))
                 .OrderByDescending(r => r.Count).ToList());
 
-        var speciesOf = all2.ToDictionary(a => a.Id, a => a.Species);
+        var speciesOf = animals.ToDictionary(a => a.Id, a => a.Species);
         // Each completed exam adds one visit and no revenue, and each invoice with an animal adds
         // its total and no visit. Animals that cannot be looked up fall under "Diğer".
         var species = examsNow.Select(e => (Species: speciesOf.GetValueOrDefault(e.AnimalId, "Diğer"), Visits: 1, Revenue: 0m))
@@ -272,7 +272,7 @@ public static class AdvancedReportEndpoints
             .Select(g => new SpeciesRow(g.Key, g.Sum(x => x.Visits), g.Sum(x => x.Revenue)))
             .OrderByDescending(s => s.Revenue).ThenByDescending(s => s.Visits).ToList();
 
-        var vaccines = dueNow.GroupBy(v => v).Select(g => new CountRow(g.Key, g.Count()))
+        var vaccines = appliedVaccines.GroupBy(v => v).Select(g => new CountRow(g.Key, g.Count()))
             .OrderByDescending(r => r.Count).ThenBy(r => r.Label).ToList();
 
         var monthly = Enumerable.Range(0, 12).Select(i => trendStart.AddMonths(i))
@@ -293,8 +293,8 @@ public static class AdvancedReportEndpoints
             new Compare(revenue, prevRevenue), new Compare(collected, prevCollected),
             new Compare(net, prevNet), new Compare(invoices.Count, previous.Count),
             new Compare(examsNow.Count, examinations.Count - examsNow.Count),
-            new Compare(all2.Count(a => a.CreatedAtUtc >= rangeFrom && a.CreatedAtUtc < rangeTo),
-                all2.Count(a => a.CreatedAtUtc >= prevStart && a.CreatedAtUtc < rangeFrom)),
+            new Compare(animals.Count(a => a.CreatedAtUtc >= rangeFrom && a.CreatedAtUtc < rangeTo),
+                animals.Count(a => a.CreatedAtUtc >= prevStart && a.CreatedAtUtc < rangeFrom)),
             cost, revenue - cost, spent, Pct(revenue - cost, revenue),
             invoices.Count == 0 ? 0 : Math.Round(revenue / invoices.Count, 2), customers.Count,
             newOwners, itemRows.Take(20).ToList(), itemRows.Count,
