@@ -149,9 +149,9 @@ public static class ConsentEndpoints
     {
         // Reads past the query filters so records hidden by them still count as existing, and
         // owners that already have such a record never get a second backfilled one.
-        var deleted = await db.ConsentRecords.IgnoreQueryFilters()
+        var recorded = await db.ConsentRecords.IgnoreQueryFilters()
             .Select(r => new { r.OwnerId, r.Kind }).Distinct().ToListAsync();
-        var existing = deleted.Select(r => (r.OwnerId, r.Kind)).ToHashSet();
+        var existing = recorded.Select(r => (r.OwnerId, r.Kind)).ToHashSet();
         var created = 0;
 
         // Owners with consents/messaging flags — backfill if no corresponding consent record exists.
