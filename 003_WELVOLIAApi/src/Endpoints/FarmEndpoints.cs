@@ -297,11 +297,11 @@ public static class FarmEndpoints
                 return AuthExtensions.Bad("Seçilen hayvanlar arasında uygulama bekleyen yok.");
 
             // A single date is used for every animal and for the batch record, so they all agree.
-            var uyg = Ledger.Today;
+            var appliedOn = Ledger.Today;
             foreach (var a in targets)
             {
                 a.CampaignDue = false;
-                a.CampaignAppliedOn = uyg;
+                a.CampaignAppliedOn = appliedOn;
             }
             var batch = new BatchTreatment
             {
@@ -311,7 +311,7 @@ public static class FarmEndpoints
                 LotNo = req.LotNo?.Trim(),
                 Dose = req.Dose?.Trim(),
                 WithdrawalDays = req.WithdrawalDays,
-                AppliedOn = uyg,
+                AppliedOn = appliedOn,
                 VetUserId = current.UserId ?? Guid.Empty,
                 VetName = current.UserName,
                 EarTags = string.Join('|', targets.Select(a => a.EarTag)),
