@@ -204,7 +204,7 @@ public static class PatientEndpoints
             var exams = (await db.Examinations.Include(e => e.Prescription)
                 .Where(e => e.AnimalId == id).OrderByDescending(e => e.StartedAtUtc).Take(30).ToListAsync());
             // These are the owner's other animals, shown as siblings.
-            var ones = await db.Animals.Where(x => x.OwnerId == a.OwnerId && x.Id != id)
+            var siblings = await db.Animals.Where(x => x.OwnerId == a.OwnerId && x.Id != id)
                 .Select(x => new { x.Id, x.Name, x.PhotoKey, x.Tone }).ToListAsync();
             // exams is ordered newest first, so this is the most recently started exam that has
             // been completed.
@@ -249,7 +249,7 @@ public static class PatientEndpoints
                 a.Id, a.Name, a.Species, a.Breed, a.Sex, a.Color, a.Neutered, a.BirthDate, a.WeightKg,
                 a.IdentifierType, a.IdentifierNo, a.Status, a.Tone, a.PhotoKey, a.Alert, a.LastVisitUtc, a.Version,
                 owner = new { id = a.OwnerId, name = a.Owner.FullName, phone = a.Owner.Phone, email = a.Owner.Email },
-                siblings = ones.Select(x => new { x.Id, x.Name, x.PhotoKey, x.Tone }).ToList(),
+                siblings = siblings.Select(x => new { x.Id, x.Name, x.PhotoKey, x.Tone }).ToList(),
                 weights = a.Weights.Where(w => !w.IsArchived).OrderBy(w => w.MeasuredOn).Select(w => new { w.MeasuredOn, w.WeightKg }),
                 latestExam = exam is null ? null : new { exam.TemperatureC, exam.PulsePerMin, exam.RespirationPerMin, at = exam.CompletedAtUtc },
                 vaccinations = a.Vaccinations.Where(v => !v.IsArchived).OrderBy(v => v.AppliedOn is null ? 1 : 0).ThenBy(v => v.DueOn ?? v.AppliedOn)
