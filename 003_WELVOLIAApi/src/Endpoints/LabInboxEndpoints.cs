@@ -148,8 +148,8 @@ public static class LabInboxEndpoints
                 string Get(string key) => at[key] < 0 || at[key] >= cells.Count ? "" : cells[at[key]];
 
                 var test = Get("test");
-                var numeric = Get("result");
-                if (test.Length == 0 || numeric.Length == 0) { errors.Add($"Satır {i + 1}: test adı ya da sonuç boş."); continue; }
+                var result = Get("result");
+                if (test.Length == 0 || result.Length == 0) { errors.Add($"Satır {i + 1}: test adı ya da sonuç boş."); continue; }
                 if (Get("patient").Length == 0 && Get("code").Length == 0) { errors.Add($"Satır {i + 1}: hasta adı ya da numarası yok."); continue; }
 
                 var taken = Get("date").Length > 0 ? Date(Get("date")) : Today;
@@ -162,8 +162,8 @@ public static class LabInboxEndpoints
 
                 var value = new LabEndpoints.ValueDto(test,
                     Get("unit"),
-                    Number(numeric),
-                    Number(numeric) is null ? numeric : null,
+                    Number(result),
+                    Number(result) is null ? result : null,
                     Number(Get("low")),
                     Number(Get("high")));
 
