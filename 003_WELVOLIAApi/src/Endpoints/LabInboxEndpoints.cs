@@ -484,7 +484,7 @@ public static class LabInboxEndpoints
     // Eşleşen ve önerilen hasta, kartıyla birlikte gösterilir.
     private static object Shape(LabInboxItem i, Dictionary<Guid, Animal> animals)
     {
-        static object? Has(Guid? id, Dictionary<Guid, Animal> all) =>
+        static object? CardOf(Guid? id, Dictionary<Guid, Animal> all) =>
             id is not null && all.TryGetValue(id.Value, out var a)
                 ? new { a.Id, a.Name, a.Species, owner = a.Owner?.FullName, cip = a.IdentifierNo } : null;
 
@@ -497,8 +497,8 @@ public static class LabInboxEndpoints
             species = i.Species, panel = i.Panel, i.TakenOn, i.Notes,
             status = i.Status, i.MatchNote, i.HandledBy, i.HandledAtUtc,
             createdAtUtc = i.CreatedAtUtc,
-            i.LabResultId, animal = Has(i.AnimalId, animals),
-            suggestion = i.Status == "Bekliyor" ? Has(i.SuggestedAnimalId, animals) : null,
+            i.LabResultId, animal = CardOf(i.AnimalId, animals),
+            suggestion = i.Status == "Bekliyor" ? CardOf(i.SuggestedAnimalId, animals) : null,
             // Referans aralığı dışındaki ölçülmüş değerlerin sayısı.
             abnormal = values.Count(v => v.Value is { } n && ((v.RefLow is { } lo && n < lo) || (v.RefHigh is { } hi && n > hi))),
             values = values.Select(v => new
