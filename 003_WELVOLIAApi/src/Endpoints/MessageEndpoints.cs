@@ -81,7 +81,7 @@ public static class MessageEndpoints
             return Results.Ok(new
             {
                 placeholders = Messaging.Placeholders,
-                maxLength = 612,
+                maxLength = Messaging.MaxLength,
                 templates = new[]
                 {
                     new { key = "template.appointment", name = "Randevu hatırlatma", value = appointment,
@@ -121,8 +121,8 @@ public static class MessageEndpoints
             if (body.Length == 0) return AuthExtensions.Bad("İleti metni boş olamaz.");
             // 612 must match the maxLength reported by the templates endpoint so the editor and
             // the server agree on the limit.
-            if (body.Length > 612)
-                return AuthExtensions.Bad($"İleti en çok {612} karakter olabilir.");
+            if (body.Length > Messaging.MaxLength)
+                return AuthExtensions.Bad($"İleti en çok {Messaging.MaxLength} karakter olabilir.");
             Animal? animal = null;
             // When an animal is given, its owner wins and OwnerId is ignored; an unknown animal id
             // is a not-found error rather than a fallback to OwnerId.
