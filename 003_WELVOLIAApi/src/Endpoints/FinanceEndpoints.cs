@@ -164,10 +164,10 @@ public static class FinanceEndpoints
         {
             var owner = await db.Owners.FirstOrDefaultAsync(o => o.Id == ownerId, ct);
             if (owner is null) return AuthExtensions.Missing("Sahip");
-            var open = await db.Invoices.Include(i => i.Payments).Where(i => i.OwnerId == ownerId).ToListAsync(ct);
+            var invoices = await db.Invoices.Include(i => i.Payments).Where(i => i.OwnerId == ownerId).ToListAsync(ct);
             // Balance is summed across all of the owner's invoices, so overpayment on one invoice
             // offsets debt on another.
-            var balance = open.Sum(i => i.Total - i.Payments.Sum(p => p.Amount));
+            var balance = invoices.Sum(i => i.Total - i.Payments.Sum(p => p.Amount));
             if (balance <= 0) return AuthExtensions.Bad(owner.FullName + " için ödenmemiş bakiye yok.");
             if (!owner.MessagingConsent)
                 return AuthExtensions.Bad(owner.FullName + " ileti izni vermemiş. İzin, sahip kaydından işaretlenebilir.");
