@@ -58,8 +58,8 @@ public static class CashEndpoints
             // Artış (gelir) bu kasaya, azalış (masraf/devir) bu kasadan düşer; gün özeti buna göre.
             var cards = registers.OrderBy(r => Array.IndexOf(Kinds, r.Kind)).ThenBy(r => r.Name).Select(r =>
             {
-                var kasa = entries.Where(e => e.RegisterId == r.Id).ToList();
-                var today = kasa.Where(e => e.AtUtc >= from && e.AtUtc < to).ToList();
+                var registerEntries = entries.Where(e => e.RegisterId == r.Id).ToList();
+                var today = registerEntries.Where(e => e.AtUtc >= from && e.AtUtc < to).ToList();
                 // Closings are ordered newest first, so the first match is the latest closing of
                 // this register, searched only within the 200 most recent closings.
                 var lastClosing = closings.FirstOrDefault(c => c.RegisterId == r.Id);
@@ -70,7 +70,7 @@ public static class CashEndpoints
                     kind = r.Kind,
                     methods = r.Methods.Split('|', StringSplitOptions.RemoveEmptyEntries),
                     version = r.Version,
-                    balance = kasa.Sum(e => e.Amount),
+                    balance = registerEntries.Sum(e => e.Amount),
                     todayIn = today.Where(e => e.Amount > 0).Sum(e => e.Amount),
                     todayOut = -today.Where(e => e.Amount < 0).Sum(e => e.Amount),
                     todayCount = today.Count,
