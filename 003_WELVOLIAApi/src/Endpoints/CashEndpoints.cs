@@ -257,7 +257,7 @@ public static class CashEndpoints
             // A transfer may not take a register below zero. A transfer of exactly the whole
             // balance is allowed.
             if (req.Amount > fromBalance) return Bad($"{from.Name} bakiyesi yetersiz (₺{fromBalance:N2}).");
-            var link = string.IsNullOrWhiteSpace(req.Note) ? "" : " · " + req.Note.Trim();
+            var noteSuffix = string.IsNullOrWhiteSpace(req.Note) ? "" : " · " + req.Note.Trim();
             // One refId links both sides of the transfer, and both share the same timestamp. The
             // pair nets to zero across registers, so the overall total is unchanged.
             var refId = Guid.NewGuid();
@@ -265,12 +265,12 @@ public static class CashEndpoints
             db.CashEntries.Add(new CashEntry
             {
                 RegisterId = from.Id, AtUtc = at, Amount = -req.Amount, Kind = "Devir",
-                Note = to.Name + " kasasına devir" + link, RefType = "Devir", RefId = refId, UserName = current.UserName,
+                Note = to.Name + " kasasına devir" + noteSuffix, RefType = "Devir", RefId = refId, UserName = current.UserName,
             });
             db.CashEntries.Add(new CashEntry
             {
                 RegisterId = to.Id, AtUtc = at, Amount = req.Amount, Kind = "Devir",
-                Note = from.Name + " kasasından devir" + link, RefType = "Devir", RefId = refId, UserName = current.UserName,
+                Note = from.Name + " kasasından devir" + noteSuffix, RefType = "Devir", RefId = refId, UserName = current.UserName,
             });
             db.Log("Kasa", "Kasa", from.Id, $"Devir: {from.Name} → {to.Name} ₺{req.Amount:N2}");
             await db.SaveChangesAsync();
