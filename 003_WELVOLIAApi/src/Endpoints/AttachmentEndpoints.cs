@@ -101,12 +101,12 @@ public static class AttachmentEndpoints
             record.StoredName = record.Id.ToString("N") + ext;
             // A user without a tenant resolves to the folder for Guid.Empty, the same one the
             // download endpoint uses.
-            var source = Path.Combine(Folder(configuration, current.TenantId ?? Guid.Empty), record.StoredName);
+            var destination = Path.Combine(Folder(configuration, current.TenantId ?? Guid.Empty), record.StoredName);
 
             // The stream is opened a second time because the sniffing read consumed the first one;
             // CreateNew throws if a file with this name already exists rather than overwriting it.
             await using (var stream = file.OpenReadStream())
-            await using (var target = new FileStream(source, FileMode.CreateNew, FileAccess.Write))
+            await using (var target = new FileStream(destination, FileMode.CreateNew, FileAccess.Write))
             {
                 await stream.CopyToAsync(target, ct);
             }
