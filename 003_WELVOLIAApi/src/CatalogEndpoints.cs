@@ -19,14 +19,14 @@ public static class CatalogEndpoints
             var known = catalog.Diseases.Select(d => CatalogService.Fold(d.Name)).ToHashSet();
             // Only the 2000 most recent examinations with a diagnosis are read, so the frequency
             // list reflects recent use rather than the whole history.
-            var bad = await db.Examinations
+            var diagnoses = await db.Examinations
                 .Where(e => e.Diagnoses != "").OrderByDescending(e => e.StartedAtUtc).Select(e => e.Diagnoses)
                 .Take(2000).ToListAsync();
             // Each examination stores its diagnoses as one '|'-joined string; empty pieces are
             // dropped, and terms that fold to the same key count as one. For example, two
             // spellings of one disease that fold alike give a single entry whose count is their
             // total.
-            var freq = bad.SelectMany(d => d.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            var freq = diagnoses.SelectMany(d => d.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 .GroupBy(CatalogService.Fold).Where(g => g.Key.Length > 0 && !known.Contains(g.Key))
                 .OrderByDescending(g => g.Count()).Take(300).Select(g => g.First()).ToArray();
 
