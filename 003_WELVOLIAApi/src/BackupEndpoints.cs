@@ -232,7 +232,7 @@ public sealed class BackupWorker(
                         || driveState.LastSyncUtc is null
                         || DateTime.UtcNow - driveState.LastSyncUtc > TimeSpan.FromHours(6)))
                 {
-                    var (uploaded, deleted, drivePass) = await drive.SyncAsync(db, backups, tenants[0], ct);
+                    var (uploaded, deleted, driveProblem) = await drive.SyncAsync(db, backups, tenants[0], ct);
                     if (uploaded + deleted > 0)
                         log.LogInformation("Google Drive: {Uploaded} yedek yüklendi, {Deleted} eski yedek silindi", uploaded, deleted);
                 }
