@@ -18,7 +18,7 @@ public static class BackupEndpoints
     /// </summary>
     static int KeepOf(Dictionary<string, string> settings) =>
         int.TryParse(settings.GetValueOrDefault("backup.keep"), out var n)
-        && BackupService.KeepOptions.Contains(n) ? n : 14;
+        && BackupService.KeepOptions.Contains(n) ? n : BackupService.DefaultKeep;
 
     public static bool EnabledOf(Dictionary<string, string> settings) =>
         settings.GetValueOrDefault("backup.enabled", "1") == "1";
