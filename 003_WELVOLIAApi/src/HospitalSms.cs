@@ -108,7 +108,7 @@ public static class HospitalSms
             : $"WELVOLIA: {due.Count} uygulama gecikti. " + string.Join("; ", due.Select(t => $"{Slot(t)}: {t.Title} {Cis(t)}"));
         // Keeps the body at 612 characters at most: 611 characters plus the ellipsis. A
         // 700-character list is cut to 611 and then the ellipsis is added.
-        if (body.Length > 612) body = body[..611] + "…";
+        if (body.Length > Messaging.MaxLength) body = body[..611] + "…";
 
         var messages = phones.Select(phone => new OutboundMessage
         {
