@@ -102,10 +102,10 @@ public static class HospitalSms
             return string.IsNullOrWhiteSpace(h.Cage) ? name : $"{name} ({h.Cage.Trim()})";
         }
         // Adds the Seed.Istanbul offset to the UTC due time so the message shows local clock time.
-        static string Cis(HospitalTask t) => (t.DueAtUtc + Seed.Istanbul).ToString("HH:mm");
+        static string Clock(HospitalTask t) => (t.DueAtUtc + Seed.Istanbul).ToString("HH:mm");
         var body = due.Count == 1
-            ? $"WELVOLIA: {Slot(first)} - {first.Title} saat {Cis(first)} için planlıydı, {(int)(now - first.DueAtUtc).TotalMinutes} dk gecikti."
-            : $"WELVOLIA: {due.Count} uygulama gecikti. " + string.Join("; ", due.Select(t => $"{Slot(t)}: {t.Title} {Cis(t)}"));
+            ? $"WELVOLIA: {Slot(first)} - {first.Title} saat {Clock(first)} için planlıydı, {(int)(now - first.DueAtUtc).TotalMinutes} dk gecikti."
+            : $"WELVOLIA: {due.Count} uygulama gecikti. " + string.Join("; ", due.Select(t => $"{Slot(t)}: {t.Title} {Clock(t)}"));
         // Keeps the body at 612 characters at most: 611 characters plus the ellipsis. A
         // 700-character list is cut to 611 and then the ellipsis is added.
         if (body.Length > Messaging.MaxLength) body = body[..611] + "…";
