@@ -74,9 +74,9 @@ public static class Messaging
         if (await db.Messages.AnyAsync(m => m.DedupeKey == key, ct)) return null;   // mükerrer bildirim yok
 
         var tenant = await db.Tenants.FirstAsync(t => t.Id == appointment.TenantId, ct);
-        var key2 = approved ? BookingApprovedTemplateKey : BookingDeclinedTemplateKey;
+        var templateKey = approved ? BookingApprovedTemplateKey : BookingDeclinedTemplateKey;
         // An empty custom template counts as unset and falls back to the built-in default.
-        var template = settings.GetValueOrDefault(key2) is {Length: > 0} custom
+        var template = settings.GetValueOrDefault(templateKey) is {Length: > 0} custom
             ? custom
             : (approved ? DefaultBookingApprovedTemplate : DefaultBookingDeclinedTemplate);
         var sender = await senders.ForAsync(db, ct);
