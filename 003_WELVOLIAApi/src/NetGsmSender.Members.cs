@@ -185,7 +185,7 @@ public sealed partial class NetGsmSender : IMessageSender
 
     private static string SendError(string code, string message, int status)
     {
-        string pretty = code switch
+        return code switch
         {
             "REJECTED_HEADER"     => "NetGSM gönderici başlığını kabul etmedi; başlık hesapta tanımlı olmalı ve büyük/küçük harf dahil birebir yazılmalı.",
             "REJECTED_IYS"        => "NetGSM İYS süzgecini uygulayamadı; hesabın İYS ayarı ya da başlığın marka kodu eksik.",
@@ -199,7 +199,6 @@ public sealed partial class NetGsmSender : IMessageSender
             "SERVICE_UNAVAILABLE" or "INTERNAL_ERROR" => "NetGSM şu an hizmet veremiyor.",
             _                     => $"NetGSM {status} döndü.",
         };
-        return pretty;
     }
 
     private static string LoginError(string body, int status)
