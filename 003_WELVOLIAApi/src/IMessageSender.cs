@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace WELVOLIA.Api
 {
     /// <summary>
-    /// Канал отправки текстового сообщения по российскому номеру.
+    /// Канал отправки текстового сообщения по турецкому номеру.
     /// </summary>
     public interface IMessageSender
     {
@@ -21,7 +21,7 @@ namespace WELVOLIA.Api
         bool Live { get; } // есть ли отправка на реальный номер (false - только заглушка/тест)
 
         /// <summary>
-        /// The phone is a Russian number; the outcome comes back as a SendResult, with cancellation
+        /// The phone is a Turkish number; the outcome comes back as a SendResult, with cancellation
         /// through the token.
         /// </summary>
         Task<SendResult> SendAsync(string phone, string text, CancellationToken ct);
