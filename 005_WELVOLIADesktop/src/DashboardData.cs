@@ -160,13 +160,13 @@ public sealed class DashboardData
         var flowItems = new List<FlowItem>();
         flowItems.AddRange(flow.Select((f, i) =>
         {
-            var day = f.Str("status", "");
-            var doc = f.Str("type", "");
+            var status = f.Str("status", "");
+            var kind = f.Str("type", "");
             // An item being examined is drawn with a solid teal background and white ink instead
             // of its status tone.
-            bool due = day == "Muayenede";
-            var tone = Fmt.StatusTone(day);
-            Brush dot = day switch
+            bool live = status == "Muayenede";
+            var tone = Fmt.StatusTone(status);
+            Brush dot = status switch
             {
                 "Tamamlandı" => Tone.Emerald.Fill,
                 "Muayenede" => B("#1FA3A0"),
@@ -174,9 +174,9 @@ public sealed class DashboardData
                 "Bekliyor" => Tone.Indigo.Fill,
                 _ => B("#CFD8E2"),
             };
-            return new FlowItem(f.Str("start", ""), f.Str("displayName", "Adsız"), f.StrOrNull("photoKey"), ToneFor(f), doc,
-                f.Str("reason", "") is { Length: > 0 } rs ? rs : doc, f.Str("ownerName", "—"), day, dot,
-                due ? B("#167C80") : tone.Soft, due ? Brushes.White : tone.Ink, due, i == flow.Count - 1);
+            return new FlowItem(f.Str("start", ""), f.Str("displayName", "Adsız"), f.StrOrNull("photoKey"), ToneFor(f), kind,
+                f.Str("reason", "") is { Length: > 0 } rs ? rs : kind, f.Str("ownerName", "—"), status, dot,
+                live ? B("#167C80") : tone.Soft, live ? Brushes.White : tone.Ink, live, i == flow.Count - 1);
         }));
         Flow = new FixedList<FlowItem>(flowItems);
         NoFlow = Flow.Count == 0;
