@@ -189,10 +189,10 @@ public static class PrintDocs
         var symptoms = detail.List("symptoms").Select(s => s.GetString() ?? "").Where(s => s.Length > 0).ToList();
         if (symptoms.Count > 0)
         {
-            var day = detail.Str("symptomDuration", "");
+            var duration = detail.Str("symptomDuration", "");
             var p = new Paragraph { Margin = new Thickness(0, 2, 0, 2) };
             p.Inlines.Add(new Run("Belirtiler: ") { FontWeight = FontWeights.SemiBold });
-            p.Inlines.Add(new Run(string.Join(", ", symptoms) + (day.Length > 0 ? " (" + day.ToLower(Fmt.Tr) + ")" : "")));
+            p.Inlines.Add(new Run(string.Join(", ", symptoms) + (duration.Length > 0 ? " (" + duration.ToLower(Fmt.Tr) + ")" : "")));
             doc.Blocks.Add(p);
         }
 
