@@ -356,7 +356,7 @@ public static class PrintDocs
         var clinicTask = Api.GetAsync("/clinic");
         await Task.WhenAll(detailTask, clinicTask);
         var detail = detailTask.Result;
-        var animal = detail.Obj("owner");
+        var owner = detail.Obj("owner");
 
         var doc = NewDocument();
         Letterhead(doc, clinicTask.Result, "Aşı Karnesi",
@@ -373,8 +373,8 @@ public static class PrintDocs
             Box(detail.Str("identifierType", "Kimlik"), detail.Str("identifierNo", "") is { Length: > 0 } id ? id : "—"));
         // The owner row uses empty cells in the two remaining columns so that it stays aligned
         // with the three-column box above it.
-        Row(box, Box("Sahibi", animal.HasValue ? animal.Value.Str("name", "") : "—",
-                animal.HasValue ? animal.Value.StrOrNull("phone") : null),
+        Row(box, Box("Sahibi", owner.HasValue ? owner.Value.Str("name", "") : "—",
+                owner.HasValue ? owner.Value.StrOrNull("phone") : null),
             new TableCell(), new TableCell());
         doc.Blocks.Add(box);
 
