@@ -663,7 +663,7 @@ public static class PrintDocs
         // so either can be given without the other.
         if (!string.IsNullOrEmpty(from)) url += $"{(url.Contains('?') ? '&' : '?')}from={from}";
         if (!string.IsNullOrEmpty(to)) url += $"{(url.Contains('?') ? '&' : '?')}to={to}";
-        var doc1 = NewDocument();
+        var doc = NewDocument();
 
         var statementTask = Api.GetAsync(url);
         var clinicTask = Api.GetAsync("/clinic");
@@ -675,20 +675,20 @@ public static class PrintDocs
         var title = ownerId is null
             ? $"Hasta borcu dökümü · {Fmt.Day(s.Date("from"))} – {Fmt.Day(s.Date("to"))}"
             : $"Cari hesap özeti · {s.Obj("owner")?.Str("fullName", "") ?? ""}";
-        Letterhead(doc1, clinicTask.Result, title,
+        Letterhead(doc, clinicTask.Result, title,
             $"Hazırlanma: {Fmt.Now.ToString("d MMMM yyyy HH:mm", Fmt.Tr)}" + (ownerId is null ? $" · {Fmt.Day(s.Date("from"))} – {Fmt.Day(s.Date("to"))}" : ""));
 
         // Only numeric "balance" values are summed. Debtors with a missing or non-numeric balance
         // count as zero; an owner's statement carries its own balance.
         var totalDebt = ownerId is null ? s.List("rows").Sum(line => line.TryGetProperty("balance", out var d) && d.ValueKind == JsonValueKind.Number ? d.GetDecimal() : 0m) : s.Dec("balance");
-        doc1.Blocks.Add(Heading("Özet"));
+        doc.Blocks.Add(Heading("Özet"));
         var summary = Grid(1, 1, 1);
         Row(summary, Box("Döknüm tarihi itibarıyla Ödenmemiş", Fmt.Lira(ownerId is null ? totalDebt : (s.Obj("totals") ?? default).Dec("closing"))),
             Box("Toplam alacak", Fmt.Lira(totalDebt), null, totalDebt > 0 ? Hex("#B23C35") : null), Box("Hasta Sayısı", s.List("rows").Count().ToString("N0", Fmt.Tr)));
-        doc1.Blocks.Add(summary);
+        doc.Blocks.Add(summary);
 
         var movements = s.List("entries").ToList();
-        doc1.Blocks.Add(Heading("Hareketler"));
+        doc.Blocks.Add(Heading("Hareketler"));
         var grid = Grid(0.95, 1.2, 0.65, 2.05, 1.05, 1.1, 1.1);
         HeaderRow(grid, 3, "Tarih", "Hesap", "Tür", "Açıklama", "Borç (TL)", "Alacak (TL)", "Bakiye (TL)");
         // Movements without an invoice number are labelled as patient debt.
@@ -696,11 +696,11 @@ public static class PrintDocs
             Row(grid, Cell(line.Time("at")?.ToString("dd.MM.yyyy HH:mm") ?? "—"), Cell(line.StrOrNull("number") ?? "Hasta borcu"),
                 Cell(line.Str("kind", "")), Cell(line.StrOrNull("description") ?? "—"), Cell(Fmt.Lira(line.Dec("debit")), null, null, TextAlignment.Left), Cell(Fmt.Lira(line.Dec("credit")), null, null, TextAlignment.Left),
                 Cell(Fmt.Lira(line.Dec("balance")), null, null, TextAlignment.Left));
-        doc1.Blocks.Add(grid);
+        doc.Blocks.Add(grid);
 
-        doc1.Blocks.Add(Text("Bu belge bilgilendirme amaçlıdır; fatura, e-Arşiv ya da serbest meslek makbuzu yerine geçmez. " +
+        doc.Blocks.Add(Text("Bu belge bilgilendirme amaçlıdır; fatura, e-Arşiv ya da serbest meslek makbuzu yerine geçmez. " +
             "Tutarlar programdaki satış ve tahsilat kayıtlarından hesaplanmıştır; kayıtlarda yapılacak düzenlemeler bu çıktıya yansır.", 10, null, Mute, new Thickness(0, 14, 0, 10)));
-        return (doc1, title);
+        return (doc, title);
     }
 
     public static async Task<(FlowDocument doc, string title)> ReportAsync(JsonElement summary, string periodLabel)
