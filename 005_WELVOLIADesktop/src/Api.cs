@@ -169,8 +169,8 @@ public static class Api
             new { userId, password, remember, deviceName = Environment.MachineName }, login: true);
         User = JsonSerializer.Deserialize<SessionUser>(reply, Json);
         if (remember && reply.TryGetProperty("deviceToken", out var dt)
-            && dt.GetString() is { Length: > 0 } editToken)
-            Client.DeviceSession.Remember(BaseAddress, User.Id, User.Name, editToken);
+            && dt.GetString() is { Length: > 0 } deviceToken)
+            Client.DeviceSession.Remember(BaseAddress, User.Id, User.Name, deviceToken);
         return User;
     }
 
