@@ -170,14 +170,14 @@ public sealed class MessagesData
         if (animals.Count == 0) return "Önce bir hasta kaydı açın.";
 
         string? note = null;
-        var values = new FormField[]
+        var fields = new FormField[]
         {
             new("animal", "Hasta", FieldKind.Choice) { Options = [.. animals.Select(a => a.Label)] },
             new("body", "İleti metni", FieldKind.Multiline) { Required = true,
                 Hint = "En çok 612 karakter. Türkçe karakter içeren iletiler yaklaşık 70 karakterde bir SMS sayılır." },
         };
         var saved = FormDialog.Show("Yeni İleti", "İleti, hastanın sahibinin kayıtlı cep telefonuna gider. Sahibin ileti izni yoksa gönderilmez.",
-            values, async f =>
+            fields, async f =>
             {
                 // Labels are the lookup key back to the id, so two animals with the same name,
                 // species and owner label resolve to the first match.
