@@ -231,11 +231,11 @@ public sealed class StockData : Observable
         if (product.InOrder) return;
         product.OrderQty = product.Suggested;
         product.InOrder = true;
-        var order = All.ToList();
+        var all = All.ToList();
         // Inserts at the count of ordered items that come before this product in All, so Order
         // stays sorted in All's order; e.g. with All = A,B,C and Order = A,C, adding B lands at
         // index 1.
-        Order.Insert(Order.Count(p => order.IndexOf(p) < order.IndexOf(product)), product);
+        Order.Insert(Order.Count(p => all.IndexOf(p) < all.IndexOf(product)), product);
     }
     private void Changed()
     {
