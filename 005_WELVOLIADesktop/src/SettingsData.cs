@@ -118,8 +118,8 @@ public sealed class SettingsData : Observable
         string.Join("\n", new[] { name, phone, mail, address }
             .Concat(Collect().OrderBy(v => v.Key, StringComparer.Ordinal).Select(v => v.Key + "=" + v.Value)));
 
-    public bool Dirty => Snapshot() != savedKey;
-    string? savedKey;
+    public bool Dirty => Snapshot() != savedSnapshot;
+    string? savedSnapshot;
 
     bool saving;
     public bool Saving { get => saving; private set { if (Set(ref saving, value)) Raise(nameof(CanSave)); } }
@@ -183,7 +183,7 @@ public sealed class SettingsData : Observable
         // The snapshot is taken only after applying is cleared and every field holds the stored
         // values, so Dirty starts false; taking it earlier would compare against a half-filled
         // state.
-        savedKey = Snapshot();
+        savedSnapshot = Snapshot();
         Raise(nameof(Slot)); Raise(nameof(Remind)); Touch();
     }
 
