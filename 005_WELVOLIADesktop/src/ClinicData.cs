@@ -115,11 +115,11 @@ public sealed class ClinicData
             })
             .Where(v => v.row.AnimalId.Length > 0)
             .ToList();
-        var due1 = new List<DueRow>();
+        var dueRows = new List<DueRow>();
         // Only the first DueShown rows are bound, in server order; counts below still use the full
         // list.
-        due1.AddRange(scheduled.Take(DueShown).Select(v => v.row));
-        Due = new ClinicBindingList<DueRow>(due1);
+        dueRows.AddRange(scheduled.Take(DueShown).Select(v => v.row));
+        Due = new ClinicBindingList<DueRow>(dueRows);
         // Counted over all scheduled rows, not just the shown twelve, so the totals can exceed the
         // visible rows.
         var overdue = scheduled.Count(v => v.days < 0);
