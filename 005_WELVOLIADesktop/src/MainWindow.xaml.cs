@@ -412,8 +412,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// An ApiException from LogoutAsync is not caught here, so BackToLogin is only reached when the
-    /// call succeeds.
+    /// LogoutAsync catches an ApiException itself, so BackToLogin is reached whatever the server
+    /// answers.
     /// </summary>
     private async void OnLogout(object sender, RoutedEventArgs e)
     {
